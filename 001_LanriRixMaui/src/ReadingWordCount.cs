@@ -1,0 +1,22 @@
+using System.Text;
+
+namespace LanriRix.Maui;
+
+/// <summary>Shared word definition for reading history; engine punctuation and pronunciation do not change it.</summary>
+public static class ReadingWordCount
+{
+    /// <summary>Counts maximal runs of letters and digits, including characters outside the BMP.</summary>
+    public static int Count(string text)
+    {
+        int count = 0; bool word = false;
+        // Runes keep surrogate pairs whole, so a supplementary letter counts once. Every other
+        // character splits words, so "don't" counts as 2.
+        foreach (Rune rune in text.EnumerateRunes())
+        {
+            bool scalar = Rune.IsLetterOrDigit(rune);
+            if (scalar && !word) count++;
+            word = scalar;
+        }
+        return count;
+    }
+}
