@@ -13,3 +13,13 @@ internal static class AnnotationKeyboardPolicy
         return canSave ? AnnotationKeyboardAction.Save : AnnotationKeyboardAction.Consume;
     }
 }
+
+/// <summary>What a key press does to the annotation editor.</summary>
+internal enum AnnotationKeyboardAction
+{
+    None,
+    Consume,
+    Save,
+    CancelEdit,
+    Close,
+}

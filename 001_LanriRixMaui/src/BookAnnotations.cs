@@ -179,3 +179,9 @@ public static class BookAnnotations
         }
     }
 }
+
+public enum BookAnnotationKind
+{
+    Bookmark,
+    Note,
+}

@@ -389,7 +389,7 @@ public sealed class BookAnnotationsPanel : ContentView, IDisposable
             // The transparent open button spans column 0 above the labels, so a tap anywhere on
             // the text reaches it. The labels are input-transparent and hidden from accessibility,
             // leaving the button as the single announced target.
-            Add(labels); Add(open); Add(change, 1, 0); Add(delete, 2, 0);
+            Add(labels); Add(open); this.Add(change, 1, 0); this.Add(delete, 2, 0);
             AutomationProperties.SetIsInAccessibleTree(labels, false);
             AutomationProperties.SetIsInAccessibleTree(title, false);
             AutomationProperties.SetIsInAccessibleTree(context, false);

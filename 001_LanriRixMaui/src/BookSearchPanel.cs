@@ -315,7 +315,7 @@ public sealed class BookSearchPanel : ContentView
 			AutomationProperties.SetIsInAccessibleTree(location, false);
 			Add(text);
 			Add(activate);
-			Add(play, 1);
+			this.Add(play, 1);
 			activate.Clicked += (_, _) =>
 			{
 				if (BindingContext is BookSearchMatch match) read(match, false);

@@ -43,7 +43,7 @@ static class CloudConflictDiagnostics
             };
             // Invariant formatting keeps numbers and the round-trip timestamp identical on every
             // device locale.
-            return FormattableString.Invariant(
+            return string.Create(CultureInfo.InvariantCulture,
                 $"positionState=parsed;contentHash={hash};schema={record.SchemaVersion};" +
                 $"positionBookKey={syncBookId};positionDeviceKey={deviceId};" +
                 $"ownDevice={localDeviceId.Length > 0 && record.DeviceId == localDeviceId};" +

@@ -49,7 +49,7 @@ public sealed class CloudLibrary(ICloudLibraryFiles files)
         return $"Library/Metadata/Content/{hash}.json";
     }
 
-    public async Task<IReadOnlyList<CloudBook>> ListAsync(CancellationToken ct)
+    public async Task<IReadOnlyList<CloudBook>> ListAsync(CancellationToken ct = default)
     {
         var paths = await files.ListAsync(ct);
         var books = new List<CloudBook>();
@@ -194,7 +194,7 @@ public sealed class CloudLibrary(ICloudLibraryFiles files)
         else await files.WriteAsync(Manifest(book.Id), System.Text.Json.JsonSerializer.SerializeToUtf8Bytes(cloud, Json), ct);
     }
 
-    public async Task<byte[]> ReadOriginalAsync(CloudBook book, CancellationToken ct)
+    public async Task<byte[]> ReadOriginalAsync(CloudBook book, CancellationToken ct = default)
     {
         var data = await files.ReadAsync(OriginalPath(book), ct);
         // The hash must match before the bytes are returned.
@@ -210,7 +210,7 @@ public sealed class CloudLibrary(ICloudLibraryFiles files)
     internal async Task<CloudBook> UpgradeProjectionAsync(
         CloudBook expected,
         BookContent replacement,
-        CancellationToken ct)
+        CancellationToken ct = default)
     {
         var manifest = Manifest(expected.Id);
         async Task<CloudBook> ReadCurrentAsync() =>
@@ -300,7 +300,7 @@ public sealed class CloudLibrary(ICloudLibraryFiles files)
         return actual;
     }
 
-    public async Task<BookContent?> ReadProjectionAsync(CloudBook book, CancellationToken ct)
+    public async Task<BookContent?> ReadProjectionAsync(CloudBook book, CancellationToken ct = default)
     {
         if (book.ProjectionHash == null) return null;
         var bytes = await files.ReadAsync(ProjectionPath(book.ProjectionHash), ct);
@@ -334,7 +334,7 @@ public sealed class CloudLibrary(ICloudLibraryFiles files)
         if (actual?.Id != id || actual.EpubHash != epubHash || actual.ImportedAtUtc is null) throw new IOException(UiText.CloudChanged);
     }
 
-    public async Task DeleteBookAsync(CloudBook book, CancellationToken ct)
+    public async Task DeleteBookAsync(CloudBook book, CancellationToken ct = default)
     {
         // Annotation files are read into memory before deletion, so they can be restored if the
         // core delete fails.
@@ -563,4 +563,14 @@ public sealed class CloudLibrary(ICloudLibraryFiles files)
             if (Hash(await files.ReadAsync(path, ct)) != verifiedHashes[path]) throw new IOException(UiText.CloudChanged);
         foreach (var path in current) await files.DeleteAsync(path, ct);
     }
+}
+
+/// <summary>The files of the cloud library folder, by relative path.</summary>
+public interface ICloudLibraryFiles
+{
+    string Identity { get; }
+    Task<IReadOnlyList<string>> ListAsync(CancellationToken ct);
+    Task<byte[]> ReadAsync(string path, CancellationToken ct);
+    Task WriteAsync(string path, byte[] data, CancellationToken ct);
+    Task DeleteAsync(string path, CancellationToken ct);
 }

@@ -16,8 +16,8 @@ public sealed class DesktopReaderShell : FlyoutPage
 
         library = new MainPage(
             openBook: OpenBookAsync,
-            closeBeforeDelete: CloseBookBeforeDeleteAsync,
-            setPerformanceTesting: active => reader?.SetPerformanceTestingAsync(active) ?? Task.CompletedTask);
+            closeBookBeforeDelete: CloseBookBeforeDeleteAsync,
+            benchmarkReader: active => reader?.SetPerformanceTestingAsync(active) ?? Task.CompletedTask);
         Flyout = new NavigationPage(library) { Title = UiText.Library };
         Detail = new NavigationPage(EmptyDetail()) { Title = UiText.Reader };
     }

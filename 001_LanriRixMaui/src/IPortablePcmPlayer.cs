@@ -27,3 +27,15 @@ interface IPortablePcmPlayer : IDisposable {
     void MarkTextBoundary(Action callback) => MarkSegmentConsumed(callback);
     void MarkWordBoundary(Action callback) => MarkTextBoundary(callback);
 }
+
+/// <summary>A native audio output fed with scheduled float sample blocks.</summary>
+interface IPcmNativeOutput : IDisposable {
+    void Start();
+    void Schedule(float[] samples, Action played);
+    void Pause();
+    void Play();
+    void Stop();
+    void SetRate(float rate);
+    /// <summary>The output's playhead in frames, when it has one.</summary>
+    bool TryGetFrame(out long frame);
+}

@@ -111,7 +111,7 @@ public static class LibraryCloudService
 		}
 		finally{positionWrites.Release();}
 	}
-	public static async Task PublishBootstrapAsync(BookContent book,CancellationToken ct)
+	public static async Task PublishBootstrapAsync(BookContent book,CancellationToken ct = default)
 	{
 		if(LibraryStore.IsBundledBook(book.Id))return;
 		var syncId=ReadingPositionSyncCoordinator.StableBookId(book.Chapters.SelectMany(c=>c.Paragraphs).Where(p=>!string.IsNullOrWhiteSpace(p)));

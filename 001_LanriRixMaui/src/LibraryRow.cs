@@ -50,9 +50,9 @@ public sealed class LibraryRow : Grid
         AutomationProperties.SetIsInAccessibleTree(author, false);
         AutomationProperties.SetIsInAccessibleTree(progress, false);
         AutomationProperties.SetIsInAccessibleTree(selection, false);
-        Add(selection, column: 0); Add(text, column: 1); Add(Activation);
+        this.Add(selection, column: 0); this.Add(text, column: 1); Add(Activation);
         // Spanning both columns makes the whole row one tap target.
-        SetColumnSpan(Activation, 2);
+        SetColumnSpan((BindableObject)Activation, 2);
     }
     public void Present(string titleText, string authorText, string progressText,
         bool editing, bool selected)

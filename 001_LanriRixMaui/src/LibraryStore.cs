@@ -163,6 +163,32 @@ public sealed partial class LibraryStore {
     }
 
     /// <summary>
+    /// Deletes the library folders a switch to local storage moved aside, once the cloud is proven
+    /// to hold every imported book in them: each original must hash to its cloud descriptor's hash.
+    /// A folder with any book the cloud lacks stays.
+    /// </summary>
+    async Task RemoveVerifiedPreviousCopiesAsync(CloudLibrary cloud, CancellationToken ct) {
+        var parent = Path.GetDirectoryName(Root)!;
+        if (!Directory.Exists(parent)) return;
+        var current = (await cloud.ListAsync(ct)).ToDictionary(book => book.Id, StringComparer.Ordinal);
+        foreach (var folder in Directory.EnumerateDirectories(parent, Path.GetFileName(Root) + "-previous-*").ToArray()) {
+            var verified = true;
+            foreach (var file in Directory.EnumerateFiles(folder, "*.json")) {
+                ct.ThrowIfCancellationRequested();
+                var id = Path.GetFileNameWithoutExtension(file);
+                if (IsBundledBook(id)) continue;
+                var original = current.TryGetValue(id, out var descriptor)
+                    ? Path.Combine(folder, CloudLibrary.SafeId(id) + DocumentFormats.Extension("document" + descriptor.DocumentExtension)) : null;
+                if (original is null || !File.Exists(original)) { verified = false; break; }
+                await using var stream = File.OpenRead(original);
+                if (Convert.ToHexString(await SHA256.HashDataAsync(stream, ct)).ToLowerInvariant() != descriptor!.EpubHash) { verified = false; break; }
+            }
+            if (verified) Directory.Delete(folder, true);
+            else PlaybackLog.Write("cloud.library.previous-copy.retained", detail: $"folder={Path.GetFileName(folder)}");
+        }
+    }
+
+    /// <summary>
     /// The cache name combines the original hash and, when present, the projection hash, so a new
     /// projection gets a new file and never reuses an outdated one.
     /// </summary>

@@ -43,7 +43,7 @@ sealed class PerformanceSettingsView : ContentView
     DownloadVoice? measuredVoice;
     bool completed;
 
-    internal PerformanceSettingsView(Func<Task> prepare, Func<bool, Task>? benchmarkReader)
+    internal PerformanceSettingsView(Func<Task> prepare, Func<bool, Task>? benchmarkReader = null)
     {
         this.prepare = prepare;
         this.benchmarkReader = benchmarkReader;

@@ -301,3 +301,10 @@ public sealed class PiperAudioSlots : IDisposable
 /// </summary>
 public readonly record struct PiperAudioKey(
     PlaybackToken Token, string Voice, float Rate);
+
+/// <summary>The two durable playback files, A.wav and B.wav.</summary>
+public enum PiperAudioSlotId
+{
+    A,
+    B,
+}

@@ -22,8 +22,11 @@ public static class PlaybackLog
 	public static void AcknowledgeSupport(SupportSnapshot snapshot) => file.Value.Acknowledge(snapshot.File);
 
 	public static void WriteException(string eventName, Exception error, long generation = 0,
-		int paragraph = -1, string? context = null, [System.Runtime.CompilerServices.CallerMemberName] string operation = "")
+		int paragraph = -1, string? context = null, [System.Runtime.CompilerServices.CallerMemberName] string operation = "",
+		string? detail = null, string? info = null, string? reason = null, string? extra = null, string? message = null)
 	{
+		// Callers name the context as detail, info, reason, extra or message.
+		context ??= detail ?? info ?? reason ?? extra ?? message;
 		// Failures while describing the error are swallowed so logging never throws into the
 		// caller.
 		try
@@ -34,17 +37,24 @@ public static class PlaybackLog
 		catch (Exception) { }
 	}
 
-	public static void Write(string eventName, long generation, int paragraph = -1, string? errorType = null,
-		string? detail = null)
+	public static void Write(string eventName, long generation = 0, int paragraph = -1, string? errorType = null,
+		string? detail = null, string? error = null, string? errorCategory = null, string? exception = null,
+		string? state = null, string? message = null, string? info = null, string? reason = null)
 	{
+		// Callers name the error type as error, errorCategory or exception, and the detail as
+		// state, message, info or reason.
+		errorType ??= error ?? errorCategory ?? exception;
+		detail ??= state ?? message ?? info ?? reason;
 		if (!PlaybackLogSwitches.ShouldWrite(eventName, errorType))
 			return;
 		WriteLine(Format(eventName, generation, paragraph, errorType, detail));
 	}
 
-	public static void WriteDeferred(string eventName, long generation, int paragraph = -1, string? errorType = null,
-		string? detail = null)
+	public static void WriteDeferred(string eventName, long generation = 0, int paragraph = -1, string? errorType = null,
+		string? detail = null, string? error = null, string? state = null)
 	{
+		errorType ??= error;
+		detail ??= state;
 		if (!PlaybackLogSwitches.ShouldWrite(eventName, errorType))
 			return;
 		pending.Enqueue(Format(eventName, generation, paragraph, errorType, detail));

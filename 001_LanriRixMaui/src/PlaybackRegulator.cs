@@ -67,3 +67,16 @@ public sealed class PlaybackRegulator
         return true;
     }
 }
+
+/// <summary>Read-aloud state shown by the reader; Idle is the default.</summary>
+public enum ReaderPlaybackState
+{
+    Idle,
+    Preparing,
+    Buffering,
+    Translating,
+    Playing,
+    Paused,
+    Stopped,
+    Failed,
+}

@@ -91,7 +91,70 @@ internal static class PocketNativeAssets
             Source = sourceDocument.RootElement,
             Bundle = bundleDocument.RootElement,
             TokenizerSha256 = tokenizerSha
-        });
+        }, new JsonSerializerOptions(JsonSerializerDefaults.Web));
+    }
+
+    /// <summary>
+    /// Installs a model's native files into directory: the weights once into the shared weights
+    /// folder under sharedRoot, the tokenizer and bundle when the package did not bring them, and
+    /// rust-model.json with the descriptor that Complete and WeightPath read back. Each download is
+    /// checked against its catalogued size and hash.
+    /// </summary>
+    internal static async Task InstallAsync(JsonElement descriptor, string directory, string sharedRoot,
+        HttpClient http, IProgress<(string Phase, double Fraction)> progress, CancellationToken cancellation,
+        int channelVersion)
+    {
+        Directory.CreateDirectory(directory);
+        JsonElement files = descriptor.GetProperty("source").GetProperty("source");
+        JsonElement weights = files.GetProperty("weights");
+        string weightPath = WeightPath(Path.Combine(sharedRoot, descriptor.GetProperty("id").GetString()!), descriptor);
+        // Weights already shared by another model with the same hash are reused.
+        if (new FileInfo(weightPath) is not { Exists: true } existing
+            || existing.Length != weights.GetProperty("sizeBytes").GetInt64())
+            await DownloadAsync(weights, weightPath, http, progress, cancellation, channelVersion);
+        string tokenizer = Path.Combine(directory, "tokenizer.json");
+        if (!File.Exists(tokenizer))
+            await DownloadAsync(files.GetProperty("tokenizer"), tokenizer, http, progress, cancellation, channelVersion);
+        string bundle = Path.Combine(directory, "bundle.json");
+        if (!File.Exists(bundle))
+            await File.WriteAllTextAsync(bundle, descriptor.GetProperty("bundle").GetRawText(), cancellation);
+        await File.WriteAllTextAsync(Path.Combine(directory, "rust-model.json"), descriptor.GetRawText(), cancellation);
+        progress.Report(("Installazione", 1));
+    }
+
+    private static async Task DownloadAsync(JsonElement file, string destination, HttpClient http,
+        IProgress<(string Phase, double Fraction)> progress, CancellationToken cancellation, int channelVersion)
+    {
+        long size = file.GetProperty("sizeBytes").GetInt64();
+        string path = file.GetProperty("path").GetString() ?? throw new InvalidDataException(UiText.VoiceArchiveInvalid);
+        string partial = destination + ".part";
+        Directory.CreateDirectory(Path.GetDirectoryName(destination)!);
+        using (var response = await http.GetAsync(new Uri(VoiceCatalogStore.Server, $"{path}?channelVersion={channelVersion}"),
+                   HttpCompletionOption.ResponseHeadersRead, cancellation))
+        {
+            response.EnsureSuccessStatusCode();
+            await using var input = await response.Content.ReadAsStreamAsync(cancellation);
+            await using var output = File.Create(partial);
+            var buffer = new byte[81920];
+            long total = 0;
+            int read;
+            while ((read = await input.ReadAsync(buffer, cancellation)) != 0)
+            {
+                total += read;
+                // A response longer or shorter than the catalogued size is refused.
+                if (total > size) throw new InvalidDataException(UiText.VoiceArchiveInvalid);
+                await output.WriteAsync(buffer.AsMemory(0, read), cancellation);
+                progress.Report(("Download", (double)total / size));
+            }
+            if (total != size) throw new InvalidDataException(UiText.VoiceArchiveInvalid);
+        }
+        if (!string.Equals(await HashAsync(partial, cancellation), file.GetProperty("sha256").GetString(),
+                StringComparison.OrdinalIgnoreCase))
+        {
+            File.Delete(partial);
+            throw new InvalidDataException(UiText.VoiceArchiveInvalid);
+        }
+        File.Move(partial, destination, overwrite: true);
     }
 
     internal static void PruneWeights(string sharedRoot)

@@ -800,8 +800,8 @@ public sealed class ReaderPage : ContentPage
 			{
 				paragraph.PresentCurrent(
 					reading.SelectedIndex == paragraph.PlaybackIndex,
-					promote: false,
-					sessionId: -1);
+					forceNotification: false,
+					presentationSession: -1);
 			}
 			Update(false);
 			UpdateAccessiblePosition();
@@ -811,7 +811,6 @@ public sealed class ReaderPage : ContentPage
 					ReadingSentences.Offset(
 						paragraphs[reading.ParagraphIndex].Text,
 						reading.SentenceIndex),
-					immediate: true,
 					alignTop: true);
 		}
 		text.SetPresentationActive(active);
@@ -1075,7 +1074,9 @@ public sealed class ReaderPage : ContentPage
 		return new BookTextAnchor(
 			syncBookId,
 			reading.ParagraphIndex,
-			offset);
+			offset,
+			0,
+			string.Empty);
 	}
 
 	async Task WarmAnnotationsAsync()
@@ -1975,9 +1976,9 @@ public sealed class ReaderPage : ContentPage
 		}
 		var estimate = EstimateReadingTime(index);
 		estimatedElapsed.Text = ReadingTimeBarText.Elapsed(
-			estimate.Elapsed, useZeroHoursFormat: false);
+			estimate.Elapsed);
 		estimatedRemaining.Text = ReadingTimeBarText.Remaining(
-			estimate.Remaining, useZeroHoursFormat: false);
+			estimate.Remaining);
 		SemanticProperties.SetDescription(
 			readingProgress,
 			UiText.WithSentence(
@@ -2036,7 +2037,7 @@ public sealed class ReaderPage : ContentPage
 		// PCM samples use the audio duration, so they do not need a start timestamp.
 		if (!readingSamples.Remove(token, out var sample))
 			return;
-		readingTime.Record(sample.Profile, sample.Words, audioDuration, local: true);
+		readingTime.Record(sample.Profile, sample.Words, audioDuration, valid: true);
 	}
 
 	/// <summary>
@@ -2076,7 +2077,7 @@ public sealed class ReaderPage : ContentPage
 			reading.Token.SessionId,
 			paragraph,
 			state: $"sentence={sentence}");
-		text.ScrollToPosition(paragraph, sentence, immediate: true);
+		text.ScrollToPosition(paragraph, sentence);
 	}
 
 	void OnParagraphLayoutCompleted()

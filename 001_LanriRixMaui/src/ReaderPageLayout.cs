@@ -9,3 +9,9 @@ public readonly record struct ReaderPageLayout(ReaderControlsPlacement ControlsP
     public static ReaderPageLayout Phone => new(ReaderControlsPlacement.Bottom);
     public static ReaderPageLayout DesktopDetail => new(ReaderControlsPlacement.Top);
 }
+
+public enum ReaderControlsPlacement
+{
+    Bottom,
+    Top,
+}

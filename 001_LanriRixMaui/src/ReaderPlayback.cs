@@ -71,3 +71,9 @@ public static class ReaderPlaybackFactory
     private static VoiceAssets? ResolveLocalVoice(string voice) =>
         IsLocalVoice(voice) ? VoiceCatalogStore.Current.Assets(LocalVoiceId(voice)) : null;
 }
+
+/// <summary>A playback that holds the platform's audio session and can give it back.</summary>
+public interface IPlaybackAudioSession
+{
+    Task ReleaseAudioSessionAsync();
+}

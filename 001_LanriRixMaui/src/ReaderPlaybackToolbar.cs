@@ -26,10 +26,10 @@ internal sealed class ReaderPlaybackToolbar : Grid
         PlayPause = Button("play.fill", UiText.Read, playPause, 52, true, true);
         Voice = Button("speaker.wave.2.fill", UiText.VoiceAndSpeed, voice, 52, false);
         Add(Chapters);
-        Add(Button("backward.fill", UiText.PreviousParagraph, previous, 46, true), 1, 0);
-        Add(PlayPause, 2, 0);
-        Add(Button("forward.fill", UiText.NextParagraph, next, 46, true), 3, 0);
-        Add(Voice, 4, 0);
+        this.Add(Button("backward.fill", UiText.PreviousParagraph, previous, 46, true), 1, 0);
+        this.Add(PlayPause, 2, 0);
+        this.Add(Button("forward.fill", UiText.NextParagraph, next, 46, true), 3, 0);
+        this.Add(Voice, 4, 0);
         // Width is only known after layout, so rescaling reruns on every size change.
         SizeChanged += (_, _) => AdaptButtons();
         AdaptButtons();

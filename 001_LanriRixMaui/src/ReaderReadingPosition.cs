@@ -77,8 +77,14 @@ public sealed class ReaderReadingPosition(int paragraphCount)
     public ReaderPositionTransition ReassertPlaybackPresentation()
         => Emit(ReaderPositionCause.Play, select: true, scroll: true, startPlayback: false);
 
-    public ReaderPositionTransition MoveTo(int paragraphIndex, ReaderPositionCause cause, bool startPlayback, bool scroll, bool? select = null)
+    /// <summary>
+    /// With onlyWhileCurrent, playback goes on at the new paragraph only if this position held the
+    /// playing token, so a release after another owner's playback does not start reading here.
+    /// </summary>
+    public ReaderPositionTransition MoveTo(int paragraphIndex, ReaderPositionCause cause, bool startPlayback = false,
+        bool scroll = true, bool? select = null, bool onlyWhileCurrent = false)
     {
+        if (onlyWhileCurrent && !hasToken) startPlayback = false;
         InvalidateToken();
         ParagraphIndex = Clamp(paragraphIndex);
         SentenceIndex = null;
@@ -126,9 +132,9 @@ public sealed class ReaderReadingPosition(int paragraphCount)
     /// </summary>
     public bool IsCurrent(PlaybackToken candidate) => hasToken && candidate == token && candidate.ParagraphIndex == ParagraphIndex;
 
-    public ReaderPositionTransition Clear(ReaderPositionCause cause, bool invalidateToken)
+    public ReaderPositionTransition Clear(ReaderPositionCause cause, bool clearProgress)
     {
-        if (invalidateToken) InvalidateToken();
+        if (clearProgress) InvalidateToken();
         return Emit(cause, select: false, scroll: false, startPlayback: false);
     }
 

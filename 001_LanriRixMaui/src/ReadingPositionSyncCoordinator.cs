@@ -116,3 +116,9 @@ public sealed class ICloudDriveReadingPositionStore(string deviceId, string? loc
 		LibraryCloudService.WritePositionAsync(record, cancellationToken);
 
 }
+
+public interface IReadingPositionCloudStore
+{
+	Task<IReadOnlyList<ReadingPositionSyncRecord>> ReadAsync(string syncBookId, CancellationToken cancellationToken = default);
+	Task WriteOwnAsync(ReadingPositionSyncRecord record, CancellationToken cancellationToken = default);
+}

@@ -20,3 +20,14 @@ public sealed record ReadingPositionSyncRecord(
     /// </summary>
     public const int CurrentSchemaVersion = 1;
 }
+
+/// <summary>
+/// What produced a position record: a reader's own action, a migration of older local progress,
+/// or a mark of progress without reading.
+/// </summary>
+public enum ReadingPositionEventKind
+{
+    ReadingAction,
+    Migration,
+    ProgressMark,
+}

@@ -20,7 +20,7 @@ public readonly record struct ReadingTimeProfileKey(string Engine, string VoiceI
 }
 
 /// <summary>The historical reading time and word count of one particular reading configuration.</summary>
-public readonly record struct ReadingTimeProfile(int Words, double Seconds, int Samples, double? BaselineSecondsPerWord)
+public readonly record struct ReadingTimeProfile(int Words, double Seconds, int Samples, double? BaselineSecondsPerWord = null)
 {
     /// <summary>
     /// The estimate stays provisional until at least 120 words and 30 seconds are recorded.
@@ -98,4 +98,16 @@ public sealed class ReadingTimeEstimator(IReadingTimeProfileStore store, IReadin
     /// </summary>
     ReadingTimeProfile Resolve(ReadingTimeProfileKey key) => store.Load(key) ?? new(0, 0, 0, baselines?.SecondsPerWord(key));
     static double Bootstrap(ReadingTimeProfileKey key) => BootstrapSecondsPerWord * DefaultRate / key.Rate;
+}
+
+public interface IReadingTimeProfileStore
+{
+    ReadingTimeProfile? Load(ReadingTimeProfileKey key);
+    void Save(ReadingTimeProfileKey key, ReadingTimeProfile profile);
+}
+
+/// <summary>Seconds per word to start from before a voice has any history of its own.</summary>
+public interface IReadingTimeBaselineProvider
+{
+    double? SecondsPerWord(ReadingTimeProfileKey key);
 }

@@ -16,3 +16,6 @@ static class SystemVoiceCatalog
                 .Select(v => new PortableSystemVoice(v.Id, v.DisplayName, v.Language))
                 .ToList());
 }
+
+/// <summary>A voice of the system's speech synthesizer.</summary>
+internal sealed record PortableSystemVoice(string Id, string Name, string Language);

@@ -9,3 +9,24 @@ public readonly record struct VoiceRowActions(VoiceAction Primary, bool ShowRemo
         installed ? new(VoiceAction.Preview, true) : hasFiles ? new(VoiceAction.RemoveIncomplete, false) : new(VoiceAction.Download, false);
     public bool IsChecking => Primary == VoiceAction.Checking;
 }
+
+public enum VoiceAction
+{
+    None,
+    Download,
+    Preview,
+    Update,
+    Retry,
+    RemoveIncomplete,
+    Checking,
+}
+
+/// <summary>Whether the device keeps up with a voice.</summary>
+public enum VoicePerformanceState
+{
+    NotRequired,
+    Unknown,
+    Checking,
+    Usable,
+    Discouraged,
+}

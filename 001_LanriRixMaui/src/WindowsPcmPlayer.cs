@@ -113,7 +113,7 @@ sealed class WindowsPcmPlayer : IPortablePcmPlayer
 		// Caps unplayed audio: a quarter second in direct mode, 1.5 s otherwise, e.g. 33075 frames
 		// at 22050 Hz, never below startFrames.
 		maximumFrames = direct ? Math.Max(1, sampleRate / 4) : Math.Max(startFrames, (int)(sampleRate * 1.5));
-		chunks = new(gate, maximumFrames, interruptProvider: null);
+		chunks = new(gate, maximumFrames);
 		var properties = AudioEncodingProperties.CreatePcm((uint)sampleRate, 1, 32);
 		properties.Subtype = MediaEncodingSubtypes.Float;
 		var descriptor = new AudioStreamDescriptor(properties);

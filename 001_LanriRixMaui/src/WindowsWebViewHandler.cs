@@ -24,7 +24,7 @@ internal class WindowsWebViewHandler : WebViewHandler
 
     protected override WebView2Control CreatePlatformView()
     {
-        WebView2Control control = base.CreatePlatformView();
+        WebView2Control control = (WebView2Control)base.CreatePlatformView();
         control.CoreWebView2Initialized += OnInitialized;
         return control;
     }
@@ -70,11 +70,11 @@ internal class WindowsWebViewHandler : WebViewHandler
             settings);
     }
 
-    protected override void DisconnectHandler(WebView2Control platformView)
+    protected override void DisconnectHandler(object platformView)
     {
         // Unhooking here keeps a disconnected handler from logging for a control it no longer
         // owns.
-        platformView.CoreWebView2Initialized -= OnInitialized;
+        ((WebView2Control)platformView).CoreWebView2Initialized -= OnInitialized;
         base.DisconnectHandler(platformView);
     }
 }
