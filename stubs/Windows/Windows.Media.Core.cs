@@ -58,8 +58,8 @@ namespace Windows.Media.Core
     }
 
     /// <summary>
-    /// A source whose samples the app hands over on request. The player (the host's clock) drives
-    /// it through RaiseStarting, RequestSampleAsync and RaiseClosed.
+    /// A source whose samples the app hands over on request. A MediaPlayer playing it drives it
+    /// through RaiseStarting, RequestSampleAsync and RaiseClosed.
     /// </summary>
     public sealed class MediaStreamSource
     {
@@ -75,8 +75,8 @@ namespace Windows.Media.Core
         public event TypedEventHandler<MediaStreamSource, MediaStreamSourceSampleRequestedEventArgs>? SampleRequested;
         public event TypedEventHandler<MediaStreamSource, MediaStreamSourceClosedEventArgs>? Closed;
 
-        /// <summary>Stand-in only: playback starts; the returned request holds the start position the app set.</summary>
-        public MediaStreamSourceStartingRequest RaiseStarting(TimeSpan? startPosition = null)
+        /// <summary>Stand-in: playback starts; the returned request holds the start position the app set.</summary>
+        internal MediaStreamSourceStartingRequest RaiseStarting(TimeSpan? startPosition = null)
         {
             var request = new MediaStreamSourceStartingRequest(startPosition);
             Starting?.Invoke(this, new MediaStreamSourceStartingEventArgs(request));
@@ -84,10 +84,10 @@ namespace Windows.Media.Core
         }
 
         /// <summary>
-        /// Stand-in only: the player asks for the next sample. Completes once the handler returns
+        /// Stand-in: the player asks for the next sample. Completes once the handler returns
         /// without a deferral, or when its deferral completes; null is the end of the stream.
         /// </summary>
-        public Task<MediaStreamSample?> RequestSampleAsync()
+        internal Task<MediaStreamSample?> RequestSampleAsync()
         {
             var request = new MediaStreamSourceSampleRequest();
             var handler = SampleRequested;
@@ -97,8 +97,8 @@ namespace Windows.Media.Core
             return request.Completion;
         }
 
-        /// <summary>Stand-in only: the player closes the source.</summary>
-        public void RaiseClosed(MediaStreamSourceClosedReason reason) =>
+        /// <summary>Stand-in: the player closes the source.</summary>
+        internal void RaiseClosed(MediaStreamSourceClosedReason reason) =>
             Closed?.Invoke(this, new MediaStreamSourceClosedEventArgs(new MediaStreamSourceClosedRequest(reason)));
     }
 
@@ -220,7 +220,7 @@ namespace Windows.Media.Core
         public IMediaCue Cue { get; }
     }
 
-    /// <summary>A track of timed cues; the player (the host's clock) fires them through RaiseCueEntered.</summary>
+    /// <summary>A track of timed cues; a MediaPlayer playing it fires them through RaiseCueEntered.</summary>
     public sealed class TimedMetadataTrack
     {
         readonly List<IMediaCue> cues = [];
@@ -236,13 +236,21 @@ namespace Windows.Media.Core
         public string Language { get; }
         public string Label { get; set; } = "";
         public TimedMetadataKind TimedMetadataKind { get; }
-        public IReadOnlyList<IMediaCue> Cues => cues;
+        public IReadOnlyList<IMediaCue> Cues => CueSnapshot();
 
         public event TypedEventHandler<TimedMetadataTrack, MediaCueEventArgs>? CueEntered;
 
-        public void AddCue(IMediaCue cue) => cues.Add(cue);
+        public void AddCue(IMediaCue cue)
+        {
+            lock (cues) cues.Add(cue);
+        }
 
-        /// <summary>Stand-in only: playback reaches a cue.</summary>
-        public void RaiseCueEntered(IMediaCue cue) => CueEntered?.Invoke(this, new MediaCueEventArgs(cue));
+        internal IMediaCue[] CueSnapshot()
+        {
+            lock (cues) return cues.ToArray();
+        }
+
+        /// <summary>Stand-in: playback reaches a cue.</summary>
+        internal void RaiseCueEntered(IMediaCue cue) => CueEntered?.Invoke(this, new MediaCueEventArgs(cue));
     }
 }
