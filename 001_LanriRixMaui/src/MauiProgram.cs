@@ -6,6 +6,10 @@ public static class MauiProgram
 		var builder = MauiApp.CreateBuilder();
 		// Set up before the builder so the native search is ready when handlers register.
 		BookSearchBar.ConfigureNativeSearch();
+		// The Pocket text front end (EspeakPocket): its eSpeak data ships as an app package file, unpacked into the cache on first use.
+		Espeak.PocketTts.PocketFrontend.Configure(SpeechText.ItalianPronunciationEnabled, (operation, error) => PlaybackLog.WriteException(operation, error),
+			() => (Path.Combine(AppContext.BaseDirectory, "libEspeakPocket.so"), Path.Combine(FileSystem.CacheDirectory, "espeak-pocket")),
+			() => (FileSystem.OpenAppPackageFileAsync("espeak-pocket-data.zip").GetAwaiter().GetResult(), FileSystem.CacheDirectory));
 		builder
 			.UseMauiApp<App>()
 			.ConfigureMauiHandlers(handlers => handlers.AddHandler<WebView, WindowsWebViewHandler>())

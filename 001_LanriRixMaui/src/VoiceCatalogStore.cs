@@ -10,7 +10,7 @@ namespace LanriRix.Maui;
 
 public sealed class VoiceCatalogStore
 {
- public static readonly Uri Server = new("https://voice-catalog.example/");
+ public static readonly Uri Server = new(Environment.GetEnvironmentVariable("LEGGIO_VOICE_SERVER") is { Length: > 0 } server ? server.TrimEnd('/') + "/" : "https://voice-catalog.example/");
  public static VoiceCatalogStore Current { get; } = new(Path.Combine(Microsoft.Maui.Storage.FileSystem.AppDataDirectory, "Voices"), new() { Timeout = TimeSpan.FromMinutes(10) }, () => Microsoft.Maui.Storage.FileSystem.OpenAppPackageFileAsync("voices-index.json"), null, 4);
  internal const int CurrentChannelVersion = 4;
 

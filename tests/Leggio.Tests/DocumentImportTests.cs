@@ -7,6 +7,11 @@ public sealed class DocumentImportTests : IDisposable
 {
     private readonly string _folder = Directory.CreateTempSubdirectory("leggio-import").FullName;
 
+    // Reading a document consults the preferences (the default language), which the host's
+    // Essentials stand-ins keep.
+    static DocumentImportTests() =>
+        Leggio.Host.Essentials.Install(Directory.CreateTempSubdirectory("leggio-import-data").FullName, new Leggio.Host.UiThread());
+
     public void Dispose() => Directory.Delete(_folder, true);
 
     private static readonly (string, string[])[] Chapters =
@@ -32,6 +37,23 @@ public sealed class DocumentImportTests : IDisposable
         Assert.Equal("leggio-epub-dom-2", fallback.ParserRevision);
         Assert.Contains(diagnostics, line => line.StartsWith("format=.epub;fallback=custom"));
         Assert.Equal(["Io sono il dottore.", "Il paziente scrive."], fallback.Chapters[0].Paragraphs.Skip(1));
+    }
+
+    [Fact]
+    public void ReadsADocxAndATxtIntoOneChapterTitledLikeTheBook()
+    {
+        var docxPath = Path.Combine(_folder, "senilita.docx");
+        DocumentExtractorTests.WriteDocx(docxPath, "Senilità", "Emilio Brentani.", "Angiolina.");
+        var docx = DocumentImport.Read(docxPath, "d", "senilita.docx");
+        Assert.Equal("Senilità", docx.Title);
+        Assert.Equal(".docx", docx.DocumentExtension);
+        Assert.Equal(["Emilio Brentani.", "Angiolina."], docx.Chapters.Single().Paragraphs);
+
+        var txtPath = Path.Combine(_folder, "appunti.txt");
+        File.WriteAllText(txtPath, "Prima riga.\n\nSeconda riga.");
+        var txt = DocumentImport.Read(txtPath, "t", "appunti.txt");
+        Assert.Equal("appunti", txt.Title);
+        Assert.Equal(["Prima riga.", "Seconda riga."], txt.Chapters.Single().Paragraphs);
     }
 
     [Fact]

@@ -1,0 +1,136 @@
+// Stand-in for the MAUI Windows platform: the person at the window, as lines on the host's
+// input. Each command waits (up to 20 s) for what it acts on; see README "Start".
+using System.Globalization;
+using System.Reflection;
+
+namespace Leggio.Host;
+
+sealed class Commands(UiThread ui)
+{
+    static readonly TimeSpan Patience = TimeSpan.FromSeconds(20);
+    static readonly string[] Clickable = ["button", "tap", "toolbar", "radio", "checkbox", "switch"];
+    static readonly string[] Typeable = ["entry", "search", "picker", "slider", "switch", "checkbox"];
+
+    public int Run(TextReader input)
+    {
+        while (input.ReadLine() is { } line)
+        {
+            var text = line.Trim();
+            if (text.Length == 0 || text.StartsWith('#')) continue;
+            var space = text.IndexOf(' ');
+            var (verb, rest) = space < 0 ? (text, "") : (text[..space], text[(space + 1)..].Trim());
+            try
+            {
+                if (verb == "quit") return Quit();
+                var error = verb switch
+                {
+                    "click" => Until(() => Click(rest), $"nothing to click named \"{rest}\""),
+                    "type" => Until(() => Type(rest), $"nothing to type into for \"{rest}\""),
+                    "answer" => Until(() => Dialogs.Answer(rest), $"no open dialog takes \"{rest}\""),
+                    "cancel" => Until(() => Dialogs.Answer(null), "no dialog to cancel"),
+                    "pick" => ui.Invoke(() => Dialogs.Pick(rest.Length == 0 ? null : rest)),
+                    "back" => ui.Invoke(() => ((IWindow)AppHost.Window!).BackButtonClicked() ? null : "nothing to go back from"),
+                    "wait" => Until(() => Shown().Contains(rest, StringComparison.OrdinalIgnoreCase) ? "" : null, $"\"{rest}\" not shown"),
+                    _ => "commands: click <text>, type [<target>=]<text>, answer <text>, cancel, pick [<path>], back, wait <text>, quit"
+                };
+                ui.Invoke(() => { Screen.Print(); return 0; });
+                Output.Line(string.IsNullOrEmpty(error) ? $"[ok] {text}" : $"[host] {verb}: {error}");
+            }
+            catch (Exception exception)
+            {
+                Output.Unhandled(exception);
+            }
+        }
+        ui.Invoke(() => { Dialogs.CloseInput(); return 0; });
+        Thread.Sleep(Timeout.Infinite);
+        return 0;
+    }
+
+    int Quit()
+    {
+        Output.Line("[ok] quit");
+        try { ui.Invoke(() => { AppHost.Close(); return 0; }); }
+        catch (Exception exception) { Output.Unhandled(exception); }
+        return 0;
+    }
+
+    /// <summary>Tries on the UI thread until the step returns non-null: "" done, other text an error.</summary>
+    string Until(Func<string?> step, string timeout)
+    {
+        var deadline = DateTime.UtcNow + Patience;
+        while (true)
+        {
+            if (ui.Invoke(step) is { } result) return result;
+            if (DateTime.UtcNow > deadline) return timeout;
+            Thread.Sleep(100);
+        }
+    }
+
+    static string Shown() => string.Join("\n", Screen.Nodes().Select(node => node.ToString()).Concat(Dialogs.Open()));
+
+    /// <summary>An exact match (text, or automation id) wins over a partial one; disabled ones wait.</summary>
+    static Node? Find(IEnumerable<Node> nodes, string name)
+    {
+        var candidates = nodes.ToList();
+        return candidates.FirstOrDefault(n => string.Equals(n.Text, name, StringComparison.OrdinalIgnoreCase)
+                                              || string.Equals(n.Element?.AutomationId, name, StringComparison.OrdinalIgnoreCase))
+               ?? candidates.FirstOrDefault(n => n.Text.Contains(name, StringComparison.OrdinalIgnoreCase));
+    }
+
+    static string? Click(string name)
+    {
+        if (Find(Screen.Nodes().Where(n => Clickable.Contains(n.Kind)), name) is not { Enabled: true } node) return null;
+        switch (node.Element)
+        {
+            case IButton button:
+                button.Pressed();
+                button.Released();
+                button.Clicked();
+                break;
+            case ToolbarItem item:
+                ((IMenuItemController)item).Activate();
+                break;
+            case RadioButton radio:
+                radio.IsChecked = true;
+                break;
+            case CheckBox box:
+                box.IsChecked = !box.IsChecked;
+                break;
+            case Switch toggle:
+                toggle.IsToggled = !toggle.IsToggled;
+                break;
+            case View view:
+                var send = typeof(TapGestureRecognizer).GetMethod("SendTapped", BindingFlags.Instance | BindingFlags.NonPublic)!;
+                foreach (var tap in view.GestureRecognizers.OfType<TapGestureRecognizer>().ToArray())
+                    send.Invoke(tap, [view, null]);
+                break;
+        }
+        return "";
+    }
+
+    /// <summary>type target=text, or type text for the first field; a picker takes an item, a slider a number, a switch on/off.</summary>
+    static string? Type(string command)
+    {
+        var equals = command.IndexOf('=');
+        var (target, text) = equals < 0 ? ("", command) : (command[..equals].Trim(), command[(equals + 1)..]);
+        var fields = Screen.Nodes().Where(n => Typeable.Contains(n.Kind)).ToList();
+        var node = target.Length == 0 ? fields.FirstOrDefault()
+            : target.StartsWith('#') && int.TryParse(target[1..], out var index) ? fields.ElementAtOrDefault(index - 1)
+            : Find(fields, target);
+        if (node is not { Enabled: true }) return null;
+        var on = text.Trim().ToLowerInvariant() is "on" or "true" or "1" or "si" or "sì";
+        switch (node.Element)
+        {
+            case InputView input: input.Text = text; break;
+            case Slider slider: slider.Value = double.Parse(text, CultureInfo.InvariantCulture); break;
+            case Switch toggle: toggle.IsToggled = on; break;
+            case CheckBox box: box.IsChecked = on; break;
+            case Picker picker:
+                var items = Enumerable.Range(0, picker.Items.Count).Where(i => picker.Items[i].Contains(text.Trim(), StringComparison.OrdinalIgnoreCase));
+                if (!items.Any()) return $"no item \"{text}\" in {string.Join(" / ", picker.Items)}";
+                picker.SelectedIndex = items.First();
+                break;
+        }
+        return "";
+    }
+}
