@@ -68,7 +68,10 @@ public sealed class PlaybackRegulator
     }
 }
 
-/// <summary>Read-aloud state shown by the reader; Idle is the default.</summary>
+/// <summary>
+/// Read-aloud state shown by the reader; Idle is the default, and Stop returns to it, so Stopped
+/// names the same state.
+/// </summary>
 public enum ReaderPlaybackState
 {
     Idle,
@@ -77,6 +80,6 @@ public enum ReaderPlaybackState
     Translating,
     Playing,
     Paused,
-    Stopped,
     Failed,
+    Stopped = Idle,
 }

@@ -21,7 +21,7 @@ public static class SupportDiagnostics
     /// </summary>
     static readonly SupportReportSender sender = new(
         http,
-        new("https://support-worker.example/support"),
+        new(Environment.GetEnvironmentVariable("LEGGIO_SUPPORT_SERVER") is { Length: > 0 } server ? server.TrimEnd('/') + "/support" : "https://support-worker.example/support"),
         limit => PlaybackLog.CaptureSupport(limit).File,
         snapshot => PlaybackLog.AcknowledgeSupport(new(snapshot)),
         () => Metadata);

@@ -12,7 +12,10 @@ internal sealed class HostProcess : IDisposable
     readonly Process process;
     readonly List<string> lines = new();
 
-    public HostProcess(string data, params string[] arguments)
+    public HostProcess(string data, params string[] arguments) : this(data, new Dictionary<string, string>(), arguments) { }
+
+    /// <summary>The host with these environment variables set as well.</summary>
+    public HostProcess(string data, IReadOnlyDictionary<string, string> environment, params string[] arguments)
     {
         var start = new ProcessStartInfo("dotnet")
         {
@@ -24,6 +27,7 @@ internal sealed class HostProcess : IDisposable
         start.ArgumentList.Add(typeof(Leggio.Host.Program).Assembly.Location);
         foreach (var argument in arguments) start.ArgumentList.Add(argument);
         start.Environment["LEGGIO_DATA"] = data;
+        foreach (var (name, value) in environment) start.Environment[name] = value;
         process = Process.Start(start)!;
         process.OutputDataReceived += (_, e) => { lock (lines) { if (e.Data is not null) lines.Add(e.Data); Monitor.PulseAll(lines); } };
         process.ErrorDataReceived += (_, _) => { };
