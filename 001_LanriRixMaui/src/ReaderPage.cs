@@ -1472,7 +1472,7 @@ public sealed class ReaderPage : ContentPage
 		CancelParagraphPause();
 		speech.Stop();
 		PresentReadingTransition(transition);
-		Update(false);
+		Update();
 		if (transition.StartPlayback)
 			StartSpeech(transition.Token);
 		else
@@ -1933,7 +1933,7 @@ public sealed class ReaderPage : ContentPage
 		CancelParagraphPause();
 		speech.Stop();
 		PresentReadingTransition(transition);
-		Update(false);
+		Update();
 		if (transition.StartPlayback)
 			StartSpeech(transition.Token);
 		else

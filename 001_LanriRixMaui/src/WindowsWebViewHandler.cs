@@ -24,7 +24,7 @@ internal class WindowsWebViewHandler : WebViewHandler
 
     protected override WebView2Control CreatePlatformView()
     {
-        WebView2Control control = (WebView2Control)base.CreatePlatformView();
+        WebView2Control control = new WebView2Control();
         control.CoreWebView2Initialized += OnInitialized;
         return control;
     }

@@ -31,7 +31,8 @@ sealed class Commands(UiThread ui)
                     "pick" => ui.Invoke(() => Dialogs.Pick(rest.Length == 0 ? null : rest)),
                     "back" => ui.Invoke(() => ((IWindow)AppHost.Window!).BackButtonClicked() ? null : "nothing to go back from"),
                     "wait" => Until(() => Shown().Contains(rest, StringComparison.OrdinalIgnoreCase) ? "" : null, $"\"{rest}\" not shown"),
-                    _ => "commands: click <text>, type [<target>=]<text>, answer <text>, cancel, pick [<path>], back, wait <text>, quit"
+                    "screenshot" => Screenshot(rest),
+                    _ => "commands: click <text>, type [<target>=]<text>, answer <text>, cancel, pick [<path>], back, wait <text>, screenshot <path>, quit"
                 };
                 ui.Invoke(() => { Screen.Print(); return 0; });
                 Output.Line(string.IsNullOrEmpty(error) ? $"[ok] {text}" : $"[host] {verb}: {error}");
@@ -64,6 +65,20 @@ sealed class Commands(UiThread ui)
             if (DateTime.UtcNow > deadline) return timeout;
             Thread.Sleep(100);
         }
+    }
+
+    /// <summary>screenshot path: a PNG of the web page on screen (the reader's), once its page has loaded.</summary>
+    string Screenshot(string path)
+    {
+        if (path.Length == 0) return "screenshot needs a file path";
+        BrowserEngine? engine = null;
+        var error = Until(() => (engine = Screen.Nodes().Select(n => n.Element).OfType<WebView>().Select(WebViews.Engine)
+            .FirstOrDefault(e => e is { State: "ready" })) is null ? null : "", "no web page on screen");
+        if (error.Length > 0) return error;
+        try { engine!.ScreenshotAsync(path).GetAwaiter().GetResult(); }
+        catch (Exception exception) { return "screenshot failed: " + exception.Message; }
+        Output.Line("[screenshot] " + Path.GetFullPath(path));
+        return "";
     }
 
     static string Shown() => string.Join("\n", Screen.Nodes().Select(node => node.ToString()).Concat(Dialogs.Open()));

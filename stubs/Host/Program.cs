@@ -15,6 +15,7 @@ public static class Program
         Output.Line("[host] data folder " + data);
         var ui = new UiThread();
         Essentials.Install(data, ui);
+        WebViews.Install(ui);
         ui.Invoke(() => { AppHost.Launch(); return 0; });
         Screen.Start(ui);
         var code = new Commands(ui).Run(Console.In);

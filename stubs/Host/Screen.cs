@@ -31,6 +31,7 @@ static class Screen
     /// <summary>Prints the visible tree if its text changed; on the UI thread.</summary>
     public static void Print()
     {
+        WebViews.Sweep();
         var text = string.Join("\n", Nodes().Select(node => node.ToString()));
         if (text == shown) return;
         shown = text;
@@ -82,10 +83,13 @@ static class Screen
     static void AddView(List<Node> nodes, Element element, int depth)
     {
         if (element is VisualElement { IsVisible: false }) return;
+        if (element is WebView web) WebViews.Attach(web);
         var children = element is ItemsView items ? Realize(items) : Children(element);
         var hidden = children.Count == 0 && AutomationProperties.GetIsInAccessibleTree(element) == false;
         if (!hidden && Describe(element) is ({ } kind, { } text))
             nodes.Add(new(kind, text, element, element is not VisualElement { IsEnabled: false }, depth));
+        if (!hidden && element is WebView shown)
+            foreach (var line in WebViews.Describe(shown).Text) nodes.Add(new("text", line, shown, true, depth + 1));
         foreach (var child in children) AddView(nodes, child, depth);
     }
 
@@ -108,7 +112,7 @@ static class Screen
         Slider slider => ("slider", $"{Name(slider)} = {slider.Value.ToString("0.##", CultureInfo.InvariantCulture)}"),
         ProgressBar bar => ("progress", $"{Name(bar)} = {bar.Progress.ToString("0.##", CultureInfo.InvariantCulture)}"),
         ActivityIndicator { IsRunning: true } busy => ("busy", Name(busy) ?? ""),
-        WebView web => ("webview", Name(web) ?? ""),
+        WebView web => ("webview", (Name(web) is { } name ? name + " " : "") + WebViews.Describe(web).Line),
         View view when view.GestureRecognizers.OfType<TapGestureRecognizer>().Any() =>
             ("tap", Name(view) ?? Text(Children(view).OfType<Label>().FirstOrDefault()?.Text) ?? view.AutomationId ?? ""),
         _ => (null, null)

@@ -45,6 +45,18 @@ sealed class UiThread : SynchronizationContext, IDispatcher, IDispatcherProvider
         return result.Task.GetAwaiter().GetResult();
     }
 
+    /// <summary>Runs on the UI thread without waiting; the task completes with the result.</summary>
+    public Task<T> InvokeAsync<T>(Func<T> work)
+    {
+        var result = new TaskCompletionSource<T>(TaskCreationOptions.RunContinuationsAsynchronously);
+        Post(_ =>
+        {
+            try { result.SetResult(work()); }
+            catch (Exception error) { result.SetException(error); }
+        }, null);
+        return result.Task;
+    }
+
     public bool IsDispatchRequired => Thread.CurrentThread != thread;
 
     public bool Dispatch(Action action)

@@ -91,17 +91,122 @@ namespace Microsoft.UI.Xaml.Controls
         }
     }
 
+    /// <summary>
+    /// Stand-in only: the browser behind a WebView2, which the host plugs in through
+    /// WebView2.Engine. It raises the control's events (RaiseNavigationStarting,
+    /// RaiseNavigationCompleted, CoreWebView2.RaiseWebResourceRequested) on the UI thread.
+    /// </summary>
+    public interface IWebView2Engine
+    {
+        /// <summary>Opens the browser page; returns the browser's version.</summary>
+        Task<string> StartAsync(WebView2 control);
+        Task NavigateAsync(string uri);
+        Task NavigateToStringAsync(string html);
+        /// <summary>The script's result JSON-encoded ("null" when undefined, unencodable or thrown).</summary>
+        Task<string> ExecuteScriptAsync(string script);
+        Task ReloadAsync();
+        Task GoBackAsync();
+        bool CanGoBack { get; }
+        void Close();
+    }
+
+    /// <summary>
+    /// The WinUI WebView2 control. Its core starts on first use (EnsureCoreWebView2Async, Source,
+    /// NavigateToString, ExecuteScriptAsync) through the engine the host plugs in; with none it
+    /// fails to initialize, as without the WebView2 Runtime.
+    /// </summary>
     public class WebView2 : FrameworkElement
     {
+        Task? initialization;
+        Uri? source;
+
+        /// <summary>Stand-in only: makes the browser engine for a control (set by the host).</summary>
+        public static Func<WebView2, IWebView2Engine>? Engine { get; set; }
+
+        /// <summary>Stand-in only: this control's engine, from the start of its core on.</summary>
+        public IWebView2Engine? BrowserEngine { get; private set; }
+
         public CoreWebView2? CoreWebView2 { get; private set; }
 
-        public event TypedEventHandler<WebView2, CoreWebView2InitializedEventArgs>? CoreWebView2Initialized;
+        public bool CanGoBack => BrowserEngine?.CanGoBack ?? false;
 
-        /// <summary>Stand-in only: the browser core is ready (or failed to start with exception).</summary>
-        public void CompleteCoreWebView2Initialization(CoreWebView2? core, Exception? exception = null)
+        public Uri? Source
         {
-            CoreWebView2 = exception is null ? core : null;
-            CoreWebView2Initialized?.Invoke(this, new CoreWebView2InitializedEventArgs(exception));
+            get => source;
+            set
+            {
+                source = value;
+                if (value is not null) _ = Run(engine => engine.NavigateAsync(value.OriginalString));
+            }
+        }
+
+        public event TypedEventHandler<WebView2, CoreWebView2InitializedEventArgs>? CoreWebView2Initialized;
+        public event TypedEventHandler<WebView2, CoreWebView2NavigationStartingEventArgs>? NavigationStarting;
+        public event TypedEventHandler<WebView2, CoreWebView2NavigationCompletedEventArgs>? NavigationCompleted;
+
+        public Task EnsureCoreWebView2Async() => initialization ??= InitializeAsync();
+
+        async Task InitializeAsync()
+        {
+            CoreWebView2? core = null;
+            Exception? error = null;
+            try
+            {
+                var engine = BrowserEngine = Engine?.Invoke(this) ?? throw new InvalidOperationException("No WebView2 runtime is installed.");
+                var version = await engine.StartAsync(this);
+                core = new CoreWebView2(new CoreWebView2Environment(version));
+            }
+            catch (Exception exception)
+            {
+                error = exception;
+            }
+            CoreWebView2 = core;
+            CoreWebView2Initialized?.Invoke(this, new CoreWebView2InitializedEventArgs(error));
+            if (error is not null) throw error;
+        }
+
+        async Task Run(Func<IWebView2Engine, Task> work)
+        {
+            await EnsureCoreWebView2Async();
+            if (BrowserEngine is { } engine) await work(engine);
+        }
+
+        async Task<string> Run(Func<IWebView2Engine, Task<string>> work)
+        {
+            await EnsureCoreWebView2Async();
+            return BrowserEngine is { } engine ? await work(engine) : throw new ObjectDisposedException(nameof(WebView2));
+        }
+
+        public void NavigateToString(string htmlContent) => _ = Run(engine => engine.NavigateToStringAsync(htmlContent));
+
+        public IAsyncOperation<string> ExecuteScriptAsync(string javascriptCode) =>
+            new TaskAsyncOperation<string>(Run(engine => engine.ExecuteScriptAsync(javascriptCode)));
+
+        public void Reload() => _ = Run(engine => engine.ReloadAsync());
+
+        public void GoBack() => _ = Run(engine => engine.GoBackAsync());
+
+        /// <summary>Ends the browser page; the control stays without a core.</summary>
+        public void Close()
+        {
+            BrowserEngine?.Close();
+            BrowserEngine = null;
+            CoreWebView2 = null;
+        }
+
+        /// <summary>Stand-in only: a navigation of the page begins; returns whether a handler cancelled it.</summary>
+        public bool RaiseNavigationStarting(string uri, bool userInitiated)
+        {
+            var args = new CoreWebView2NavigationStartingEventArgs(uri, userInitiated);
+            NavigationStarting?.Invoke(this, args);
+            return args.Cancel;
+        }
+
+        /// <summary>Stand-in only: the page's navigation to uri ended; a successful one becomes the Source.</summary>
+        public void RaiseNavigationCompleted(string uri, bool success, CoreWebView2WebErrorStatus status)
+        {
+            if (success && System.Uri.TryCreate(uri, UriKind.Absolute, out var loaded)) source = loaded;
+            NavigationCompleted?.Invoke(this, new CoreWebView2NavigationCompletedEventArgs(success, status));
         }
     }
 }

@@ -6,14 +6,14 @@ using Windows.Storage.Streams;
 namespace Microsoft.Web.WebView2.Core
 {
     /// <summary>
-    /// The browser core of a WebView2. The host that drives the browser creates it and passes the
-    /// page's requests in through RaiseWebResourceRequested.
+    /// The browser core of a WebView2, created when the control's engine has started; the engine
+    /// passes the page's requests in through RaiseWebResourceRequested.
     /// </summary>
     public class CoreWebView2
     {
         readonly List<Regex> filters = [];
 
-        /// <summary>Stand-in: the host creates the core for the browser it drives.</summary>
+        /// <summary>Stand-in: the control creates the core when its engine has started.</summary>
         public CoreWebView2(CoreWebView2Environment environment) => Environment = environment;
 
         public CoreWebView2Environment Environment { get; }
@@ -59,6 +59,40 @@ namespace Microsoft.Web.WebView2.Core
         internal CoreWebView2InitializedEventArgs(Exception? exception) => Exception = exception;
 
         public Exception? Exception { get; }
+    }
+
+    public class CoreWebView2NavigationStartingEventArgs
+    {
+        internal CoreWebView2NavigationStartingEventArgs(string uri, bool isUserInitiated)
+        {
+            Uri = uri;
+            IsUserInitiated = isUserInitiated;
+        }
+
+        public string Uri { get; }
+        public bool IsUserInitiated { get; }
+        public bool Cancel { get; set; }
+    }
+
+    public class CoreWebView2NavigationCompletedEventArgs
+    {
+        internal CoreWebView2NavigationCompletedEventArgs(bool isSuccess, CoreWebView2WebErrorStatus webErrorStatus)
+        {
+            IsSuccess = isSuccess;
+            WebErrorStatus = webErrorStatus;
+        }
+
+        public bool IsSuccess { get; }
+        public CoreWebView2WebErrorStatus WebErrorStatus { get; }
+    }
+
+    public enum CoreWebView2WebErrorStatus
+    {
+        Unknown = 0,
+        Timeout = 7,
+        ConnectionAborted = 9,
+        HostNameNotResolved = 13,
+        OperationCanceled = 14,
     }
 
     public enum CoreWebView2WebResourceContext

@@ -97,7 +97,7 @@
 	function readFailures() {
 		// At most 20 at a time: the app acknowledges the last one it read, and the rest are
 		// signalled again afterwards.
-		return JSON.stringify(failures.slice(0, 20));
+		return failures.slice(0, 20);
 	}
 
 	function acknowledgeFailures(identity, owner) {
