@@ -293,7 +293,7 @@ sealed class PerformanceSettingsView : ContentView
         {
             // The CPU name comes from the registry; if it cannot be read, only the process
             // architecture is shown.
-            using var key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"HARDWARE\DESCRIPTION\System\CentralProcessor\0");
+            using var key = OperatingSystem.IsWindows() ? Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"HARDWARE\DESCRIPTION\System\CentralProcessor\0") : null;
             if (key?.GetValue("ProcessorNameString") is string name) cpu = name.Trim() + " · " + cpu;
         }
         catch (Exception ex) when (ex is UnauthorizedAccessException or System.Security.SecurityException or IOException)

@@ -63,7 +63,8 @@ public static class ReaderPlaybackFactory
     public static string LocalVoiceId(string voice) => IsLocalVoice(voice) ? voice[(voice.IndexOf(':') + 1)..] : voice;
     public static string EngineId(string voice) => ReaderPolicy.EngineId(voice);
     public static bool SupportsLocalVoices =>
-        OperatingSystem.IsIOS() || OperatingSystem.IsMacCatalyst() || OperatingSystem.IsAndroid() || OperatingSystem.IsWindows();
+        OperatingSystem.IsIOS() || OperatingSystem.IsMacCatalyst() || OperatingSystem.IsAndroid() || OperatingSystem.IsWindows()
+        || OperatingSystem.IsLinux();
 
     /// <summary>
     /// Non-local voices have no assets and resolve to null.

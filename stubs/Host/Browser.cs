@@ -81,7 +81,7 @@ static class Browser
 sealed class BrowserEngine(UiThread ui) : IWebView2Engine
 {
     /// <summary>What the page shows, read from its DOM every few hundred milliseconds while on screen.</summary>
-    public sealed record Summary(string Font, string[] Lines);
+    public sealed record Summary(string Font, string[] Lines, string Spoken = "");
 
     const string SummaryScript = """
         (() => {
@@ -99,7 +99,10 @@ sealed class BrowserEngine(UiThread ui) : IWebView2Engine
               if (lines.length === 3) break;
             }
           } else lines.push(...(root.innerText || '').split('\n').filter(line => line.trim()).slice(0, 3));
-          return { font, lines };
+          // The spoken sentence and word, as highlighted (span.reader-sentence, mark.reader-word).
+          const sentence = [...root.querySelectorAll('.reader-sentence')].map(e => e.textContent).join('').trim();
+          const word = root.querySelector('mark.reader-word');
+          return { font, lines, spoken: sentence + (word ? ' [' + word.textContent.trim() + ']' : '') };
         })()
         """;
 
@@ -302,7 +305,8 @@ sealed class BrowserEngine(UiThread ui) : IWebView2Engine
                 if (json == "null") continue;
                 using var summary = JsonDocument.Parse(json);
                 Shown = new(summary.RootElement.GetProperty("font").GetString() ?? "",
-                    summary.RootElement.GetProperty("lines").EnumerateArray().Select(line => Output.OneLine(line.GetString())).ToArray());
+                    summary.RootElement.GetProperty("lines").EnumerateArray().Select(line => Output.OneLine(line.GetString())).ToArray(),
+                    Output.OneLine(summary.RootElement.GetProperty("spoken").GetString()));
             }
             catch (Exception) { }
         }
@@ -313,6 +317,46 @@ sealed class BrowserEngine(UiThread ui) : IWebView2Engine
         if (page is null || closed) throw new InvalidOperationException("the page is closed");
         Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path))!);
         await page.ScreenshotAsync(path);
+    }
+
+    /// <summary>
+    /// Selects the first occurrence of the text on the page (the reader's text, else the body) as
+    /// a person dragging over it would: a DOM Range made the document's selection, so the page gets
+    /// its selectionchange. Then waits until the page's reports to the app have been taken (its
+    /// bridge drained). False when the text is not on the page or not selectable there.
+    /// </summary>
+    public async Task<bool> SelectAsync(string text)
+    {
+        const string Script = """
+            (text => {
+              const root = document.querySelector('#reader') || document.body, nodes = [];
+              let all = '';
+              for (const walker = document.createTreeWalker(root, NodeFilter.SHOW_TEXT); walker.nextNode();) {
+                nodes.push([walker.currentNode, all.length]);
+                all += walker.currentNode.data;
+              }
+              const start = all.indexOf(text);
+              if (!text || start < 0) return false;
+              const at = (offset, end) => nodes.map(([node, from]) => [node, offset - from])
+                .find(([node, inside]) => inside >= 0 && (end ? inside <= node.data.length : inside < node.data.length));
+              // Text the page keeps unselectable (user-select: none) cannot be dragged over.
+              if (getComputedStyle(at(start, false)[0].parentElement).userSelect === 'none') return false;
+              const range = document.createRange();
+              range.setStart(...at(start, false));
+              range.setEnd(...at(start + text.length, true));
+              getSelection().removeAllRanges();
+              getSelection().addRange(range);
+              return true;
+            })
+            """;
+        if (await ExecuteScriptAsync($"{Script}({JsonSerializer.Serialize(text)})") != "true") return false;
+        for (var waited = 0; waited < 5000; waited += 100)
+        {
+            await Task.Delay(100);
+            if (waited >= 300 && await ExecuteScriptAsync("(b => !b || !b.diagnostics().queued && !b.diagnostics().pending)(window.readerBridge)") == "true")
+                break;
+        }
+        return true;
     }
 
     public void Close()

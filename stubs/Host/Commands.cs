@@ -32,7 +32,10 @@ sealed class Commands(UiThread ui)
                     "back" => ui.Invoke(() => ((IWindow)AppHost.Window!).BackButtonClicked() ? null : "nothing to go back from"),
                     "wait" => Until(() => Shown().Contains(rest, StringComparison.OrdinalIgnoreCase) ? "" : null, $"\"{rest}\" not shown"),
                     "screenshot" => Screenshot(rest),
-                    _ => "commands: click <text>, type [<target>=]<text>, answer <text>, cancel, pick [<path>], back, wait <text>, screenshot <path>, quit"
+                    "select" => Select(rest),
+                    "enter" => Until(() => Enter(rest), $"nothing to press Enter in for \"{rest}\""),
+                    "media" => Windows.Media.SystemMediaTransportControls.Press(rest) ? "" : $"no media controls take \"{rest}\"",
+                    _ => "commands: click <text>, type [<target>=]<text>, answer <text>, cancel, pick [<path>], back, wait <text>, screenshot <path>, select <text>, enter [<field>], media <play|pause|playpause|next|previous>, quit"
                 };
                 ui.Invoke(() => { Screen.Print(); return 0; });
                 Output.Line(string.IsNullOrEmpty(error) ? $"[ok] {text}" : $"[host] {verb}: {error}");
@@ -71,14 +74,34 @@ sealed class Commands(UiThread ui)
     string Screenshot(string path)
     {
         if (path.Length == 0) return "screenshot needs a file path";
-        BrowserEngine? engine = null;
-        var error = Until(() => (engine = Screen.Nodes().Select(n => n.Element).OfType<WebView>().Select(WebViews.Engine)
-            .FirstOrDefault(e => e is { State: "ready" })) is null ? null : "", "no web page on screen");
+        var error = PageOnScreen(out var engine);
         if (error.Length > 0) return error;
         try { engine!.ScreenshotAsync(path).GetAwaiter().GetResult(); }
         catch (Exception exception) { return "screenshot failed: " + exception.Message; }
         Output.Line("[screenshot] " + Path.GetFullPath(path));
         return "";
+    }
+
+    /// <summary>select text: selects that text in the web page on screen (the reader's), as a drag over it would.</summary>
+    string Select(string text)
+    {
+        if (text.Length == 0) return "select needs the text to select";
+        var error = PageOnScreen(out var engine);
+        if (error.Length > 0) return error;
+        // Off the UI thread: the page's report of the selection reaches the app on it.
+        for (var deadline = DateTime.UtcNow + Patience; !engine!.SelectAsync(text).GetAwaiter().GetResult(); Thread.Sleep(100))
+            if (DateTime.UtcNow > deadline) return $"\"{text}\" not on the page, or not selectable there";
+        return "";
+    }
+
+    /// <summary>The web page on screen once its page has loaded; "" when found, else why not.</summary>
+    string PageOnScreen(out BrowserEngine? engine)
+    {
+        BrowserEngine? found = null;
+        var error = Until(() => (found = Screen.Nodes().Select(n => n.Element).OfType<WebView>().Select(WebViews.Engine)
+            .FirstOrDefault(e => e is { State: "ready" })) is null ? null : "", "no web page on screen");
+        engine = found;
+        return error;
     }
 
     static string Shown() => string.Join("\n", Screen.Nodes().Select(node => node.ToString()).Concat(Dialogs.Open()));
@@ -123,16 +146,35 @@ sealed class Commands(UiThread ui)
         return "";
     }
 
+    /// <summary>The enabled field whose placeholder or name contains target (#n: the n-th field; "": the first).</summary>
+    static Node? Field(string target)
+    {
+        var fields = Screen.Nodes().Where(n => Typeable.Contains(n.Kind)).ToList();
+        var node = target.Length == 0 ? fields.FirstOrDefault()
+            : target.StartsWith('#') && int.TryParse(target[1..], out var index) ? fields.ElementAtOrDefault(index - 1)
+            : Find(fields, target);
+        return node is { Enabled: true } ? node : null;
+    }
+
+    /// <summary>enter [field]: the Enter key in the field; a search box searches, an entry completes.</summary>
+    static string? Enter(string target)
+    {
+        switch (Field(target)?.Element)
+        {
+            case null: return null;
+            case SearchBar bar: ((ISearchBar)bar).SearchButtonPressed(); break;
+            case Entry entry: entry.SendCompleted(); break;
+            default: return "Enter does nothing there";
+        }
+        return "";
+    }
+
     /// <summary>type target=text, or type text for the first field; a picker takes an item, a slider a number, a switch on/off.</summary>
     static string? Type(string command)
     {
         var equals = command.IndexOf('=');
         var (target, text) = equals < 0 ? ("", command) : (command[..equals].Trim(), command[(equals + 1)..]);
-        var fields = Screen.Nodes().Where(n => Typeable.Contains(n.Kind)).ToList();
-        var node = target.Length == 0 ? fields.FirstOrDefault()
-            : target.StartsWith('#') && int.TryParse(target[1..], out var index) ? fields.ElementAtOrDefault(index - 1)
-            : Find(fields, target);
-        if (node is not { Enabled: true }) return null;
+        if (Field(target) is not { } node) return null;
         var on = text.Trim().ToLowerInvariant() is "on" or "true" or "1" or "si" or "sì";
         switch (node.Element)
         {

@@ -31,6 +31,8 @@ static class WebViews
         });
         WebViewHandler.CommandMapper.AppendToMapping(nameof(IWebView.Reload), (handler, view, arg) => Connect(handler)?.Reload());
         WebViewHandler.CommandMapper.AppendToMapping(nameof(IWebView.GoBack), (handler, view, arg) => Connect(handler)?.GoBack());
+        // Focus: the control takes it, as a shown WebView2 does (the request is answered).
+        WebViewHandler.CommandMapper.AppendToMapping(nameof(IView.Focus), (handler, view, arg) => (arg as FocusRequest)?.TrySetResult(true));
     }
 
     static Connection? Connect(IWebViewHandler handler) =>
@@ -74,7 +76,8 @@ static class WebViews
         engine.SeenAt = DateTime.UtcNow;
         var url = engine.Url.StartsWith("data:", StringComparison.Ordinal) ? "(html)" : engine.Url;
         var font = engine.Shown.Font.Length > 0 ? $" (text {engine.Shown.Font})" : "";
-        return ($"{url} {engine.State}{font}", engine.Shown.Lines.Select(line => line.Length > 100 ? line[..99] + "…" : line).ToArray());
+        var spoken = engine.Shown.Spoken.Length > 0 ? $" (spoken: {engine.Shown.Spoken})" : "";
+        return ($"{url} {engine.State}{font}{spoken}", engine.Shown.Lines.Select(line => line.Length > 100 ? line[..99] + "…" : line).ToArray());
     }
 
     /// <summary>One handler's WebView2, joined to its virtual view as MAUI's Windows WebViewHandler joins them.</summary>

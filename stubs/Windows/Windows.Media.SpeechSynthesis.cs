@@ -84,8 +84,12 @@ namespace Windows.Media.SpeechSynthesis
         public VoiceInformation Voice { get; set; } = voices[0];
         public SpeechSynthesizerOptions Options { get; } = new();
 
+        /// <summary>Stand-in only: raised with the voice and the text of each synthesis (the host prints it).</summary>
+        public static event Action<VoiceInformation, string>? Synthesizing;
+
         public IAsyncOperation<SpeechSynthesisStream> SynthesizeTextToStreamAsync(string text)
         {
+            Synthesizing?.Invoke(Voice, text);
             string language = Voice.Language;
             bool words = Options.IncludeWordBoundaryMetadata;
             return new TaskAsyncOperation<SpeechSynthesisStream>(Task.Run(() => Synthesize(text, language, words)));
