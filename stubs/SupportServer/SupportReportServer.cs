@@ -6,24 +6,18 @@
 // A resent report (same id, same bytes) is acknowledged again; the same id with other bytes is 409,
 // a body that is not such a report 400, another media type 415, more than 12 MiB 413.
 using System.Net;
-using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text.Json;
 
 namespace Leggio.SupportServer;
 
-public sealed class SupportReportServer : IDisposable
+public sealed class SupportReportServer : Leggio.Stubs.LoopbackServer
 {
     public const string ReportPath = "support";
     const int MaximumBodyBytes = 12 * 1024 * 1024;
 
-    readonly HttpListener listener = new();
     readonly Action<string> log;
-    readonly Task loop;
     readonly object storing = new();
-
-    /// <summary>Base address, e.g. http://127.0.0.1:8788/ (what LEGGIO_SUPPORT_SERVER takes).</summary>
-    public Uri Address { get; }
 
     /// <summary>The folder the reports are kept in.</summary>
     public string Root { get; }
@@ -37,33 +31,10 @@ public sealed class SupportReportServer : IDisposable
         Root = Path.GetFullPath(root);
         Directory.CreateDirectory(Root);
         this.log = log ?? (_ => { });
-        if (port == 0) port = FreePort();
-        Address = new Uri($"http://127.0.0.1:{port}/");
-        listener.Prefixes.Add(Address.ToString());
-        listener.Start();
-        loop = Task.Run(AcceptAsync);
+        Start(port);
     }
 
-    /// <summary>A port nothing listens on at the time of asking.</summary>
-    public static int FreePort()
-    {
-        using var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        return ((IPEndPoint)probe.LocalEndpoint).Port;
-    }
-
-    async Task AcceptAsync()
-    {
-        while (listener.IsListening)
-        {
-            HttpListenerContext context;
-            try { context = await listener.GetContextAsync(); }
-            catch (Exception error) when (error is HttpListenerException or ObjectDisposedException or InvalidOperationException) { return; }
-            _ = Task.Run(() => HandleAsync(context));
-        }
-    }
-
-    async Task HandleAsync(HttpListenerContext context)
+    protected override async Task HandleAsync(HttpListenerContext context)
     {
         var request = context.Request;
         var response = context.Response;
@@ -182,9 +153,4 @@ public sealed class SupportReportServer : IDisposable
         return status;
     }
 
-    public void Dispose()
-    {
-        try { listener.Stop(); listener.Close(); } catch (ObjectDisposedException) { }
-        try { loop.Wait(TimeSpan.FromSeconds(5)); } catch (AggregateException) { }
-    }
 }

@@ -4,26 +4,20 @@
 // voices/models/ (voice archives, shared model packages, weights), byte for byte. Files are read on
 // every request, so a folder rebuilt while the server runs is served at once.
 using System.Net;
-using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 
 namespace Leggio.VoiceServer;
 
-public sealed class VoiceCatalogServer : IDisposable
+public sealed class VoiceCatalogServer : Leggio.Stubs.LoopbackServer
 {
     public const string CatalogPath = "voices/ios/index.json";
     public const string ModelsPath = "voices/models/";
 
-    readonly HttpListener listener = new();
     readonly string root;
     readonly long bytesPerSecond;
     readonly Action<string> log;
-    readonly Task loop;
-
-    /// <summary>Base address, e.g. http://127.0.0.1:8787/ (what LEGGIO_VOICE_SERVER takes).</summary>
-    public Uri Address { get; }
 
     /// <param name="port">0 picks a free port.</param>
     /// <param name="bytesPerSecond">0 serves at full speed; otherwise files are sent at that pace.</param>
@@ -32,32 +26,10 @@ public sealed class VoiceCatalogServer : IDisposable
         this.root = Path.GetFullPath(root);
         this.bytesPerSecond = bytesPerSecond;
         this.log = log ?? (_ => { });
-        if (port == 0) port = FreePort();
-        Address = new Uri($"http://127.0.0.1:{port}/");
-        listener.Prefixes.Add(Address.ToString());
-        listener.Start();
-        loop = Task.Run(AcceptAsync);
+        Start(port);
     }
 
-    static int FreePort()
-    {
-        using var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        return ((IPEndPoint)probe.LocalEndpoint).Port;
-    }
-
-    async Task AcceptAsync()
-    {
-        while (listener.IsListening)
-        {
-            HttpListenerContext context;
-            try { context = await listener.GetContextAsync(); }
-            catch (Exception error) when (error is HttpListenerException or ObjectDisposedException or InvalidOperationException) { return; }
-            _ = Task.Run(() => HandleAsync(context));
-        }
-    }
-
-    async Task HandleAsync(HttpListenerContext context)
+    protected override async Task HandleAsync(HttpListenerContext context)
     {
         var request = context.Request;
         var response = context.Response;
@@ -183,9 +155,4 @@ public sealed class VoiceCatalogServer : IDisposable
         return status;
     }
 
-    public void Dispose()
-    {
-        try { listener.Stop(); listener.Close(); } catch (ObjectDisposedException) { }
-        try { loop.Wait(TimeSpan.FromSeconds(5)); } catch (AggregateException) { }
-    }
 }
