@@ -16,7 +16,6 @@ public sealed class SupportReportServer : Leggio.Stubs.LoopbackServer
     public const string ReportPath = "support";
     const int MaximumBodyBytes = 12 * 1024 * 1024;
 
-    readonly Action<string> log;
     readonly object storing = new();
 
     /// <summary>The folder the reports are kept in.</summary>
@@ -26,54 +25,34 @@ public sealed class SupportReportServer : Leggio.Stubs.LoopbackServer
     public int? Refuse { get; set; }
 
     /// <param name="port">0 picks a free port.</param>
-    public SupportReportServer(string root, int port = 0, Action<string>? log = null)
+    public SupportReportServer(string root, int port = 0, Action<string>? log = null) : base(log)
     {
         Root = Path.GetFullPath(root);
         Directory.CreateDirectory(Root);
-        this.log = log ?? (_ => { });
         Start(port);
     }
 
-    protected override async Task HandleAsync(HttpListenerContext context)
+    protected override async Task<(int Status, string Note)> RespondAsync(HttpListenerRequest request, HttpListenerResponse response)
     {
-        var request = context.Request;
-        var response = context.Response;
-        int status = 500;
+        int status;
         string note = "";
-        try
+        string path = request.Url!.AbsolutePath.Trim('/');
+        if (path != ReportPath)
+            status = Reply(response, 404);
+        else if (request.HttpMethod != "POST")
         {
-            string path = request.Url!.AbsolutePath.Trim('/');
-            if (path != ReportPath)
-                status = Reply(response, 404);
-            else if (request.HttpMethod != "POST")
-            {
-                response.Headers["Allow"] = "POST";
-                status = Reply(response, 405);
-            }
-            else if (Refuse is { } refused)
-                status = Reply(response, refused);
-            else if (!IsJson(request.ContentType))
-                status = Reply(response, 415);
-            else if (await ReadAsync(request) is not { } body)
-                status = Reply(response, 413);
-            else
-                (status, note) = await StoreAsync(body, response);
+            response.Headers["Allow"] = "POST";
+            status = Reply(response, 405);
         }
-        catch (Exception error) when (error is IOException or HttpListenerException or ObjectDisposedException)
-        {
-            // The client went away; nothing more to send.
-            status = 499;
-        }
-        catch (Exception error)
-        {
-            log($"error {error.GetType().Name}: {error.Message}");
-            try { status = Reply(response, 500); } catch (Exception) { }
-        }
-        finally
-        {
-            try { response.Close(); } catch (Exception) { }
-            log($"{DateTime.Now:HH:mm:ss.fff} {request.HttpMethod} {request.Url?.PathAndQuery} {status} {note}".TrimEnd());
-        }
+        else if (Refuse is { } refused)
+            status = Reply(response, refused);
+        else if (!IsJson(request.ContentType))
+            status = Reply(response, 415);
+        else if (await ReadAsync(request) is not { } body)
+            status = Reply(response, 413);
+        else
+            (status, note) = await StoreAsync(body, response);
+        return (status, note);
     }
 
     static bool IsJson(string? contentType) =>
@@ -146,11 +125,5 @@ public sealed class SupportReportServer : Leggio.Stubs.LoopbackServer
         }
     }
 
-    static int Reply(HttpListenerResponse response, int status)
-    {
-        response.StatusCode = status;
-        response.ContentLength64 = 0;
-        return status;
-    }
 
 }

@@ -17,52 +17,31 @@ public sealed class VoiceCatalogServer : Leggio.Stubs.LoopbackServer
 
     readonly string root;
     readonly long bytesPerSecond;
-    readonly Action<string> log;
 
     /// <param name="port">0 picks a free port.</param>
     /// <param name="bytesPerSecond">0 serves at full speed; otherwise files are sent at that pace.</param>
-    public VoiceCatalogServer(string root, int port = 0, long bytesPerSecond = 0, Action<string>? log = null)
+    public VoiceCatalogServer(string root, int port = 0, long bytesPerSecond = 0, Action<string>? log = null) : base(log)
     {
         this.root = Path.GetFullPath(root);
         this.bytesPerSecond = bytesPerSecond;
-        this.log = log ?? (_ => { });
         Start(port);
     }
 
-    protected override async Task HandleAsync(HttpListenerContext context)
+    protected override async Task<(int Status, string Note)> RespondAsync(HttpListenerRequest request, HttpListenerResponse response)
     {
-        var request = context.Request;
-        var response = context.Response;
-        int status = 500;
+        int status;
         long sent = 0;
-        try
-        {
-            string path = Uri.UnescapeDataString(request.Url!.AbsolutePath.TrimStart('/'));
-            bool head = request.HttpMethod == "HEAD";
-            if (request.HttpMethod is not ("GET" or "HEAD"))
-                status = Reply(response, 405);
-            else if (path == CatalogPath)
-                (status, sent) = await CatalogAsync(request, response, head);
-            else if (path.StartsWith(ModelsPath, StringComparison.Ordinal) && File(path) is { } file)
-                (status, sent) = await FileAsync(file, response, head);
-            else
-                status = Reply(response, 404);
-        }
-        catch (Exception error) when (error is IOException or HttpListenerException or ObjectDisposedException)
-        {
-            // The client went away (or the folder changed under us); nothing more to send.
-            status = 499;
-        }
-        catch (Exception error)
-        {
-            log($"error {error.GetType().Name}: {error.Message}");
-            try { status = Reply(response, 500); } catch (Exception) { }
-        }
-        finally
-        {
-            try { response.Close(); } catch (Exception) { }
-            log($"{DateTime.Now:HH:mm:ss.fff} {request.HttpMethod} {request.Url?.PathAndQuery} {status} {sent} if-none-match={request.Headers["If-None-Match"] ?? "-"}");
-        }
+        string path = Uri.UnescapeDataString(request.Url!.AbsolutePath.TrimStart('/'));
+        bool head = request.HttpMethod == "HEAD";
+        if (request.HttpMethod is not ("GET" or "HEAD"))
+            status = Reply(response, 405);
+        else if (path == CatalogPath)
+            (status, sent) = await CatalogAsync(request, response, head);
+        else if (path.StartsWith(ModelsPath, StringComparison.Ordinal) && File(path) is { } file)
+            (status, sent) = await FileAsync(file, response, head);
+        else
+            status = Reply(response, 404);
+        return (status, $"{sent} if-none-match={request.Headers["If-None-Match"] ?? "-"}");
     }
 
     /// <summary>A file under the models folder, or null when the path leaves it or names nothing.</summary>
@@ -148,11 +127,5 @@ public sealed class VoiceCatalogServer : Leggio.Stubs.LoopbackServer
         return (200, sent);
     }
 
-    static int Reply(HttpListenerResponse response, int status)
-    {
-        response.StatusCode = status;
-        response.ContentLength64 = 0;
-        return status;
-    }
 
 }
