@@ -49,6 +49,22 @@ public class MojibakeTests
     }
 
     [Fact]
+    public void FixUnwindsNestedMojibakeAndGarbledRunsInsideCorrectText()
+    {
+        const string nested = "Città più bella";
+        var thrice = Text.FixAndExplain(Garble(Garble(Garble(nested, 1252), 1252), 1252));
+        Assert.Equal(nested, thrice.Text);
+        Assert.Equal(6, thrice.Steps.Count);
+
+        const string mixed = "Il caffè è buono, ma Perché è già così?";
+        var runs = Text.FixAndExplain("Il caffè è buono, ma " + Garble("Perché è già così?", 1252));
+        Assert.Equal(mixed, runs.Text);
+        Assert.Equal([new FixStep("encode", "latin-1"), new FixStep("decode", "utf-8")], runs.Steps);
+        Assert.Equal("Perché no? café", Text.Fix("Perch&Atilde;&copy; no? caf&eacute;", new FixOptions { UnescapeHtml = true }));
+        Assert.Same(mixed, Text.Fix(mixed));
+    }
+
+    [Fact]
     public void LooksLikeMojibakeAndBadnessTellBadFromGood()
     {
         Assert.True(Text.LooksLikeMojibake("cittÃ  lâ€™isola"));

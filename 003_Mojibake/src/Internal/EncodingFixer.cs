@@ -7,7 +7,8 @@ namespace Mojibake.Internal;
 
 /// <summary>
 /// The encoding-repair pass: finds text that is UTF-8 bytes decoded through a single-byte charmap
-/// and decodes those bytes again as UTF-8.
+/// and decodes those bytes again as UTF-8, one layer per step, the whole text at once or else each
+/// garbled run inside otherwise correct text on its own.
 /// </summary>
 internal static class EncodingFixer
 {
@@ -99,8 +100,10 @@ internal static class EncodingFixer
             possible.Add(codec);
             try
             {
+                // A layer of nested mojibake may decode to text that scores the same; decoding
+                // always shortens the text, so the steps still come to an end.
                 string decoded = StrictUtf8.GetString(codec.Encode(text));
-                if (Badness.Score(decoded) < badness)
+                if (Badness.Score(decoded) <= badness)
                 {
                     return (decoded, [new FixStep(ActionEncode, codec.Name), new FixStep(ActionDecode, Utf8)]);
                 }
@@ -109,6 +112,17 @@ internal static class EncodingFixer
             {
                 // Not UTF-8 through this charmap (DecoderFallbackException and
                 // EncoderFallbackException are both ArgumentExceptions); try the next one.
+            }
+        }
+
+        // Correct text around the mojibake can't be decoded as UTF-8 as a whole: each garbled run
+        // is decoded on its own.
+        foreach (var codec in Charmaps)
+        {
+            string decoded = DecodeGarbledRuns(text, codec);
+            if (decoded != text && Badness.Score(decoded) <= badness)
+            {
+                return (decoded, [new FixStep(ActionEncode, codec.Name), new FixStep(ActionDecode, Utf8)]);
             }
         }
 
@@ -132,4 +146,46 @@ internal static class EncodingFixer
         string fixedC1 = new(text.Select(c => c is >= '\u0080' and <= '\u009f' ? Windows1252.DecodeByte((byte)c) : c).ToArray());
         return fixedC1 == text ? (text, []) : (fixedC1, [new FixStep(ActionTranscode, FnFixC1Controls)]);
     }
+
+    /// <summary>
+    /// Decode every run of characters whose charmap bytes spell UTF-8 sequences, leaving the
+    /// characters around them as they are.
+    /// </summary>
+    private static string DecodeGarbledRuns(string text, CharmapCodec codec)
+    {
+        var builder = new StringBuilder(text.Length);
+        int index = 0;
+        while (index < text.Length)
+        {
+            int length = text[index] >= 0x80 && codec.CanEncode(text[index].ToString())
+                ? Utf8SequenceLength(codec.Encode(text[index].ToString())[0])
+                : 0;
+            if (length > 0 && index + length <= text.Length && codec.CanEncode(text.Substring(index, length)))
+            {
+                try
+                {
+                    builder.Append(StrictUtf8.GetString(codec.Encode(text.Substring(index, length))));
+                    index += length;
+                    continue;
+                }
+                catch (ArgumentException)
+                {
+                    // Not a UTF-8 sequence; the lead character stays as it is.
+                }
+            }
+
+            builder.Append(text[index++]);
+        }
+
+        return builder.ToString();
+    }
+
+    /// <summary>The length of the UTF-8 sequence a lead byte starts, or 0 for any other byte.</summary>
+    private static int Utf8SequenceLength(byte lead) => lead switch
+    {
+        >= 0xC2 and <= 0xDF => 2,
+        >= 0xE0 and <= 0xEF => 3,
+        >= 0xF0 and <= 0xF4 => 4,
+        _ => 0,
+    };
 }
