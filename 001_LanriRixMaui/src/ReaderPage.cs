@@ -1291,7 +1291,7 @@ public sealed class ReaderPage : ContentPage
 		speech.Stop();
 		ClearWordHighlight();
 		PresentReadingTransition(transition);
-		Update(false);
+		Update();
 		PrepareCurrent();
 		text.FocusNavigationAnchor();
 		PlaybackLog.WriteDeferred(
@@ -1407,7 +1407,7 @@ public sealed class ReaderPage : ContentPage
 		speech.Stop();
 		ClearWordHighlight();
 		PresentReadingTransition(transition);
-		Update(false);
+		Update();
 		if (transition.StartPlayback)
 			StartSpeech(transition.Token);
 		else

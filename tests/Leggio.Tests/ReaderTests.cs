@@ -42,11 +42,31 @@ public sealed class ReaderTests
             first.Screen(s => s.Contains(Page) && s.Contains("text: " + Paragraph(1)));
             first.Send("type Paragrafo=20");
             first.Screen(s => s.Contains("slider: Paragrafo 21 di 41.") && s.Contains("text: " + Paragraph(20)));
+            first.Send("click Segnalibri");
+            first.Send("click Aggiungi");
+            first.Send("type Nome del segnalibro=Vetta");
+            first.Send("click Salva");
+            first.Send("click Chiudi");
+            first.Screen(s => s.Contains("button: Segnalibri") && !s.Contains("[page:modal]"));
+            first.Send("click Cerca nel libro");
+            first.Send("type Cerca nel libro=numero 35");
+            first.Send("enter Cerca nel libro");
+            first.Send("click " + Paragraph(35));
+            first.Screen(s => s.Contains("slider: Paragrafo 36 di 41.") && !s.Contains("[page:modal]"));
         }
-        using var second = new HostProcess(data);
-        second.Send("click La salita");
-        var screen = second.Screen(s => s.Contains(Page) && s.Contains("text: " + Paragraph(20)));
-        Assert.Contains("slider: Paragrafo 21 di 41.", screen);
-        Assert.DoesNotContain("text: " + Paragraph(1) + "\n", screen);
+        using (var second = new HostProcess(data))
+        {
+            // A jump to a search result is kept, and so is a jump to a bookmark.
+            second.Send("click La salita");
+            var screen = second.Screen(s => s.Contains(Page) && s.Contains("text: "));
+            Assert.Contains("slider: Paragrafo 36 di 41.", screen);
+            Assert.DoesNotContain("text: " + Paragraph(1) + "\n", screen);
+            second.Send("click Segnalibri");
+            second.Send("click Segnalibro · paragrafo 21. Vetta");
+            second.Screen(s => s.Contains("slider: Paragrafo 21 di 41.") && !s.Contains("[page:modal]"));
+        }
+        using var third = new HostProcess(data);
+        third.Send("click La salita");
+        Assert.Contains("slider: Paragrafo 21 di 41.", third.Screen(s => s.Contains(Page) && s.Contains("text: " + Paragraph(20))));
     }
 }

@@ -33,7 +33,8 @@ public sealed class SpeechTests
     [Fact]
     public void PlayReachesPlayingAndAdvancesPastTheFirstParagraph()
     {
-        using var host = Reader();
+        var data = HostProcess.NewData();
+        using var host = Reader(data: data);
         host.Send("click Leggi");
         host.Line(l => l.StartsWith(Media("Changing")));
         host.Line(l => l.StartsWith(Media("Playing")));
@@ -41,6 +42,8 @@ public sealed class SpeechTests
         host.Line(l => l.Contains($"(spoken: {Paragraph(1)} ["));
         var screen = host.Screen(s => s.Contains("slider: Paragrafo 4 di 13"));
         Assert.Contains("button: Pausa", screen);
+        // The page settles superseded operations too; that is no script failure.
+        Assert.DoesNotContain("reader.web.script.failed", File.ReadAllText(Path.Combine(data, "AppData", "playback.log")));
     }
 
     [Fact]

@@ -20,7 +20,8 @@
 
 	function settle(id, query) {
 		return fetch(ORIGIN + '/complete/' + id + query, { cache: 'no-store' }).then(function (response) {
-			if (!response.ok) diagnostics.record('resource', { where: 'complete', message: 'completion ' + id + ' answered ' + response.status });
+			// 404: the app already settled or dropped a superseded operation, which is no failure.
+			if (!response.ok && response.status !== 404) diagnostics.record('resource', { where: 'complete', message: 'completion ' + id + ' answered ' + response.status });
 		}, function (error) {
 			diagnostics.recordError('complete', error);
 		});
