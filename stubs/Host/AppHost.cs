@@ -33,6 +33,14 @@ static class AppHost
         window.Activated();
     }
 
+    /// <summary>The user switching to another window and back: Deactivated, then Activated.</summary>
+    public static void SwitchAway()
+    {
+        if (Window is not IWindow window) return;
+        window.Deactivated();
+        window.Activated();
+    }
+
     /// <summary>Closing the window, as the platform does before the process ends.</summary>
     public static void Close()
     {

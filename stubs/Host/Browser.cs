@@ -45,7 +45,8 @@ static class Browser
                 "--no-sandbox", "--disable-gpu", "--disable-quic", "--no-first-run", "--disable-background-networking",
                 "--disable-component-update", "--disable-sync", "--disable-dev-shm-usage",
             ],
-            Env = { ["BROWSER"] = "/bin/true" },
+            // The browser runs on the system's own clock, not on a faked one the host was started with.
+            Env = { ["BROWSER"] = "/bin/true", ["LD_PRELOAD"] = "" },
             DefaultViewport = new ViewPortOptions { Width = 800, Height = 600 }, // a WebView's size (WebViews.Viewport)
         });
         process = browser.Process;

@@ -35,7 +35,8 @@ sealed class Commands(UiThread ui)
                     "select" => Select(rest),
                     "enter" => Until(() => Enter(rest), $"nothing to press Enter in for \"{rest}\""),
                     "media" => Windows.Media.SystemMediaTransportControls.Press(rest) ? "" : $"no media controls take \"{rest}\"",
-                    _ => "commands: click <text>, type [<target>=]<text>, answer <text>, cancel, pick [<path>], back, wait <text>, screenshot <path>, select <text>, enter [<field>], media <play|pause|playpause|next|previous>, quit"
+                    "activate" => ui.Invoke(() => { AppHost.SwitchAway(); return ""; }),
+                    _ => "commands: click <text>, type [<target>=]<text>, answer <text>, cancel, pick [<path>], back, wait <text>, screenshot <path>, select <text>, enter [<field>], media <play|pause|playpause|next|previous>, activate, quit"
                 };
                 ui.Invoke(() => { Screen.Print(); return 0; });
                 Output.Line(string.IsNullOrEmpty(error) ? $"[ok] {text}" : $"[host] {verb}: {error}");

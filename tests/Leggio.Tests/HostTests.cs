@@ -37,6 +37,26 @@ public sealed class HostTests
     }
 
     [Fact]
+    public void AnOpenWindowMeetsTheBetasEndOnItsNextActivation()
+    {
+        // The host's clock is libfaketime's, read from a file: the real time, then 91 days on, past
+        // the end of a beta stamped when it was built.
+        var data = HostProcess.NewData();
+        var clock = Txt(data, "clock", "+0");
+        using var host = new HostProcess(data, new Dictionary<string, string>
+        {
+            ["LD_PRELOAD"] = "/usr/lib/x86_64-linux-gnu/faketime/libfaketime.so.1",
+            ["FAKETIME_TIMESTAMP_FILE"] = clock,
+            ["FAKETIME_NO_CACHE"] = "1",
+            ["DONT_FAKE_MONOTONIC"] = "1",
+        }, Txt(data, "nota.txt", "Il mare era calmo."));
+        host.Screen(s => s.Contains("[page:detail] nota") && s.Contains("webview: https://reader.leggio.invalid/index.html ready"));
+        File.WriteAllText(clock, "+91d");
+        host.Send("activate");
+        Assert.DoesNotContain("[page:detail]", host.Screen(s => s.Contains("[page] Versione beta scaduta")));
+    }
+
+    [Fact]
     public void SearchFiltersTheLibrary()
     {
         var data = HostProcess.NewData();
