@@ -58,9 +58,8 @@ public sealed class ReaderTests
         {
             // A jump to a search result is kept, and so is a jump to a bookmark.
             second.Send("click La salita");
-            var screen = second.Screen(s => s.Contains(Page) && s.Contains("text: "));
+            var screen = second.Screen(s => s.Contains(Page) && s.Contains("text: Il paragrafo") && !s.Contains("text: " + Paragraph(1)));
             Assert.Contains("slider: Paragrafo 36 di 41.", screen);
-            Assert.DoesNotContain("text: " + Paragraph(1) + "\n", screen);
             second.Send("click Segnalibri");
             second.Send("click Segnalibro · paragrafo 21. Vetta");
             second.Screen(s => s.Contains("slider: Paragrafo 21 di 41.") && !s.Contains("[page:modal]"));
