@@ -45,7 +45,8 @@ public sealed class HostTests
         var clock = Txt(data, "clock", "+0");
         using var host = new HostProcess(data, new Dictionary<string, string>
         {
-            ["LD_PRELOAD"] = "/usr/lib/x86_64-linux-gnu/faketime/libfaketime.so.1",
+            ["LD_PRELOAD"] = Directory.GetDirectories("/usr/lib", "*-linux-gnu")
+                .Select(lib => Path.Combine(lib, "faketime", "libfaketime.so.1")).First(File.Exists),
             ["FAKETIME_TIMESTAMP_FILE"] = clock,
             ["FAKETIME_NO_CACHE"] = "1",
             ["DONT_FAKE_MONOTONIC"] = "1",

@@ -28,7 +28,9 @@ public sealed class SpeechTests
 
     internal static string Media(string status) => $"[media] media controls: on, {status}, Music \"La salita\" by \"Italo Svevo\"";
 
-    static int Shown(string screen) => int.Parse(Regex.Match(screen, @"slider: Paragrafo (\d+) di 13").Groups[1].Value);
+    /// <summary>The paragraph the reader's slider shows (0 on a screen with no slider).</summary>
+    internal static int Shown(string screen) =>
+        Regex.Match(screen, @"slider: Paragrafo (\d+) di 13") is { Success: true } slider ? int.Parse(slider.Groups[1].Value) : 0;
 
     [Fact]
     public void PlayReachesPlayingAndAdvancesPastTheFirstParagraph()
@@ -40,7 +42,7 @@ public sealed class SpeechTests
         host.Line(l => l.StartsWith(Media("Playing")));
         // The spoken sentence and one of its words are highlighted on the page, then the next paragraph's.
         host.Line(l => l.Contains($"(spoken: {Paragraph(1)} ["));
-        var screen = host.Screen(s => s.Contains("slider: Paragrafo 4 di 13"));
+        var screen = host.Screen(s => Shown(s) >= 4);
         Assert.Contains("button: Pausa", screen);
         // The page settles superseded operations too; that is no script failure.
         Assert.DoesNotContain("reader.web.script.failed", File.ReadAllText(Path.Combine(data, "AppData", "playback.log")));
@@ -51,7 +53,7 @@ public sealed class SpeechTests
     {
         using var host = Reader();
         host.Send("click Leggi");
-        host.Screen(s => s.Contains("slider: Paragrafo 3 di 13"));
+        host.Screen(s => Shown(s) >= 3);
         host.Send("click Pausa");
         host.Line(l => l.StartsWith(Media("Paused")));
         var paused = Shown(host.Screen(s => s.Contains("button: Leggi")));

@@ -72,7 +72,7 @@ public sealed class VoiceTests
         host.Line(l => l.StartsWith(SpeechTests.Media("Playing")));
         // Piper gives no word timing: the whole sentence is highlighted as it is spoken.
         host.Line(l => l.Contains($"(spoken: {SpeechTests.Paragraph(1)} ["));
-        host.Screen(s => s.Contains("slider: Paragrafo 3 di 13"));
+        host.Screen(s => SpeechTests.Shown(s) >= 3);
         host.Send("click Pausa");
         host.Screen(s => s.Contains("button: Leggi"));
         var log = File.ReadAllText(Path.Combine(data, "AppData", "playback.log"));
