@@ -277,12 +277,13 @@ sealed class BufferedPcmPlayer : IPortablePcmPlayer
                     }
                     return !stopped;
                 }
-                if (waitStarted == 0)
+                if (waitStarted == 0 || paused)
                 {
-                    waitStarted = Stopwatch.GetTimestamp();
+                    waitStarted = waitStarted == 0 ? Stopwatch.GetTimestamp() : waitStarted;
                     // The limit grows with the queued audio at the current rate, floored at 0.1:
-                    // 36000 frames at 24000 Hz and rate 1.0 give 16.5 s.
-                    timeoutSeconds =
+                    // 36000 frames at 24000 Hz and rate 1.0 give 16.5 s. While paused the deadline
+                    // keeps moving on, so the whole limit counts from the resume.
+                    timeoutSeconds = Stopwatch.GetElapsedTime(waitStarted).TotalSeconds +
                         15 + queuedFrames / (double)diagnosticSampleRate /
                         Math.Max(diagnosticRate, 0.1f);
                 }
@@ -345,9 +346,9 @@ sealed class BufferedPcmPlayer : IPortablePcmPlayer
                 var timeout = TimeSpan.FromSeconds(
                     15 + queuedFrames / (double)diagnosticSampleRate /
                     Math.Max(Volatile.Read(ref diagnosticRate), 0.1f));
-                // A timed-out wait fails only if the queue is still full and the player has not
-                // stopped.
-                if (!Monitor.Wait(gate, timeout) && !stopped && MustWaitForCapacity(count))
+                // A timed-out wait fails only if the queue is still full and the player has neither
+                // stopped nor paused; a paused player consumes nothing, and Resume pulses the gate.
+                if (!Monitor.Wait(gate, timeout) && !stopped && !paused && MustWaitForCapacity(count))
                 {
                     throw new TimeoutException(UiText.AudioFailed);
                 }

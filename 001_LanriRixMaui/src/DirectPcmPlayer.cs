@@ -170,6 +170,11 @@ internal sealed class DirectPcmPlayer : IPortablePcmPlayer
             {
                 output!.Start();
                 nativeStarted = true;
+                // A Pause made before the first write reached an output not yet started, so the
+                // output it starts is paused again; Resume plays it.
+                bool hold;
+                lock (gate) hold = paused;
+                if (hold) output.Pause();
             }
 
             output!.Schedule(samples, () => Played(end));

@@ -238,7 +238,7 @@ public static class EpubImport
             var source = EntryText(archive, path);
             // DOCTYPE declarations, including internal subsets, are stripped first and DTDs are
             // then prohibited. Without the stripping, a book with a DOCTYPE would fail to load.
-            using var reader = XmlReader.Create(new StringReader(Regex.Replace(source, "<!DOCTYPE[^>]*(\\[[\\s\\S]*?\\]\\s*)?>", "", RegexOptions.IgnoreCase)), new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null });
+            using var reader = XmlReader.Create(new StringReader(Regex.Replace(source, "<!DOCTYPE[^>\\[]*(\\[[\\s\\S]*?\\]\\s*)?>", "", RegexOptions.IgnoreCase)), new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null });
             return XDocument.Load(reader);
         }
 

@@ -109,7 +109,8 @@ public sealed class PiperAudioSlots : IDisposable
         bool restore = false;
         lock (gate)
         {
-            if (current?.Key == key)
+            // A current slot whose render failed is made again below rather than reused.
+            if (current?.Key == key && current.Task is not { IsCompletedSuccessfully: true, Result: false })
             {
                 placeholder = current;
                 restore = false;

@@ -166,7 +166,7 @@ sealed class PocketTokenizer
             if (",;:-–—".Contains(visibleEnd[^1]))
                 // "amen:" non esiste nel vocabolario; mantiene "amen" invece di generare [UNK].
                 text = visibleEnd.TrimEnd(',', ';', ':', '-', '–', '—', ' ') + "." + text[visibleEnd.Length..];
-            else text += ".";
+            else text = visibleEnd + "." + text[visibleEnd.Length..];
         }
         return text;
     }

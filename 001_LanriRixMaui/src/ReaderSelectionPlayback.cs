@@ -57,8 +57,8 @@ internal sealed class ReaderSelectionPlayback
     internal bool TryApplySettings(string language, float rate, string voice, double paragraphPause)
     {
         if (!IsActive) return false;
-        // A change of paragraph pause alone does not restart speech.
-        if (this.language == language && this.rate == rate && this.voice == voice) return true;
+        // A change of paragraph pause alone does not restart speech; the remaining parts take it.
+        if (this.language == language && this.rate == rate && this.voice == voice) { this.paragraphPause = paragraphPause; return true; }
         // Copies the parts before Invalidate clears them, then restarts the whole selection from
         // its first part with the new settings.
         var remaining = parts.ToArray();

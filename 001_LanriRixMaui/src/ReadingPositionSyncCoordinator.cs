@@ -75,7 +75,7 @@ public sealed class ReadingPositionSyncCoordinator
 			if(furthest is null) return null;
 			// The restored remote position supersedes the migrated local one, so it is not
 			// uploaded.
-			if(local?.EventKind==ReadingPositionEventKind.Migration) IsDirty=false;
+			if(local?.EventKind==ReadingPositionEventKind.Migration && !ReferenceEquals(furthest, local)) IsDirty=false;
 			TraceRestore(syncBookId, "furthest-initial", furthest); resolved=furthest; RemoteSentenceIndex=furthest.SentenceIndex; return furthest.GlobalParagraphIndex; }
 		// Ordering by timestamp, then revision, then ordinal device id gives every device the same
 		// winner. LibraryPosition uses the same order.
@@ -88,7 +88,7 @@ public sealed class ReadingPositionSyncCoordinator
 		// With no reading actions, the furthest position wins. A null sentence counts as -1, so it
 		// ranks below sentence 0 of the same paragraph.
 		var winner=(local is null?all:all.Append(local).ToArray()).OrderBy(r=>r.GlobalParagraphIndex).ThenBy(r=>r.SentenceIndex??-1).LastOrDefault();
-		if(winner is not null){ if(local?.EventKind==ReadingPositionEventKind.Migration) IsDirty=false; TraceRestore(syncBookId, "apply-bootstrap", winner); resolved=winner; RemoteSentenceIndex=winner.SentenceIndex; return winner.GlobalParagraphIndex; }
+		if(winner is not null){ if(local?.EventKind==ReadingPositionEventKind.Migration && !ReferenceEquals(winner, local)) IsDirty=false; TraceRestore(syncBookId, "apply-bootstrap", winner); resolved=winner; RemoteSentenceIndex=winner.SentenceIndex; return winner.GlobalParagraphIndex; }
 		return null;
 	}
 	void TraceRestore(string book, string decision, ReadingPositionSyncRecord? candidate) =>

@@ -184,8 +184,8 @@ public sealed class VoicePage : ContentPage
                 ReaderSettings.ResetBookOverrides(bookId);
                 // After the book overrides are cleared, the language falls back to the book's own
                 // language when one was passed in, and otherwise to the current one.
-                language = ReaderPolicy.Language(bookLanguage ?? language);
-                languagePicker.SelectedItem = language.Split('-')[0];
+                this.language = ReaderPolicy.Language(bookLanguage ?? this.language);
+                languagePicker.SelectedItem = this.language.Split('-')[0];
                 changed?.Invoke(false);
                 Render();
             };

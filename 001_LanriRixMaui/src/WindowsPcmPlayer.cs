@@ -164,10 +164,10 @@ sealed class WindowsPcmPlayer : IPortablePcmPlayer
 				// bounded by the player's progress.
 				while (!stopped && !ended && (directSample is not null || acceptedFrames - playedFrames >= maximumFrames))
 				{
-					// A timed-out wait only throws if the condition still holds after the timeout;
-					// Stop pulses the gate, so a stopped player falls through and returns false
-					// instead of throwing.
-					if (!Monitor.Wait(gate, TimeSpan.FromSeconds(15)) && !stopped && (directSample is not null || acceptedFrames - playedFrames >= maximumFrames))
+					// A timed-out wait only throws if the condition still holds after the timeout and
+					// the player is not paused; Stop and Resume pulse the gate, so a stopped player
+					// falls through and returns false instead of throwing.
+					if (!Monitor.Wait(gate, TimeSpan.FromSeconds(15)) && !stopped && !paused && (directSample is not null || acceptedFrames - playedFrames >= maximumFrames))
 						throw new TimeoutException(UiText.AudioFailed);
 				}
 				if (stopped || ended) return false;

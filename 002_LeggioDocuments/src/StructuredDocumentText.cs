@@ -57,7 +57,8 @@ internal static class StructuredDocumentText
         using var archive = new ZipArchive(stream, ZipArchiveMode.Read);
         using var content = (archive.GetEntry("content.xml")
             ?? throw new DocumentImportException(DocumentImportFailure.InvalidContainer)).Open();
-        var document = XDocument.Load(content);
+        // Whitespace-only text, such as the space between two spans, is kept.
+        var document = XDocument.Load(content, LoadOptions.PreserveWhitespace);
         XNamespace text = "urn:oasis:names:tc:opendocument:xmlns:text:1.0";
         // The matches are copied with ToArray before replacement, because replacing nodes while
         // enumerating Descendants would disturb the live enumeration.

@@ -81,6 +81,7 @@ public static class Text
             {
                 (string fixedText, List<FixStep> encodingSteps) =
                     EncodingFixer.FixAndExplain(text, fixOptions);
+                if (fixedText != text) changed = true;
                 text = fixedText;
                 steps.AddRange(encodingSteps);
             }

@@ -44,9 +44,10 @@ public sealed class DocumentExtractorTests : IDisposable
             writer.Write("""
                 <office:document-content xmlns:office="urn:oasis:names:tc:opendocument:xmlns:office:1.0"
                     xmlns:text="urn:oasis:names:tc:opendocument:xmlns:text:1.0"><office:body><office:text>
-                <text:h>Titolo</text:h><text:p>Uno<text:s/>due</text:p></office:text></office:body></office:document-content>
+                <text:h>Titolo</text:h><text:p>Uno<text:s/>due</text:p><text:p><text:span>Tre</text:span> <text:span>quattro</text:span></text:p>
+                </office:text></office:body></office:document-content>
                 """);
-        Assert.Equal(["Titolo", "Uno due"], new DocumentExtractor().Read(odt).Paragraphs);
+        Assert.Equal(["Titolo", "Uno due", "Tre quattro"], new DocumentExtractor().Read(odt).Paragraphs);
 
         var html = Write("pagina.html", Encoding.UTF8.GetBytes(
             "<html lang=\"it\"><head><title>La &amp; pagina</title><style>p{}</style></head><body><p>Ciao&nbsp;mondo</p><div>Riga <b>due</b></div></body></html>"));

@@ -55,6 +55,21 @@ public sealed class VoiceTests
     }
 
     [Fact]
+    public void ResettingTheBooksVoiceSettingsLeavesNoLanguageOfItsOwn()
+    {
+        var data = HostProcess.NewData();
+        using (var host = SpeechTests.Reader(data: data))
+        {
+            host.Send("click Voce e velocità");
+            host.Send("type Lingua=en");
+            host.Screen(s => s.Contains("picker: Lingua = en"));
+            host.Send("click Ripristina");
+            host.Screen(s => s.Contains("picker: Lingua = it"));
+        }
+        Assert.DoesNotContain(".language\"", File.ReadAllText(Path.Combine(data, "preferences.json")));
+    }
+
+    [Fact]
     public void AnInstalledPiperVoiceReadsTheBookAloud()
     {
         var (server, environment) = Serve();

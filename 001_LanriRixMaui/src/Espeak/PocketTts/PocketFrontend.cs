@@ -139,11 +139,11 @@ public static class PocketFrontend {
 			return source;
 
 		// Marks original characters already claimed; an edit touching any claimed character is
-		// dropped whole, never partly applied.
+		// dropped whole, never partly applied. An insertion touches the character it stands before.
 		var covered = new bool[source.Spoken.Length];
 		var accepted = new List<(int Start, int Length, string Replacement)>();
 		foreach (var edit in edits) {
-			if (covered.AsSpan(edit.Start, edit.Length).Contains(true))
+			if (covered.AsSpan(edit.Start, edit.Length == 0 && edit.Start < covered.Length ? 1 : edit.Length).Contains(true))
 				continue;
 			covered.AsSpan(edit.Start, edit.Length).Fill(true);
 			accepted.Add(edit);
