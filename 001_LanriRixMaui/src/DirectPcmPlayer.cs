@@ -143,11 +143,11 @@ internal sealed class DirectPcmPlayer : IPortablePcmPlayer
         {
             while (!stopped && !ended && accepted - played >= maximumFrames)
             {
-                // A 15-second wait with no progress counts as a stalled device; the condition is
-                // checked again so a wakeup that came right at the timeout is not treated as a
-                // stall.
+                // A 15-second wait with no progress counts as a stalled device, unless the player is
+                // paused; the condition is checked again so a wakeup that came right at the timeout
+                // is not treated as a stall.
                 if (!Monitor.Wait(gate, TimeSpan.FromSeconds(15)) &&
-                    !stopped && !ended && accepted - played >= maximumFrames)
+                    !stopped && !ended && !paused && accepted - played >= maximumFrames)
                 {
                     throw new TimeoutException(UiText.AudioFailed);
                 }
