@@ -33,7 +33,7 @@ internal sealed class CharmapCodec
         if (decodingTable.Length != TableSize)
         {
             throw new ArgumentException(
-                $"Decoding table must have 256 entries.", nameof(decodingTable));
+                "Decoding table must have 256 entries.", nameof(decodingTable));
         }
 
         Name = name;
@@ -58,7 +58,7 @@ internal sealed class CharmapCodec
             _encodable.Add((char)c);
         }
 
-        for (int c = 0x1B; c <= AsciiHighEnd; c++)
+        for (int c = SubstituteByte + 1; c <= AsciiHighEnd; c++)
         {
             _encodable.Add((char)c);
         }
