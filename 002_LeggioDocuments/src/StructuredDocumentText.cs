@@ -31,13 +31,10 @@ internal static class StructuredDocumentText
                 text.AppendLine();
             if (leaving)
                 continue;
-            // Runs of tabs and breaks collapse to single spaces so a line's words stay on one
-            // line.
+            // Tabs and breaks become spaces so a line's words stay on one line.
             if (node is Text leaf)
                 text.Append(leaf.Text);
-            else if (node is TabChar)
-                text.Append(' ');
-            else if (node is Break or CarriageReturn)
+            else if (node is TabChar or Break or CarriageReturn)
                 text.Append(' ');
         }
 

@@ -149,7 +149,7 @@ internal static class TxtDecoder
                 // Control characters other than tab, line feed and carriage return reject the
                 // whole file.
                 if (char.IsControl(chunk[index])
-                    && chunk[index] is not ('\u0009' or '\n' or '\r'))
+                    && chunk[index] is not ('\t' or '\n' or '\r'))
                     throw new DocumentImportException(DocumentImportFailure.Extraction);
             }
             output.Append(chunk, 0, count);
