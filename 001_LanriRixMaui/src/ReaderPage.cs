@@ -578,14 +578,14 @@ public sealed class ReaderPage : ContentPage
 			if (!Valid(token) || !readerVisible ||
 				visibility != readerVisibilityGeneration)
 				return;
-			paragraph.Highlight(highlight.Item1, highlight.Item2);
-			text.Highlight(token.ParagraphIndex, highlight.Item1, highlight.Item2);
+			paragraph.Highlight(highlight.Location, highlight.Length);
+			text.Highlight(token.ParagraphIndex, highlight.Location, highlight.Length);
 		}
 		if (readerVisible)
 		{
 			// Pocket voices show non-empty highlights only after PocketHighlightTrialDelay.
 			// ClearWordHighlight and visibility changes invalidate the pending delivery.
-			if (pocket && highlight.Item2 > 0)
+			if (pocket && highlight.Length > 0)
 				delayedHighlight.PostDelayed(PresentHighlight, PocketHighlightTrialDelay);
 			else
 				PresentHighlight();
