@@ -260,7 +260,6 @@ public sealed class ReaderPage : ContentPage
 			topTitleBar.Add(CreateReaderTools(), 1, 0);
 			Shell.SetTitleView(this, topTitleBar);
 		}
-		var close = playbackToolbar;
 		Grid? controlsGrid = null;
 		if (!placeControlsAtBottom)
 		{
@@ -276,7 +275,7 @@ public sealed class ReaderPage : ContentPage
 				HorizontalOptions = LayoutOptions.Fill,
 				VerticalOptions = LayoutOptions.Center
 			};
-			controlsGrid.Add(close);
+			controlsGrid.Add(playbackToolbar);
 			controlsGrid.Add(CreateReaderTools(), 2, 0);
 		}
 		var controls = new Grid
@@ -294,7 +293,7 @@ public sealed class ReaderPage : ContentPage
 			controls.RowDefinitions.Clear();
 			controls.RowDefinitions.Add(new RowDefinition(GridLength.Auto));
 			controls.Padding = new Thickness(4, 0);
-			controls.Add(close);
+			controls.Add(playbackToolbar);
 		}
 		else
 		{
