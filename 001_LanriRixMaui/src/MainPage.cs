@@ -265,7 +265,7 @@ public sealed class MainPage : ContentPage
                         ReaderSettings.VoiceRate(progressVoice, content.Id, progressLanguage));
                     // A book with no saved position counts as position 0. At position 0 it still
                     // counts as started if a reading sentence is stored.
-                    int position = Microsoft.Maui.Storage.Preferences.Get("reading-progress." + content.Id, 0);
+                    int position = Preferences.Get("reading-progress." + content.Id, 0);
                     LibraryReadingProgressSummary summary = LibraryReadingProgress.Create(
                         content,
                         position,
