@@ -92,8 +92,8 @@ internal sealed class ReaderWebView : WebView, IDisposable
 		using var diagnostics = new StreamReader(assembly.GetManifestResourceStream("ReaderDiagnosticsScript")!);
 		using var resources = new StreamReader(assembly.GetManifestResourceStream("ReaderResourceScript")!);
 		using var fontStream = assembly.GetManifestResourceStream("ReaderWebFont")!;
-		using var font = new MemoryStream();
-		fontStream.CopyTo(font);
+		using var fontBytes = new MemoryStream();
+		fontStream.CopyTo(fontBytes);
 		var dark = Application.Current?.RequestedTheme == AppTheme.Dark;
 		// The page is built in one string. The Content-Security-Policy admits only scripts
 		// carrying the 'reader' nonce, so every script appended below must sit inside a
@@ -101,7 +101,7 @@ internal sealed class ReaderWebView : WebView, IDisposable
 		var html = new StringBuilder("<!doctype html><html lang='").Append(WebUtility.HtmlEncode(CultureInfo.CurrentUICulture.Name))
 		.Append("'><head><meta name='viewport' content='width=device-width,initial-scale=1'><meta http-equiv='Content-Security-Policy' content=\"default-src 'none';style-src 'unsafe-inline';font-src data:;script-src 'nonce-reader' 'unsafe-eval'\"><style>")
 			.Append("@font-face{font-family:ReaderFont;src:url(data:font/ttf;base64,")
-			.Append(Convert.ToBase64String(font.ToArray()))
+			.Append(Convert.ToBase64String(fontBytes.ToArray()))
 			.Append(")}body{margin:0;padding:8px;font-family:ReaderFont;font-size:")
 			.Append(this.font.ToString(CultureInfo.InvariantCulture))
 			.Append("px;line-height:1.35;overflow-wrap:anywhere;background:")
@@ -264,27 +264,27 @@ internal sealed class ReaderWebView : WebView, IDisposable
 					break;
 				case "selection":
 					if (!selectionMode) break;
-					var p = data.GetProperty("paragraph").GetInt32();
-					var o = data.GetProperty("offset").GetInt32();
+					var startParagraph = data.GetProperty("paragraph").GetInt32();
+					var startOffset = data.GetProperty("offset").GetInt32();
 					var endParagraph = data.GetProperty("endParagraph").GetInt32();
 					var endOffset = data.GetProperty("endOffset").GetInt32();
 					// Both ends are checked against the native paragraph text before any slicing.
 					// A same-paragraph range needs endOffset greater than offset, so empty
 					// selections are ignored.
-					if (p < 0 || endParagraph < p || endParagraph >= paragraphs.Count ||
-						o < 0 || o > paragraphs[p].Text.Length ||
+					if (startParagraph < 0 || endParagraph < startParagraph || endParagraph >= paragraphs.Count ||
+						startOffset < 0 || startOffset > paragraphs[startParagraph].Text.Length ||
 						endOffset < 0 || endOffset > paragraphs[endParagraph].Text.Length ||
-						(p == endParagraph && endOffset <= o)) break;
+						(startParagraph == endParagraph && endOffset <= startOffset)) break;
 					// Multi-paragraph text is joined with blank lines. For example, paragraphs 2
 					// to 4 give the tail of 2 from offset, then all of 3, then the head of 4 up to
 					// endOffset.
-					var value = p == endParagraph
-						? paragraphs[p].Text[o..endOffset]
-						: paragraphs[p].Text[o..] + "\n\n" + string.Join("\n\n", paragraphs.Skip(p + 1).Take(endParagraph - p - 1).Select(it => it.Text)
+					var value = startParagraph == endParagraph
+						? paragraphs[startParagraph].Text[startOffset..endOffset]
+						: paragraphs[startParagraph].Text[startOffset..] + "\n\n" + string.Join("\n\n", paragraphs.Skip(startParagraph + 1).Take(endParagraph - startParagraph - 1).Select(it => it.Text)
 							.Append(paragraphs[endParagraph].Text[..endOffset]));
 					if (value.Length > 100_000) break;
-					selected = new(projection, p, o, value.Length, value, p == endParagraph ? null : endParagraph,
-						p == endParagraph ? null : endOffset);
+					selected = new(projection, startParagraph, startOffset, value.Length, value, startParagraph == endParagraph ? null : endParagraph,
+						startParagraph == endParagraph ? null : endOffset);
 					SelectionStarted?.Invoke();
 					break;
 				case "selection-cleared":
