@@ -538,7 +538,7 @@ internal sealed class ReaderWebView : WebView, IDisposable
 						var result = await SendResourceAsync(() => PreparePresentation(false), cancellation: current.Cancellation);
 						// The retry is skipped if navigation, visibility or the document changed
 						// meanwhile, because the answer would then describe a stale page.
-						if (result == "window-missing" && !disposed && requestStarted == navigationGeneration &&
+						if (result == ReaderWebResourceStore.WindowMissing && !disposed && requestStarted == navigationGeneration &&
 							requestVisibility == visibilityGeneration && requestDocument == documentReadyCount)
 							await SendResourceAsync(() => PreparePresentation(true),
 								cancellation: current.Cancellation, windowRetry: true);
