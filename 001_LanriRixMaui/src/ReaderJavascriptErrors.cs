@@ -11,8 +11,6 @@ namespace LanriRix.Maui;
 /// </summary>
 internal sealed class ReaderJavascriptErrors(Func<string, Task<string>> evaluate, Action<string> persist)
 {
-    private Func<string, Task<string>> evaluate = evaluate;
-    private Action<string> persist = persist;
     private readonly SemaphoreSlim drain = new(1);
 
     internal async Task DrainAsync()
