@@ -14,8 +14,8 @@ internal static class ReaderSentenceScroll
     internal static void Present(Label label, int start, int length, PlaybackToken token)
     {
         if ((label.Handler?.PlatformView as TextBlock) is not { } view) return;
-        if (view.Inlines.OfType<Run>().Skip(1).FirstOrDefault() is not { } first) return;
-        var bottom = first.ContentEnd.GetCharacterRect(LogicalDirection.Backward);
+        if (view.Inlines.OfType<Run>().Skip(1).FirstOrDefault() is not { } highlighted) return;
+        var bottom = highlighted.ContentEnd.GetCharacterRect(LogicalDirection.Backward);
         view.StartBringIntoView(new BringIntoViewOptions
         {
             AnimationDesired = false,
