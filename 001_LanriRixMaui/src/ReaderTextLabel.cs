@@ -117,7 +117,7 @@ public sealed class ReaderTextLabel : Label
 	void RestoreSelection(int start, int length)
 	{
 		if (Handler?.PlatformView is Microsoft.UI.Xaml.Controls.TextBlock native)
-			native.Select(Start(start, native), Start(start + length, native));
+			native.Select(PointerAt(start, native), PointerAt(start + length, native));
 	}
 
 	public void ClearSelection()
@@ -180,7 +180,7 @@ public sealed class ReaderTextLabel : Label
 				else previous?.Invoke(handler, view);
 			});
 	}
-	static Microsoft.UI.Xaml.Documents.TextPointer Start(int offset, Microsoft.UI.Xaml.Controls.TextBlock native)
+	static Microsoft.UI.Xaml.Documents.TextPointer PointerAt(int offset, Microsoft.UI.Xaml.Controls.TextBlock native)
 	{
 		foreach (var run in native.Inlines.OfType<Microsoft.UI.Xaml.Documents.Run>())
 		{
