@@ -8,8 +8,8 @@ using Microsoft.Maui.Graphics;
 using Microsoft.UI.Xaml.Input;
 using UIElement = Microsoft.UI.Xaml.UIElement;
 using CoreVirtualKeyStates = Windows.UI.Core.CoreVirtualKeyStates;
-using WinVk = Windows.System.VirtualKey;
-using WinVkState = Microsoft.UI.Input.InputKeyboardSource;
+using VirtualKey = Windows.System.VirtualKey;
+using InputKeyboardSource = Microsoft.UI.Input.InputKeyboardSource;
 using Stopwatch = System.Diagnostics.Stopwatch;
 
 namespace LanriRix.Maui;
@@ -268,11 +268,11 @@ public sealed class BookSearchPanel : ContentView
 
 	private void PreviewKeyDown(object? sender, KeyRoutedEventArgs args)
 	{
-		if (args.Handled || args.Key != WinVk.Escape) return;
+		if (args.Handled || args.Key != VirtualKey.Escape) return;
 		// Escape with any modifier held is left to other handlers; only a bare Escape closes the
 		// panel.
-		foreach (var key in new[] { WinVk.Shift, WinVk.Control, WinVk.Menu, WinVk.LeftWindows, WinVk.RightWindows })
-			if ((WinVkState.GetKeyStateForCurrentThread(key) & CoreVirtualKeyStates.Down) != 0) return;
+		foreach (var key in new[] { VirtualKey.Shift, VirtualKey.Control, VirtualKey.Menu, VirtualKey.LeftWindows, VirtualKey.RightWindows })
+			if ((InputKeyboardSource.GetKeyStateForCurrentThread(key) & CoreVirtualKeyStates.Down) != 0) return;
 		// Handled only when a close actually started, so a hidden panel lets Escape pass through.
 		args.Handled = RequestClose();
 	}
