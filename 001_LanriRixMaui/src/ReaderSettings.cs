@@ -101,10 +101,10 @@ public static class ReaderSettings
     public static void ResetVoice(string book) => Preferences.Remove(Key(book, "voice"));
     public static int? ReadingSentence(string book, int paragraphIndex)
     {
-        var owner = Preferences.Get("reading-sentence-paragraph." + book, -1);
-        var fine = Preferences.Get("reading-sentence." + book, -1);
+        var sentenceParagraph = Preferences.Get("reading-sentence-paragraph." + book, -1);
+        var sentence = Preferences.Get("reading-sentence." + book, -1);
         // The sentence counts only for the paragraph it was saved with, otherwise null.
-        return owner == paragraphIndex && fine >= 0 ? fine : null;
+        return sentenceParagraph == paragraphIndex && sentence >= 0 ? sentence : null;
     }
     public static void SetReadingProgress(string book, int paragraphIndex, int? sentenceIndex = null, bool notify = true)
     {
