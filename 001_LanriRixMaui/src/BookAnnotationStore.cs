@@ -91,12 +91,11 @@ public sealed class BookAnnotationStore
         try
         {
 			RequireSession();
-			var book = bookId;
 			var shown = Document;
 			// Merging what is shown with the file keeps edits another store instance saved since
 			// this one last loaded.
 			var local = await ReadLocal(identity, bookId, ct);
-			Document = BookAnnotations.Merge(book, [shown, local]);
+			Document = BookAnnotations.Merge(bookId, [shown, local]);
             PlaybackLog.WriteDeferred("book.annotations.refresh.begin", 0, -1, null,
                 $"bookKey={CloudLibrary.Hash(Encoding.UTF8.GetBytes(bookId))};cloud={cloudEnabled};localEntries={Document.Entries.Count}");
 			await Sync(ct);
@@ -121,11 +120,9 @@ public sealed class BookAnnotationStore
         try
         {
 			RequireSession();
-			var book = bookId;
 			var observed = Document;
-			var updated = change;
 			var saved = await ReadLocal(identity, bookId, ct);
-			var merged = BookAnnotations.Merge(book, [observed, updated, saved]);
+			var merged = BookAnnotations.Merge(bookId, [observed, change, saved]);
 			// The local write happens before the cloud sync, so a failed or deferred sync never
 			// loses the change.
 			await WriteLocal(identity, merged, ct);
