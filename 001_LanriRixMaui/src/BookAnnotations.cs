@@ -168,13 +168,13 @@ public static class BookAnnotations
             CloudLibrary.SafeId(entry.Id);
             CloudLibrary.SafeId(entry.Version);
             CloudLibrary.SafeId(entry.DeviceId);
-            BookTextAnchor? a = entry.Anchor;
+            BookTextAnchor? anchor = entry.Anchor;
             // End paragraph and end offset must be both set or both absent, and Length must match
             // the quote's length.
-            if (a != null && (a.Projection == null || a.Quote == null || a.Paragraph < 0
-                || a.Offset < 0 || a.Length < 0 || a.Length != a.Quote.Length
-                || a.EndParagraph != null != (a.EndOffset != null)
-                || a.EndParagraph <= a.Paragraph || a.EndOffset < 0))
+            if (anchor != null && (anchor.Projection == null || anchor.Quote == null || anchor.Paragraph < 0
+                || anchor.Offset < 0 || anchor.Length < 0 || anchor.Length != anchor.Quote.Length
+                || anchor.EndParagraph != null != (anchor.EndOffset != null)
+                || anchor.EndParagraph <= anchor.Paragraph || anchor.EndOffset < 0))
                 throw new InvalidDataException("Invalid annotation anchor.");
         }
     }
