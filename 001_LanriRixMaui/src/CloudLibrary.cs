@@ -280,7 +280,7 @@ public sealed class CloudLibrary(ICloudLibraryFiles files)
                             Encoding.UTF8.GetString(await files.ReadAsync(target, ct)));
                     // Do not let an out-of-order migration downgrade a newer
                     // destination-device position that another device uploaded.
-                    if (existingPosition.SchemaVersion != 1 ||
+                    if (existingPosition.SchemaVersion != ReadingPositionSyncRecord.CurrentSchemaVersion ||
                         ReadingPositionSyncCoordinator.LibraryPosition(new[] { existingPosition, migrated }) ==
                         existingPosition)
                         continue;

@@ -121,7 +121,7 @@ public static class LibraryCloudService
 		var total=book.Chapters.SelectMany(chapter=>chapter.Paragraphs).Count(text=>!string.IsNullOrWhiteSpace(text));
 		var estimate=LibraryReadingProgress.EstimateSaved(book,progress);
 		var record=new ReadingPositionSyncRecord(
-			1,syncId,device,progress,ReadingPositionEventKind.Migration,0,DateTimeOffset.UtcNow,
+			ReadingPositionSyncRecord.CurrentSchemaVersion,syncId,device,progress,ReadingPositionEventKind.Migration,0,DateTimeOffset.UtcNow,
 			ReaderSettings.ReadingSentence(book.Id,progress),LibraryReadingProgress.Percent(progress,total),
 			Math.Ceiling(estimate.Remaining.TotalSeconds),estimate.IsProvisional);
 		var path=$"Library/Positions/{syncId}/{device}.json";

@@ -30,9 +30,9 @@ public sealed class ReadingPositionSyncCoordinator
 	{ using var sha = SHA256.Create(); foreach (var p in paragraphs) { var b = Encoding.UTF8.GetBytes(p ?? string.Empty); sha.TransformBlock(BitConverter.GetBytes(b.Length), 0, 4, null, 0); sha.TransformBlock(b, 0, b.Length, null, 0); } sha.TransformFinalBlock([], 0, 0);
 		return Convert.ToHexString(sha.Hash!).ToLowerInvariant(); }
 	public void RestoreLocal(string syncBookId, int paragraph, bool hasExistingLocalProgress, int? sentenceIndex = null)
-	{ if (!hasExistingLocalProgress) return; local = new(1, syncBookId, deviceId, Math.Max(0,paragraph), ReadingPositionEventKind.Migration, ++revision, DateTimeOffset.UtcNow, sentenceIndex, Percentage(paragraph), null, true); local = WithTime(local); IsDirty = true; }
+	{ if (!hasExistingLocalProgress) return; local = new(ReadingPositionSyncRecord.CurrentSchemaVersion, syncBookId, deviceId, Math.Max(0,paragraph), ReadingPositionEventKind.Migration, ++revision, DateTimeOffset.UtcNow, sentenceIndex, Percentage(paragraph), null, true); local = WithTime(local); IsDirty = true; }
 	public void ReportAction(string syncBookId, int paragraph, int? sentenceIndex = null)
-	{ local = new(1,syncBookId,deviceId,Math.Max(0,paragraph),ReadingPositionEventKind.ReadingAction,++revision,DateTimeOffset.UtcNow,sentenceIndex,Percentage(paragraph),null,true); local = WithTime(local); IsDirty = true; }
+	{ local = new(ReadingPositionSyncRecord.CurrentSchemaVersion,syncBookId,deviceId,Math.Max(0,paragraph),ReadingPositionEventKind.ReadingAction,++revision,DateTimeOffset.UtcNow,sentenceIndex,Percentage(paragraph),null,true); local = WithTime(local); IsDirty = true; }
 	int? Percentage(int paragraph) => paragraphCount is int count ? LibraryReadingProgress.Percent(paragraph, count) : null;
 	ReadingPositionSyncRecord WithTime(ReadingPositionSyncRecord record)
 	{ if (timeEstimate is null) return record; var estimate = timeEstimate(record.GlobalParagraphIndex);
@@ -41,7 +41,7 @@ public sealed class ReadingPositionSyncCoordinator
 	public void RefreshProgressSummary(string syncBookId, int paragraph, int? sentenceIndex)
 	{ var current = IsDirty && local?.EventKind == ReadingPositionEventKind.ReadingAction ? local : resolved ?? local;
 		var percent = Percentage(current?.GlobalParagraphIndex ?? paragraph); if (percent is null) return;
-		var updated = WithTime(current ?? new ReadingPositionSyncRecord(1, syncBookId, deviceId, paragraph, ReadingPositionEventKind.Migration, revision, DateTimeOffset.UtcNow, sentenceIndex, percent, null, true));
+		var updated = WithTime(current ?? new ReadingPositionSyncRecord(ReadingPositionSyncRecord.CurrentSchemaVersion, syncBookId, deviceId, paragraph, ReadingPositionEventKind.Migration, revision, DateTimeOffset.UtcNow, sentenceIndex, percent, null, true));
 		// If nothing changed, return early so no revision is spent and no write is triggered.
 		if (current is not null && current.ProgressPercent == percent && current.RemainingSeconds == updated.RemainingSeconds && current.RemainingTimeProvisional == updated.RemainingTimeProvisional) return;
 		// Revision is raised to at least the record's own revision, so the new one exceeds it. For
@@ -49,7 +49,7 @@ public sealed class ReadingPositionSyncCoordinator
 		revision = Math.Max(revision, current?.Revision ?? 0);
 		local = updated with { DeviceId = deviceId, Revision = ++revision, ProgressPercent = percent }; IsDirty = true; }
 	public static ReadingPositionSyncRecord? LibraryPosition(IEnumerable<ReadingPositionSyncRecord> records)
-	{ var all = records.Where(r => r.SchemaVersion == 1).ToArray();
+	{ var all = records.Where(r => r.SchemaVersion == ReadingPositionSyncRecord.CurrentSchemaVersion).ToArray();
 		return all.Where(r=>r.EventKind==ReadingPositionEventKind.ReadingAction).OrderBy(r=>r.Timestamp).ThenBy(r=>r.Revision).ThenBy(r=>r.DeviceId,StringComparer.Ordinal).LastOrDefault()
 			?? all.OrderBy(r=>r.GlobalParagraphIndex).ThenBy(r=>r.SentenceIndex??-1).LastOrDefault(); }
 	public bool IsReaderActive { get { return isReaderActive; } set { isReaderActive = value; if (value) activityRevision++; } }
@@ -64,7 +64,7 @@ public sealed class ReadingPositionSyncCoordinator
 		if (IsReaderActive || IsDirty && local?.EventKind != ReadingPositionEventKind.Migration) { TraceRestore(syncBookId, "skip-active-or-dirty", local); return null; }
 		var observedActivity = activityRevision; var observedLocal = local;
 		// WaitAsync lets cancellation end the wait even if the store ignores the token.
-		var all = (await cloud.ReadAsync(syncBookId, cancellationToken).WaitAsync(cancellationToken)).Where(r => r.SchemaVersion==1 && r.SyncBookId==syncBookId).ToArray();
+		var all = (await cloud.ReadAsync(syncBookId, cancellationToken).WaitAsync(cancellationToken)).Where(r => r.SchemaVersion==ReadingPositionSyncRecord.CurrentSchemaVersion && r.SyncBookId==syncBookId).ToArray();
 		cancellationToken.ThrowIfCancellationRequested();
 		// activityRevision catches the reader becoming active during the read, even if it went
 		// inactive again before the read finished.
