@@ -325,7 +325,7 @@ public sealed partial class LibraryStore {
         // only to bundled or local books.
         if (LibraryCloudService.Enabled && !IsBundledBook(book.Id))
             return content;
-        if (content.ImportVersion >= 3)
+        if (content.ImportVersion >= ParagraphRecovery.CurrentVersion)
             return content;
         if (content.DocumentExtension != ".epub" ||
             content.AvailableTableOfContents.Count > 0)
@@ -387,7 +387,7 @@ public sealed partial class LibraryStore {
         BookContent previous) {
         // Version 3 is the current parse format; anything older is parsed again once, when the
         // book is opened.
-        if (previous.ImportVersion >= 3) return previous;
+        if (previous.ImportVersion >= ParagraphRecovery.CurrentVersion) return previous;
         await gate.WaitAsync();
         var generation = LibraryCloudService.Generation;
         var cloudEnabled = LibraryCloudService.Enabled;
@@ -401,7 +401,7 @@ public sealed partial class LibraryStore {
             var current = await ReadContentAsync(book);
             // The book is read again under the gate because another caller may already have
             // upgraded it.
-            if (current.ImportVersion >= 3) return current;
+            if (current.ImportVersion >= ParagraphRecovery.CurrentVersion) return current;
             CloudLibrary? cloud = null;
             CloudBook? descriptor = null;
             string original;
@@ -598,7 +598,7 @@ public sealed partial class LibraryStore {
             }
             // An existing version-3 projection is reused; an older one is parsed again and its
             // history attached, so progress carries over.
-            var book = previousProjection?.ImportVersion >= 3
+            var book = previousProjection?.ImportVersion >= ParagraphRecovery.CurrentVersion
                 ? previousProjection
                 : await Task.Run(() => DocumentImport.Read(temporary, id, filename,
                     detail => PlaybackLog.Write(
