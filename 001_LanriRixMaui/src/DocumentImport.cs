@@ -37,7 +37,7 @@ public static class DocumentImport
                     // told apart from the primary reader's.
                     return EpubImport.Read(path, id, filename, diagnostic) with
                     {
-                        ParserRevision = "leggio-epub-dom-2"
+                        ParserRevision = EpubImport.ParserRevision
                     };
                 }
             }

@@ -231,7 +231,7 @@ public static class EpubImport
         return new BookContent(id, Text("title") ?? Path.GetFileNameWithoutExtension(displayName),
             (Text("language") ?? "it-IT").Replace('_', '-'), chapters,
             Text("creator") ?? "Autore sconosciuto", tocLocations)
-        { ParserRevision = external ? "transformations-2.0.4.6-epub-chapters-1" : null };
+        { ParserRevision = external ? ExternalEpubText.ParserRevision : null };
 
         XDocument Xml(ZipArchive archive, string path)
         {
