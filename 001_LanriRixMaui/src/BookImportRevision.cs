@@ -16,7 +16,7 @@ internal static class BookImportRevision
 	internal static string Projection(BookContent book)
 		=> ReadingPositionSyncCoordinator.StableBookId(Paragraphs(book));
 	internal static string[] Paragraphs(BookContent book)
-		=> book.Chapters.SelectMany(c => c.Paragraphs).Where(p => !String.IsNullOrWhiteSpace(p)).ToArray();
+		=> book.Chapters.SelectMany(c => c.Paragraphs).Where(p => !string.IsNullOrWhiteSpace(p)).ToArray();
     /// <summary>
     /// Joins paragraphs with "\n\n" and keeps a whitespace-free copy with each character's index in
     /// the joined text; for ["ab","c"], Text is "ab\n\nc", Starts is [0,4], Canonical "abc",
@@ -33,7 +33,7 @@ internal static class BookImportRevision
         internal ImportText(string[] paragraphs)
         {
             Paragraphs = paragraphs;
-            Text = String.Join("\n\n", paragraphs);
+            Text = string.Join("\n\n", paragraphs);
             Starts = new int[paragraphs.Length];
 			for (var index = 1; index < paragraphs.Length; index++)
 				Starts[index] = Starts[index - 1] + paragraphs[index - 1].Length + 2;
@@ -41,7 +41,7 @@ internal static class BookImportRevision
             var offsets = new List<int>(Text.Length);
             for (var raw = 0; raw < Text.Length; raw++)
             {
-                if (!Char.IsWhiteSpace(Text[raw]))
+                if (!char.IsWhiteSpace(Text[raw]))
                 {
                     builder.Append(Text[raw]);
                     offsets.Add(raw);
@@ -84,7 +84,7 @@ internal static class BookImportRevision
         var target = new ImportText(Paragraphs(replacement));
         if (oldParagraphs.Length == 0 || target.Paragraphs.Length == 0)
             throw new InvalidDataException(UiText.EmptyBook);
-        var oldText = String.Concat(oldParagraphs.Select(WithoutWhitespace));
+        var oldText = string.Concat(oldParagraphs.Select(WithoutWhitespace));
         var exact = oldText == target.Canonical;
         var points = new BookImportPoint[oldParagraphs.Length];
         var rawCursor = 0;
@@ -224,5 +224,5 @@ internal static class BookImportRevision
             crossedRaw, endPoint.Paragraph, endPoint.Offset);
     }
 
-    private static string WithoutWhitespace(string text) => String.Concat(text.Where(c => !Char.IsWhiteSpace(c)));
+    private static string WithoutWhitespace(string text) => string.Concat(text.Where(c => !char.IsWhiteSpace(c)));
 }
