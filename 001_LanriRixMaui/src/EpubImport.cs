@@ -45,7 +45,7 @@ public static class EpubImport
         // Limits are checked before any entry is parsed: at most 20000 entries and 500 MB of
         // declared uncompressed size. The sum is taken as long so that large archives cannot
         // overflow int.
-        if (zip.Entries.Count > 20000 || zip.Entries.Sum(e => (long)e.Length) > 500_000_000)
+        if (zip.Entries.Count > 20000 || zip.Entries.Sum(e => e.Length) > 500_000_000)
         {
             throw new InvalidDataException(UiText.EpubTooLarge);
         }
