@@ -101,8 +101,8 @@ static class CloudFileVersionReader
     {
         if (relativePath.EndsWith(".json", StringComparison.OrdinalIgnoreCase))
         {
-            using JsonDocument _ = JsonDocument.Parse(bytes);
-            if (_.RootElement.ValueKind != JsonValueKind.Object) throw new InvalidDataException(UiText.InvalidBookData);
+            using JsonDocument document = JsonDocument.Parse(bytes);
+            if (document.RootElement.ValueKind != JsonValueKind.Object) throw new InvalidDataException(UiText.InvalidBookData);
         }
         if (relativePath.StartsWith("Library/Documents/", StringComparison.Ordinal)
             || relativePath.StartsWith("Library/Metadata/Content/", StringComparison.Ordinal))
