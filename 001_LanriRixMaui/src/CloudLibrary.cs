@@ -268,8 +268,8 @@ public sealed class CloudLibrary(ICloudLibraryFiles files)
                 var migrated = record with
                 {
                     SyncBookId = syncId,
-                    GlobalParagraphIndex = position.Item1,
-                    SentenceIndex = position.Item2,
+                    GlobalParagraphIndex = position.Paragraph,
+                    SentenceIndex = position.Sentence,
                     RemainingSeconds = null,
                     RemainingTimeProvisional = true
                 };
