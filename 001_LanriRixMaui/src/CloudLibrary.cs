@@ -343,8 +343,7 @@ public sealed class CloudLibrary(ICloudLibraryFiles files)
         var before = await files.ListAsync(ct);
         foreach (var path in before.Where(p => p.StartsWith(annotationPrefix, StringComparison.Ordinal)))
         {
-            var data = await files.ReadAsync(path, ct);
-            backups[path] = data;
+            backups[path] = await files.ReadAsync(path, ct);
         }
 
         try
