@@ -21,9 +21,8 @@ public sealed class PreferencesReadingTimeProfileStore : IReadingTimeProfileStor
 
     public void Save(ReadingTimeProfileKey key, ReadingTimeProfile profile)
     {
-        string persistenceKey = key.PersistenceKey;
         // Invariant culture and "R" keep the decimal point and full precision so Load parses the
         // same seconds back.
-        Preferences.Set(persistenceKey, $"{profile.Words}|{profile.Seconds.ToString("R", CultureInfo.InvariantCulture)}|{profile.Samples}");
+        Preferences.Set(key.PersistenceKey, $"{profile.Words}|{profile.Seconds.ToString("R", CultureInfo.InvariantCulture)}|{profile.Samples}");
     }
 }
