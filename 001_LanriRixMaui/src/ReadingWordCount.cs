@@ -8,14 +8,14 @@ public static class ReadingWordCount
     /// <summary>Counts maximal runs of letters and digits, including characters outside the BMP.</summary>
     public static int Count(string text)
     {
-        int count = 0; bool word = false;
+        int count = 0; bool inWord = false;
         // Runes keep surrogate pairs whole, so a supplementary letter counts once. Every other
         // character splits words, so "don't" counts as 2.
         foreach (Rune rune in text.EnumerateRunes())
         {
-            bool scalar = Rune.IsLetterOrDigit(rune);
-            if (scalar && !word) count++;
-            word = scalar;
+            bool letterOrDigit = Rune.IsLetterOrDigit(rune);
+            if (letterOrDigit && !inWord) count++;
+            inWord = letterOrDigit;
         }
         return count;
     }
