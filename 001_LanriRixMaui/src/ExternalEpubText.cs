@@ -56,7 +56,7 @@ internal static class ExternalEpubText
     var pending = new List<string>();
     string? title = null;
     var extractor = new TextExtractor([new HtmlExtractor()]);
-    string Extract(string fragment)
+    string ExtractText(string fragment)
     {
       var result = extractor.GetText("chapter.html",
         System.Text.Encoding.UTF8.GetBytes($"<html><body>{fragment}</body></html>"),
@@ -72,7 +72,7 @@ internal static class ExternalEpubText
     }
     // One HTML extractor pass fixes chapter boundaries; equivalently chapter-bounded passes must reassemble the
     // same canonical text.
-    var whole = Extract(source[contentStart..contentEnd]);
+    var whole = ExtractText(source[contentStart..contentEnd]);
     var extractedTotal = 0;
     for (int index = 0; index < boundaries.Count; index++)
     {
@@ -83,7 +83,7 @@ internal static class ExternalEpubText
       title = chapter.Title ?? title;
       int boundaryEnd = index + 1 < boundaries.Count ? boundaries[index + 1] : contentEnd;
       var text = boundaries.Count == 1 ? whole :
-        Extract(source[boundaries[index]..boundaryEnd]);
+        ExtractText(source[boundaries[index]..boundaryEnd]);
       extractedTotal += text.Length;
       if (extractedTotal > 10_000_000)
         throw new DocumentImportException(DocumentImportFailure.ExtractedTextTooLarge);
