@@ -64,7 +64,7 @@ internal static class ExternalEpubText
       if (!result.IsSuccess) throw new DocumentImportException(DocumentImportFailure.ProviderFailed);
       // Preserve the project's whole-document warning policy per extracted chapter.
       if (result.Warnings.Count > 0) throw new DocumentImportException(DocumentImportFailure.ExternalExtractionWarning);
-      // 10,000,000 characters is the cap for one extraction; line 206 applies it to the running
+      // 10,000,000 characters is the cap for one extraction; the chapter loop applies it to the running
       // total.
       if (result.Text.Length > 10_000_000)
         throw new DocumentImportException(DocumentImportFailure.ExtractedTextTooLarge);
