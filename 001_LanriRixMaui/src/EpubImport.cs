@@ -147,7 +147,7 @@ public static class EpubImport
                 RegexOptions.IgnoreCase | RegexOptions.Singleline);
             // Captures group 1 of the pattern. Matches of one character or fewer after cleaning
             // are discarded as titles.
-            List<string> List(string pattern) => Regex.Matches(withoutScripts, pattern,
+            List<string> TitleCandidates(string pattern) => Regex.Matches(withoutScripts, pattern,
                 RegexOptions.IgnoreCase | RegexOptions.Singleline)
                 .Select(match => CleanMarkup(match.Groups[1].Value)).Where(value => value.Length > 1).ToList();
 
@@ -196,8 +196,8 @@ public static class EpubImport
                 documentLocations[resolved] = (chapters.Count, anchors);
                 // Title fallback order is the first h1–h3, then <title>, then a numbered "Capitolo
                 // N" based on the 1-based chapter position.
-                var title = List("<h[1-3]\\b[^>]*>(.*?)</h[1-3]>").FirstOrDefault()
-                    ?? List("<title\\b[^>]*>(.*?)</title>").FirstOrDefault() ?? $"Capitolo {chapters.Count + 1}";
+                var title = TitleCandidates("<h[1-3]\\b[^>]*>(.*?)</h[1-3]>").FirstOrDefault()
+                    ?? TitleCandidates("<title\\b[^>]*>(.*?)</title>").FirstOrDefault() ?? $"Capitolo {chapters.Count + 1}";
                 chapters.Add(new BookChapter(title, paragraphs));
             }
         }
