@@ -541,11 +541,11 @@ public sealed partial class LibraryStore {
     }
     static async Task<string?> CopyBundledEpubAsync(string id) {
         try {
-            var parsedPath = Path.Combine(FileSystem.CacheDirectory, id + ".epub");
-            if (File.Exists(parsedPath)) return parsedPath;
+            var cachedCopy = Path.Combine(FileSystem.CacheDirectory, id + ".epub");
+            if (File.Exists(cachedCopy)) return cachedCopy;
             await using var source = await FileSystem.OpenAppPackageFileAsync("Books/" + id + ".epub");
-            await using var destination = File.Create(parsedPath);
-            await source.CopyToAsync(destination); return parsedPath;
+            await using var destination = File.Create(cachedCopy);
+            await source.CopyToAsync(destination); return cachedCopy;
         } catch (FileNotFoundException) { return null; }
     }
     public async Task<BookContent> ImportAsync(Stream source, string filename) {
