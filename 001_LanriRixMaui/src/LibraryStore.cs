@@ -529,9 +529,9 @@ public sealed partial class LibraryStore {
             : await FileSystem.OpenAppPackageFileAsync("Books/" + book.Id + ".json");
         return await JsonSerializer.DeserializeAsync<BookContent>(stream, JsonOptions) ?? throw new InvalidDataException(UiText.EmptyBook);
     }
-    static async Task<BookContent> ParseCloudBookAsync(CloudBook descriptor, byte[] epub, string directory, CancellationToken ct) {
+    static async Task<BookContent> ParseCloudBookAsync(CloudBook descriptor, byte[] original, string directory, CancellationToken ct) {
         Directory.CreateDirectory(directory); var path = Path.Combine(directory, descriptor.Id + descriptor.DocumentExtension);
-        await File.WriteAllBytesAsync(path, epub, ct);
+        await File.WriteAllBytesAsync(path, original, ct);
         var copy = await File.ReadAllBytesAsync(path, ct);
         // The document is read back from disk and hashed, so a write that went wrong is found
         // before parsing.
@@ -685,12 +685,12 @@ public sealed partial class LibraryStore {
             await RemoveLegacyCloudDemosAsync(cloud, ct);
             foreach (var entry in localBooks) {
                 var content = await ReadContentAsync(entry);
-                var epub = File.Exists(OriginalFile(content)) ? OriginalFile(content)
+                var original = File.Exists(OriginalFile(content)) ? OriginalFile(content)
                     : content.DocumentExtension == ".epub" ? await CopyBundledEpubAsync(entry.Id) : null;
                 // Every local book must be published. If any original is missing, the switch fails
                 // before sync is turned on.
-                if (epub is null) throw new IOException(UiText.DocumentMissing + " " + entry.Title);
-                await cloud.PublishAsync(content, await File.ReadAllBytesAsync(epub, ct), ct, false);
+                if (original is null) throw new IOException(UiText.DocumentMissing + " " + entry.Title);
+                await cloud.PublishAsync(content, await File.ReadAllBytesAsync(original, ct), ct, false);
                 // The bootstrap is published only once the book shows in the cloud listing.
                 if ((await cloud.ListAsync(ct)).Any(book => book.Id == entry.Id)) await LibraryCloudService.PublishBootstrapAsync(content, ct);
                 await BookAnnotationStore.PublishLocalAsync(entry.Id, cloud, ct);
