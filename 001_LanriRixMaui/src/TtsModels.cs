@@ -7,11 +7,11 @@ namespace LanriRix.Maui
     /// Record equality compares Voices by list reference, so matching contents alone don't make
     /// indexes equal.
     /// </summary>
-    public sealed record VoiceIndex(String Platform, List<DownloadVoice> Voices);
+    public sealed record VoiceIndex(string Platform, List<DownloadVoice> Voices);
 
     /// <summary>
     /// Which TTS backend and which language/voice to feed it. ModelId defaults empty.
     /// </summary>
-    public sealed record VoiceRuntime(String Engine, String Language, Int32 SpeakerId,
-                                      String ModelId = "");
+    public sealed record VoiceRuntime(string Engine, string Language, int SpeakerId,
+                                      string ModelId = "");
 }
