@@ -50,10 +50,9 @@ public static class Ui
 
     public static IDisposable ObserveScreenReader(Action changed)
     {
-        var lease = new CallbackLease(() =>
+        return new CallbackLease(() =>
         {
         });
-        return lease;
     }
 
     private static string IconName(string symbol) => symbol switch
