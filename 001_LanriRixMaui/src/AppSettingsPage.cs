@@ -76,7 +76,7 @@ public sealed class AppSettingsPage : ContentPage
 
     private void SetSelection()
     {
-        foreach (var (button, content, name) in new[] { (voiceTab, (View)voiceContent, UiText.Voices), (syncTab, (View)synchronization!, UiText.Get("SettingsAccount")), (iconTab, icons, UiText.AppIcon), (helpTab, support, UiText.Get("SupportTab")) })
+        foreach (var (button, content, name) in new[] { (voiceTab, voiceContent, UiText.Voices), (syncTab, (View)synchronization!, UiText.Get("SettingsAccount")), (iconTab, icons, UiText.AppIcon), (helpTab, support, UiText.Get("SupportTab")) })
         {
             // The performance view is opened from the voices tab, so it keeps the voice tab
             // highlighted.
