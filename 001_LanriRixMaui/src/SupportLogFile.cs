@@ -32,14 +32,14 @@ public sealed class SupportLogFile(string path, Func<string> header, long maximu
         }
     }
 
-    public Snapshot Capture(long maximumBytes)
+    public Snapshot Capture(long limit)
     {
         lock (gate)
         {
             EnsureFile();
             // An oversized log is refused instead of truncated, so the file stays unchanged for a
             // later attempt.
-            if (new FileInfo(path).Length > maximumBytes)
+            if (new FileInfo(path).Length > limit)
                 throw new IOException("Support log exceeds upload limit; original log retained.");
             return new Snapshot(File.ReadAllBytes(path), generation);
         }
