@@ -222,12 +222,12 @@ sealed class PerformanceSettingsView : ContentView
             var cpu = warm.Length > 0 && !warm.Any(s => s.CpuSeconds is null) ? (100 * warm.Sum(s => s.CpuSeconds!.Value) / warm.Sum(s => s.AudioSeconds)).ToString("F1") + "%" : "—";
             var cpuRatio = warm.Length > 0 && !warm.Any(s => s.CpuSeconds is null) ? (warm.Sum(s => s.CpuSeconds!.Value) / warm.Sum(s => s.AudioSeconds)).ToString("F3") : "—";
             var sampleCount = warm.Length;
-            var first_ms = (first.FirstAudioSeconds * 1000).ToString("F0");
-            var warm_ms = warm.Length == 0 ? "—" : (warm.Average(s => s.FirstAudioSeconds) * 1000).ToString("F0");
+            var firstMs = (first.FirstAudioSeconds * 1000).ToString("F0");
+            var warmMs = warm.Length == 0 ? "—" : (warm.Average(s => s.FirstAudioSeconds) * 1000).ToString("F0");
             var result = UiText.Format(UiText.Get("PerformanceResult"), group.Key, first.Throughput.ToString("F2"), realtime, sampleCount) + ". " +
-                UiText.Format(UiText.Get("PerformanceDetails"), first_ms, warm_ms, cpuRatio) + ". " +
+                UiText.Format(UiText.Get("PerformanceDetails"), firstMs, warmMs, cpuRatio) + ". " +
                 UiText.Get("PerformanceCpu") + ": " + cpu;
-            var values = new[] { $"{group.Key} ({sampleCount}/1)", first.Throughput.ToString("F2") + "×", realtime, first_ms + "/" + warm_ms, cpu };
+            var values = new[] { $"{group.Key} ({sampleCount}/1)", first.Throughput.ToString("F2") + "×", realtime, firstMs + "/" + warmMs, cpu };
             grid.RowDefinitions.Add(new RowDefinition(GridLength.Auto));
             for (var i = 0; i < values.Length; i++)
             {
