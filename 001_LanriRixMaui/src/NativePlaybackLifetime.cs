@@ -101,7 +101,7 @@ sealed class NativePlaybackLifetime
         }
         catch (Exception error)
         {
-            PlaybackLog.WriteException("NativePlaybackLifetime.caught", error, 0L, -1, null, "CompleteRetirement");
+            PlaybackLog.WriteException("NativePlaybackLifetime.caught", error);
             retired.TrySetException(error);
         }
     }

@@ -85,7 +85,7 @@ sealed class PcmNativeExecutor(TimeSpan? timeout = null)
     void Fail(Exception error)
     {
         Action<Exception>? notify;
-        PlaybackLog.WriteException("pcm.executor.failed", error, 0L, -1, null, "Fail");
+        PlaybackLog.WriteException("pcm.executor.failed", error);
         lock (gate)
         {
             if (failure is not null)
@@ -153,7 +153,7 @@ sealed class PcmNativeExecutor(TimeSpan? timeout = null)
             }
             catch (Exception error)
             {
-                PlaybackLog.WriteException("PcmNativeExecutor.caught", error, 0L, -1, null, "Drain");
+                PlaybackLog.WriteException("PcmNativeExecutor.caught", error);
                 Interlocked.Exchange(ref finished, 1);
                 work.Completion.TrySetException(error);
                 Fail(error);
@@ -173,7 +173,7 @@ sealed class PcmNativeExecutor(TimeSpan? timeout = null)
         catch (OperationCanceledException) { }
         catch (Exception error)
         {
-            PlaybackLog.WriteException("PcmNativeExecutor.caught", error, 0L, -1, null, "Observe");
+            PlaybackLog.WriteException("PcmNativeExecutor.caught", error);
             failed?.Invoke(error);
         }
     }
