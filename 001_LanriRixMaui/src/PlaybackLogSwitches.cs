@@ -12,7 +12,7 @@ internal static class PlaybackLogSwitches {
     /// </summary>
     internal static bool ShouldWrite(string name, string error)
         => error is not null and not "none"
-            || Allow(name, error, pcm: false, reader: false, resources: true);
+            || Allow(name, error, pcm: VerbosePcm, reader: VerboseReader, resources: Resources);
 
     internal static bool Allow(string name, string error, bool pcm, bool reader, bool resources) {
         if (error is not null and not "none")
