@@ -16,15 +16,15 @@ sealed class BufferedPcmPlayer : IPortablePcmPlayer
     readonly int maximumFrames;
     readonly bool usePlaybackReserve;
     const double RefillPlaybackSeconds = 1.5;
-    internal int SampleRate => diagnosticSampleRate;
-    readonly int diagnosticSampleRate;
+    internal int SampleRate => sampleRate;
+    readonly int sampleRate;
     readonly CancellationTokenSource cancellation = new();
     Task retirement = Task.CompletedTask;
     readonly object gate = new();
-    readonly List<(long Frame, Action Callback)> segmentBoundaries = [];
+    readonly List<(long Buffer, Action Callback)> segmentBoundaries = [];
     readonly PcmWordMarkers wordMarkers = new();
     int queuedFrames;
-    float diagnosticRate;
+    float playerRate;
     long queueEmptyAt;
     long queuedTailSampleTime;
     bool queuedTailKnown;
@@ -52,10 +52,10 @@ sealed class BufferedPcmPlayer : IPortablePcmPlayer
         // frames at 24000 Hz; the limit is never below the threshold.
         startFrames = Math.Max(1, (int)(sampleRate * 0.12));
         maximumFrames = Math.Max(startFrames, (int)(sampleRate * RefillPlaybackSeconds));
-        diagnosticSampleRate = sampleRate;
+        this.sampleRate = sampleRate;
         Started = started;
         Drained = drained;
-        diagnosticRate = rate;
+        playerRate = rate;
         // The output is created on the executor without waiting here; every other call on it is
         // also run on the executor.
         PcmNativeExecutor.Observe(executor.Run("create", () => output = createOutput(), cancellation.Token, false));
@@ -151,10 +151,10 @@ sealed class BufferedPcmPlayer : IPortablePcmPlayer
                 output!.SetRate(requestedRate);
                 lock (gate)
                 {
-                    // The diagnostic rate changes only after the native output accepted it; the
+                    // The player rate changes only after the native output accepted it; the
                     // pulse lets waiting producers recompute their limits with it.
                     Volatile.Write(
-                        ref diagnosticRate,
+                        ref playerRate,
                         requestedRate);
                     Monitor.PulseAll(gate);
                 }
@@ -184,8 +184,8 @@ sealed class BufferedPcmPlayer : IPortablePcmPlayer
                     {
                         result =
                             queuedFrames /
-                            (double)diagnosticSampleRate /
-                            Volatile.Read(ref diagnosticRate);
+                            (double)sampleRate /
+                            Volatile.Read(ref playerRate);
                         return;
                     }
                     // After start, the reserve is the distance from the playhead to the end of the
@@ -204,8 +204,8 @@ sealed class BufferedPcmPlayer : IPortablePcmPlayer
                                 queuedFrames);
                         }
                         result = remaining /
-                            (double)diagnosticSampleRate /
-                            Volatile.Read(ref diagnosticRate);
+                            (double)sampleRate /
+                            Volatile.Read(ref playerRate);
                     }
                 }
             });
@@ -218,7 +218,7 @@ sealed class BufferedPcmPlayer : IPortablePcmPlayer
     /// </summary>
     string QueueDetail() =>
         FormattableString.Invariant(
-            $"queuedFrames={queuedFrames};queuedPcmSeconds={queuedFrames / (double)diagnosticSampleRate:F3};queuedEstimatedPlaybackSeconds={queuedFrames / (double)diagnosticSampleRate / Math.Max(Volatile.Read(ref diagnosticRate), 0.001f):F3};limitPcmSeconds={maximumFrames / (double)diagnosticSampleRate:F3};sampleRate={diagnosticSampleRate};playerRate={Volatile.Read(ref diagnosticRate):F3};started={started};paused={paused};ended={ended};stopped={stopped};basis={(usePlaybackReserve ? "render-clock" : "data-consumed")}");
+            $"queuedFrames={queuedFrames};queuedPcmSeconds={queuedFrames / (double)sampleRate:F3};queuedEstimatedPlaybackSeconds={queuedFrames / (double)sampleRate / Math.Max(Volatile.Read(ref playerRate), 0.001f):F3};limitPcmSeconds={maximumFrames / (double)sampleRate:F3};sampleRate={sampleRate};playerRate={Volatile.Read(ref playerRate):F3};started={started};paused={paused};ended={ended};stopped={stopped};basis={(usePlaybackReserve ? "render-clock" : "data-consumed")}");
     public string DiagnosticSnapshot()
     {
         lock (gate) return QueueDetail();
@@ -284,8 +284,8 @@ sealed class BufferedPcmPlayer : IPortablePcmPlayer
                     // 36000 frames at 24000 Hz and rate 1.0 give 16.5 s. While paused the deadline
                     // keeps moving on, so the whole limit counts from the resume.
                     timeoutSeconds = Stopwatch.GetElapsedTime(waitStarted).TotalSeconds +
-                        15 + queuedFrames / (double)diagnosticSampleRate /
-                        Math.Max(diagnosticRate, 0.1f);
+                        15 + queuedFrames / (double)sampleRate /
+                        Math.Max(playerRate, 0.1f);
                 }
                 var remaining = timeoutSeconds -
                     Stopwatch.GetElapsedTime(waitStarted).TotalSeconds;
@@ -344,8 +344,8 @@ sealed class BufferedPcmPlayer : IPortablePcmPlayer
             while (!usePlaybackReserve && !stopped && MustWaitForCapacity(count))
             {
                 var timeout = TimeSpan.FromSeconds(
-                    15 + queuedFrames / (double)diagnosticSampleRate /
-                    Math.Max(Volatile.Read(ref diagnosticRate), 0.1f));
+                    15 + queuedFrames / (double)sampleRate /
+                    Math.Max(Volatile.Read(ref playerRate), 0.1f));
                 // A timed-out wait fails only if the queue is still full and the player has neither
                 // stopped nor paused; a paused player consumes nothing, and Resume pulses the gate.
                 if (!Monitor.Wait(gate, timeout) && !stopped && !paused && MustWaitForCapacity(count))
@@ -355,8 +355,7 @@ sealed class BufferedPcmPlayer : IPortablePcmPlayer
             }
             if (waitStarted != 0)
             {
-                var elapsed = Stopwatch.GetTimestamp() - waitStarted;
-                diagnostics.QueueWait(elapsed);
+                diagnostics.QueueWait(Stopwatch.GetTimestamp() - waitStarted);
             }
             if (stopped)
             {
@@ -376,7 +375,7 @@ sealed class BufferedPcmPlayer : IPortablePcmPlayer
         {
             Marshal.Copy(samples, copy, 0, count);
         }
-        Action[] unknownClock = [];
+        Action[] unplaced = [];
         // Cancellation comes only from Stop, which has already zeroed the queue, so the reserved
         // frames need no rollback here.
         if (!Invoke("schedule", () =>
@@ -415,7 +414,7 @@ sealed class BufferedPcmPlayer : IPortablePcmPlayer
                 // Pending word markers are bound to where this buffer starts, before the tail
                 // advances by its length. Markers that cannot be placed are returned and run after
                 // the executor call, outside the gate.
-                unknownClock = wordMarkers.BindNextAudio(
+                unplaced = wordMarkers.BindNextAudio(
                     queuedTailKnown ? queuedTailSampleTime : null);
                 if (queuedTailKnown)
                 {
@@ -430,7 +429,7 @@ sealed class BufferedPcmPlayer : IPortablePcmPlayer
         {
             return false;
         }
-        foreach (var callback in unknownClock)
+        foreach (var callback in unplaced)
         {
             callback();
         }
@@ -460,7 +459,7 @@ sealed class BufferedPcmPlayer : IPortablePcmPlayer
         PcmStreamingDiagnostics diagnostics) =>
         PcmSilence.Append(
             seconds,
-            diagnosticSampleRate,
+            sampleRate,
             maximumFrames,
             silence => AppendOwned(
                 silence,
@@ -744,7 +743,7 @@ sealed class BufferedPcmPlayer : IPortablePcmPlayer
             // registration order.
             for (var index = segmentBoundaries.Count - 1; index >= 0; index--)
             {
-                if (segmentBoundaries[index].Frame <= consumedBuffers)
+                if (segmentBoundaries[index].Buffer <= consumedBuffers)
                 {
                     (boundaries ??= []).Add(segmentBoundaries[index].Callback);
                     segmentBoundaries.RemoveAt(index);
