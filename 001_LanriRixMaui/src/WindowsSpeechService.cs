@@ -116,27 +116,27 @@ public sealed partial class WindowsSpeechService : IReaderPlayback
         }
         current = request;
 
-        void capturedEnded(MediaPlayer _, object __) =>
+        void OnEnded(MediaPlayer _, object __) =>
             Dispatch(request, () => Complete(request));
 
-        void capturedFailed(MediaPlayer _, MediaPlayerFailedEventArgs error)
+        void OnFailed(MediaPlayer _, MediaPlayerFailedEventArgs args)
         {
             PlaybackLog.Write(
                 "windows.speech.media.failed",
                 request.Generation,
                 -1,
-                error.Error.ToString(),
-                $"message={error.ErrorMessage};extended={error.ExtendedErrorCode}");
-            Dispatch(request, () => Fail(request, error.ErrorMessage));
+                args.Error.ToString(),
+                $"message={args.ErrorMessage};extended={args.ExtendedErrorCode}");
+            Dispatch(request, () => Fail(request, args.ErrorMessage));
         }
 
-        void capturedOpened(MediaPlayer _, object __) => Dispatch(request, () =>
+        void OnOpened(MediaPlayer _, object __) => Dispatch(request, () =>
         {
             request.Player.PlaybackSession.PlaybackRate = request.Rate;
             if (request.PauseRequested) request.Player.Pause();
         });
 
-        void capturedTransition(MediaPlaybackSession session, object _) =>
+        void OnPlaybackStateChanged(MediaPlaybackSession session, object _) =>
             Dispatch(request, () =>
             {
                 // Playing is raised once per request: only from a speaking, non-playing state and
@@ -152,10 +152,10 @@ public sealed partial class WindowsSpeechService : IReaderPlayback
 
         try
         {
-            request.Player.MediaEnded += capturedEnded;
-            request.Player.MediaFailed += capturedFailed;
-            request.Player.MediaOpened += capturedOpened;
-            request.Player.PlaybackSession.PlaybackStateChanged += capturedTransition;
+            request.Player.MediaEnded += OnEnded;
+            request.Player.MediaFailed += OnFailed;
+            request.Player.MediaOpened += OnOpened;
+            request.Player.PlaybackSession.PlaybackStateChanged += OnPlaybackStateChanged;
             WindowsPlaybackHost.Connect(request.Player);
             SetState(ReaderPlaybackState.Preparing);
             PlaybackLog.Write(
