@@ -19,7 +19,7 @@ internal sealed class PocketWordTiming
     internal sealed record Layout(PocketTokenizer.Chunk Chunk, Unit[] Units, float[,] TokenUnits);
 
     private readonly Layout layout;
-    private readonly (int Sequential, int Head)[] heads;
+    private readonly (int Layer, int Head)[] heads;
     private readonly int[] words;
     private readonly Dictionary<int, float[]> keys = [];
     private int next;
@@ -35,7 +35,7 @@ internal sealed class PocketWordTiming
             .Where(v => v.u.WordIndex >= 0)
             .Select(v => v.i)
             .ToArray();
-        foreach (var layer in heads.Select(h => h.Sequential).Distinct())
+        foreach (var layer in heads.Select(h => h.Layer).Distinct())
         {
             var tensor = cache(layer);
             // Keys are read from a fixed cache of 1024 positions by 16 heads of 64 values, and the
@@ -43,7 +43,7 @@ internal sealed class PocketWordTiming
             if (!tensor.Dimensions.SequenceEqual([2, 1, 1024, 16, 64]) ||
                 textStart < 0 || textStart + layout.Chunk.Tokens.Length > 1024)
                 throw new InvalidDataException("Pocket text cache shape changed.");
-            var layerHeads = heads.Where(h => h.Sequential == layer).ToArray();
+            var layerHeads = heads.Where(h => h.Layer == layer).ToArray();
             // Keys are laid out head-major, then token, then the 64 values, matching the index
             // used in Scores.
             var copied = new float[layerHeads.Length * layout.Chunk.Tokens.Length * 64];
@@ -61,12 +61,12 @@ internal sealed class PocketWordTiming
     internal float[] Scores(Func<int, Tensor<float>> query)
     {
         var result = new float[layout.Units.Length];
-        foreach (var layer in heads.Select(h => h.Sequential).Distinct())
+        foreach (var layer in heads.Select(h => h.Layer).Distinct())
         {
             var tensor = query(layer);
             if (!tensor.Dimensions.SequenceEqual([1, 16, 1, 64]))
                 throw new InvalidDataException("Pocket query shape changed.");
-            var layerHeads = heads.Where(h => h.Sequential == layer).ToArray();
+            var layerHeads = heads.Where(h => h.Layer == layer).ToArray();
             for (var head = 0; head < layerHeads.Length; ++head)
             {
                 var weights = new double[layout.Chunk.Tokens.Length];
