@@ -21,7 +21,6 @@ internal sealed class PocketTtsRuntime(
     private Action<string>? _timingDiagnostic = timingDiagnostic;
     private int? _intraOpThreads = intraOpThreads;
     internal const int Threads = 2;
-    private const int threads = Threads;
     /// <summary>
     /// A fixed seed makes synthesis repeatable; without one a random non-negative int is drawn once
     /// per instance, so every reload of this instance reuses it.
@@ -42,11 +41,11 @@ internal sealed class PocketTtsRuntime(
         Dispose();
         // The native side always runs a shared pool of exactly two threads, so any other requested
         // count is rejected rather than silently ignored.
-        if (_intraOpThreads is not null and not threads)
+        if (_intraOpThreads is not null and not Threads)
             throw new ArgumentOutOfRangeException(nameof(intraOpThreads), "Pocket Rust usa un pool condiviso di due thread.");
         Stopwatch clock = Stopwatch.StartNew();
         PlaybackLog.Write("pocket.rust.load.start", 0, -1, null,
-            $"threads={threads};onnxInference=false;coremlInference=false");
+            $"threads={Threads};onnxInference=false;coremlInference=false");
         try
         {
             // Checked before any native call so an outdated download fails with a message asking
@@ -78,11 +77,11 @@ internal sealed class PocketTtsRuntime(
             // Set last so a failure anywhere above leaves the instance reported as unloaded.
             loaded = assets;
             PlaybackLog.Write("pocket.rust.load.finish", 0, -1, null,
-                $"durationMs={clock.ElapsedMilliseconds};threads={threads};precision={PocketModelFiles.Precision(manifest.RootElement)};seed={nativeSeed};rng=RustStdRng;language={assets.Language};upstream=a922b912dfa366975294afb568d815b305acde5d;timestamps=rust");
+                $"durationMs={clock.ElapsedMilliseconds};threads={Threads};precision={PocketModelFiles.Precision(manifest.RootElement)};seed={nativeSeed};rng=RustStdRng;language={assets.Language};upstream=a922b912dfa366975294afb568d815b305acde5d;timestamps=rust");
         }
         catch (Exception error)
         {
-            PlaybackLog.WriteException("pocket.rust.load.failed", error, 0, -1, $"durationMs={clock.ElapsedMilliseconds};threads={threads}");
+            PlaybackLog.WriteException("pocket.rust.load.failed", error, 0, -1, $"durationMs={clock.ElapsedMilliseconds};threads={Threads}");
             // Cleanup failure is logged but swallowed so the original load error is the one
             // rethrown.
             try { Dispose(); } catch (Exception cleanup) { PlaybackLog.WriteException("pocket.rust.cleanup.failed", cleanup); }
@@ -123,7 +122,7 @@ internal sealed class PocketTtsRuntime(
         }
         catch (Exception error)
         {
-            PlaybackLog.WriteException("pocket.rust.generate.failed", error, 0, -1, $"threads={threads}");
+            PlaybackLog.WriteException("pocket.rust.generate.failed", error, 0, -1, $"threads={Threads}");
             throw;
         }
         finally { handle.Free(); }
@@ -269,7 +268,7 @@ internal sealed class PocketTtsRuntime(
         }
         catch (Exception error)
         {
-            PlaybackLog.WriteException("pocket.rust.timed-generate.failed", error, 0, -1, $"threads={threads}");
+            PlaybackLog.WriteException("pocket.rust.timed-generate.failed", error, 0, -1, $"threads={Threads}");
             throw;
         }
         finally { handle.Free(); }
