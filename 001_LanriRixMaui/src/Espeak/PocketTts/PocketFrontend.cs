@@ -66,17 +66,17 @@ public static class PocketFrontend {
 		// share original-text offsets and can be merged.
 		var source = new PreparedSpeechText(text.Spoken, text.Spoken, []);
 		var rehearsal = EspeakPocketCodes.PrepareParagraph(source, language, Engine);
-		var accents = EspeakPocketCodes.ApplyCore(source, language, Engine, true);
-		var core = approved?.Invoke(source, language) ?? source;
+		var codes = EspeakPocketCodes.ApplyCore(source, language, Engine, true);
+		var approvedRewrite = approved?.Invoke(source, language) ?? source;
 		var normalized = PocketNumericText.NormalizeDigits(source);
 		// Collects the numeric-text boundaries where the approved rewrite inserts text beginning
 		// with whitespace right after a digit, so the numeric pass treats those places as number
 		// boundaries.
-		var approvedColorNumberBoundaries = core.Edits
-			.Where(edit => edit.OriginalStart > 0 && char.IsDigit(source.Spoken[edit.OriginalStart - 1]) && edit.SpokenLength > 0 && char.IsWhiteSpace(core.Spoken[edit.SpokenStart]))
+		var approvedNumberBoundaries = approvedRewrite.Edits
+			.Where(edit => edit.OriginalStart > 0 && char.IsDigit(source.Spoken[edit.OriginalStart - 1]) && edit.SpokenLength > 0 && char.IsWhiteSpace(approvedRewrite.Spoken[edit.SpokenStart]))
 			.Select(edit => normalized.SpokenBoundary(edit.OriginalStart))
 			.ToHashSet();
-		var markers = PocketNumericText.Apply(normalized, language, Engine, approvedColorNumberBoundaries);
+		var markers = PocketNumericText.Apply(normalized, language, Engine, approvedNumberBoundaries);
 		// When the numeric pass changed nothing it returns the same instance, and the source
 		// stands in; otherwise its edits are mapped back from digit-normalized offsets to source
 		// offsets.
@@ -91,13 +91,13 @@ public static class PocketFrontend {
 		var groupedIsbn = EspeakPocketCodes.PrepareGroupedIsbn(source, language, addresses);
 		var nameInitials = EspeakPocketCodes.PrepareNameInitials(source, language);
 		// Keep only the paragraph edits whose source span contains whitespace.
-		var digitLeadMarkerOnly = new PreparedSpeechText(source.Spoken, rehearsal.Spoken, rehearsal.Edits
+		var rehearsalAcrossWords = new PreparedSpeechText(source.Spoken, rehearsal.Spoken, rehearsal.Edits
 			.Where(edit => HasWordBoundary(source.Spoken.AsSpan(edit.OriginalStart, edit.OriginalLength)))
 			.ToArray());
 		// Argument order is priority: on overlap an earlier stage wins, so ISBN and initials edits
 		// beat the approved rewrite, and the full rehearsal only fills spans no other stage
 		// claimed.
-		var safe = MergeParagraph(source, groupedIsbn, nameInitials, core, punctuation, digitLeadMarkerOnly, accents, numeric, rehearsal);
+		var safe = MergeParagraph(source, groupedIsbn, nameInitials, approvedRewrite, punctuation, rehearsalAcrossWords, codes, numeric, rehearsal);
 		var protectedRanges = new List<(int Start, int End)>(addresses.Count);
 		foreach (var (addressStart, addressEnd) in addresses)
 			protectedRanges.Add((safe.SpokenBoundary(addressStart), safe.SpokenBoundary(addressEnd)));
