@@ -56,10 +56,10 @@ internal static class PocketWebAddresses
                     if (match.Groups["explicit"].Success)
                     {
                         var raw = text[match.Index..end];
-                        var explicitScheme = raw.StartsWith("www.", StringComparison.OrdinalIgnoreCase);
-                        if (Uri.TryCreate(explicitScheme ? "https://" + raw : raw, UriKind.Absolute, out var uri)
+                        var schemeless = raw.StartsWith("www.", StringComparison.OrdinalIgnoreCase);
+                        if (Uri.TryCreate(schemeless ? "https://" + raw : raw, UriKind.Absolute, out var uri)
                             && !string.IsNullOrEmpty(uri.Host)
-                            && (!explicitScheme || (uri.Host.Length > 4 && uri.Host.AsSpan(4).Contains('.')))) result.Add((match.Index, end));
+                            && (!schemeless || (uri.Host.Length > 4 && uri.Host.AsSpan(4).Contains('.')))) result.Add((match.Index, end));
                     }
                     else if (match.Groups["email"] is { Success: true } email ? IsDomain(email.Value, false) : IsDomain(match.Groups["host"].Value, true))
                     {
@@ -114,16 +114,16 @@ internal static class PocketWebAddresses
 
     private static int EndOfAddress(string source, int start, int end)
     {
-        var opening = source.AsSpan(start, end - start);
+        var address = source.AsSpan(start, end - start);
         // A positive count means more brackets open inside the match than close. Only a closing
         // bracket without a partner is trimmed, so "wiki/Foo_(bar)" keeps its ")".
-        var parentheses = opening.Count('(') - opening.Count(')');
-        var symbols = opening.Count('[') - opening.Count(']');
+        var parentheses = address.Count('(') - address.Count(')');
+        var brackets = address.Count('[') - address.Count(']');
         for (; end > start; end--)
         {
             var character = source[end - 1];
             if (character == ')' && parentheses < 0) parentheses++;
-            else if (character == ']' && symbols < 0) symbols++;
+            else if (character == ']' && brackets < 0) brackets++;
             else if (character is not ('!' or '\'' or ',' or '.' or ':' or ';' or '?' or '’' or '…')) break;
         }
         return end;
