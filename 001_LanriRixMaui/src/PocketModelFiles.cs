@@ -31,7 +31,7 @@ internal static class PocketModelFiles
         // Any expected read, parse or format failure counts as an incomplete install and is logged
         // rather than thrown.
         try { return PocketNativeAssets.Complete(directory); }
-        catch (Exception exception) when (exception is IOException or System.Text.Json.JsonException
+        catch (Exception exception) when (exception is IOException or JsonException
                                               or InvalidDataException or KeyNotFoundException
                                               or InvalidOperationException)
         {

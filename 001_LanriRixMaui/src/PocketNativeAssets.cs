@@ -84,7 +84,7 @@ internal static class PocketNativeAssets
         string tokenizerSha = await HashAsync(Path.Combine(directory, "tokenizer.json"), cancellation);
         // Builds the record later saved as rust-model.json; its Source and Bundle properties are
         // what WeightPath and Complete read back.
-        return System.Text.Json.JsonSerializer.SerializeToElement(new
+        return JsonSerializer.SerializeToElement(new
         {
             model.Id,
             model.Sha256,

@@ -414,7 +414,7 @@ namespace Espeak.PocketTts
             var tokenEnd = end + 1;
             // The scan steps back over the letters and combining marks of the preceding word, so
             // the title test sees the whole word.
-            while (end >= 0 && (char.IsLetter(text[end]) || char.GetUnicodeCategory(text[end]) == System.Globalization.UnicodeCategory.NonSpacingMark))
+            while (end >= 0 && (char.IsLetter(text[end]) || char.GetUnicodeCategory(text[end]) == UnicodeCategory.NonSpacingMark))
                 end--;
             // `Doctor`, `Missis` and Italian `signor`/`dottor` precede name
             // initials.

@@ -23,7 +23,7 @@ internal static class PocketWebAddresses
         @"|(?<host>" + Domain + @")(?::[0-9]+)?(?:[/?#]" + AddressTail + "*)?" +
         @")(?![\p{L}\p{M}\p{N}_@-]|\.[\p{L}\p{M}\p{N}_@-])",
         RegexOptions.IgnoreCase | RegexOptions.CultureInvariant,
-        System.TimeSpan.FromMilliseconds(100));
+        TimeSpan.FromMilliseconds(100));
     private static readonly Lazy<HashSet<string>> InternetSuffixes = new(LoadInternetSuffixes);
     private static readonly IdnMapping Idn = new();
 
@@ -68,7 +68,7 @@ internal static class PocketWebAddresses
                 }
             }
         }
-        catch (System.Text.RegularExpressions.RegexMatchTimeoutException exception)
+        catch (RegexMatchTimeoutException exception)
         {
             PocketFrontend.Report("PocketWebAddresses.fallback", exception);
             // On a timeout, every range is dropped, so no address is left half-protected.
