@@ -241,24 +241,24 @@ namespace Espeak.PocketTts
         static readonly Lazy<Native> Engine = new(Load);
 
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)] delegate int Initialize([MarshalAs(UnmanagedType.LPUTF8Str)] string data);
-        [DllImport("EspeakPocket", EntryPoint = "espeak_pocket_initialize", CallingConvention = CallingConvention.Cdecl)]
+        [DllImport(PackagedLibrary, EntryPoint = "espeak_pocket_initialize", CallingConvention = CallingConvention.Cdecl)]
         static extern int PackagedInitialize([MarshalAs(UnmanagedType.LPUTF8Str)] string data);
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)] delegate IntPtr LastError();
-        [DllImport("EspeakPocket", EntryPoint = "espeak_pocket_last_error", CallingConvention = CallingConvention.Cdecl)]
+        [DllImport(PackagedLibrary, EntryPoint = "espeak_pocket_last_error", CallingConvention = CallingConvention.Cdecl)]
         static extern IntPtr PackagedLastError();
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)] delegate int Classify([MarshalAs(UnmanagedType.LPUTF8Str)] string text, [MarshalAs(UnmanagedType.LPUTF8Str)] string language, [Out] byte[] mask, int capacity);
-        [DllImport("EspeakPocket", EntryPoint = "espeak_pocket_classify", CallingConvention = CallingConvention.Cdecl)]
+        [DllImport(PackagedLibrary, EntryPoint = "espeak_pocket_classify", CallingConvention = CallingConvention.Cdecl)]
         static extern int PackagedClassify([MarshalAs(UnmanagedType.LPUTF8Str)] string text, [MarshalAs(UnmanagedType.LPUTF8Str)] string language, [Out] byte[] mask, int capacity);
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)] delegate int Rewrite([MarshalAs(UnmanagedType.LPUTF8Str)] string text, [MarshalAs(UnmanagedType.LPUTF8Str)] string language, [Out] byte[] output, int capacity);
-        [DllImport("EspeakPocket", EntryPoint = "espeak_pocket_rewrite", CallingConvention = CallingConvention.Cdecl)]
+        [DllImport(PackagedLibrary, EntryPoint = "espeak_pocket_rewrite", CallingConvention = CallingConvention.Cdecl)]
         static extern int PackagedRewrite([MarshalAs(UnmanagedType.LPUTF8Str)] string text, [MarshalAs(UnmanagedType.LPUTF8Str)] string language, [Out] byte[] output, int capacity);
-        [DllImport("EspeakPocket", EntryPoint = "espeak_pocket_number", CallingConvention = CallingConvention.Cdecl)]
+        [DllImport(PackagedLibrary, EntryPoint = "espeak_pocket_number", CallingConvention = CallingConvention.Cdecl)]
         static extern int PackagedNumber([MarshalAs(UnmanagedType.LPUTF8Str)] string text, [MarshalAs(UnmanagedType.LPUTF8Str)] string language, [Out] byte[] output, int capacity);
-        [DllImport("EspeakPocket", EntryPoint = "espeak_pocket_acronym", CallingConvention = CallingConvention.Cdecl)]
+        [DllImport(PackagedLibrary, EntryPoint = "espeak_pocket_acronym", CallingConvention = CallingConvention.Cdecl)]
         static extern int PackagedAcronym([MarshalAs(UnmanagedType.LPUTF8Str)] string text, [MarshalAs(UnmanagedType.LPUTF8Str)] string language, [Out] byte[] output, int capacity);
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
         delegate int Prepare([MarshalAs(UnmanagedType.LPUTF8Str)] string text, [MarshalAs(UnmanagedType.LPUTF8Str)] string language, [Out] byte[] output, int capacity, [Out] int[] edits, int editCapacity, [In] int[] protectedRanges, int protectedCount, int options);
-        [DllImport("EspeakPocket", EntryPoint = "espeak_pocket_prepare", CallingConvention = CallingConvention.Cdecl)]
+        [DllImport(PackagedLibrary, EntryPoint = "espeak_pocket_prepare", CallingConvention = CallingConvention.Cdecl)]
         static extern int PackagedPrepare([MarshalAs(UnmanagedType.LPUTF8Str)] string text, [MarshalAs(UnmanagedType.LPUTF8Str)] string language, [Out] byte[] output, int capacity, [Out] int[] edits, int editCapacity, [In] int[] protectedRanges, int protectedCount, int options);
         sealed record Native(IntPtr Handle, Classify Classify, Rewrite Rewrite, Rewrite Number, Rewrite Acronym, Prepare Prepare, LastError LastError);
 
