@@ -529,8 +529,8 @@ namespace Espeak.PocketTts
                         // A following full stop is included in the lookup key, so dictionary
                         // entries that end in a period can match.
                         var acronymKey = raw + (needsAcronymFullStop ? "." : "");
-                        var protectedReplacement = raw.ToUpperInvariant();
-                        var acronym = headingInitialism || raw == protectedReplacement ? ApprovedAcronym(native, protectedReplacement, nativeLanguage) : null;
+                        var uppercaseKey = raw.ToUpperInvariant();
+                        var acronym = headingInitialism || raw == uppercaseKey ? ApprovedAcronym(native, uppercaseKey, nativeLanguage) : null;
                         replacement = acronym ?? NativeText(native, acronymKey, nativeLanguage);
                         if (acronym is null && replacement == acronymKey)
                             replacement = needsAcronymFullStop && raw.All(char.IsAsciiLetterUpper)
@@ -538,8 +538,8 @@ namespace Espeak.PocketTts
                         var isAutoSpelled = replacement.Equals(raw, StringComparison.OrdinalIgnoreCase);
                         // Only an unchanged all-uppercase key or a heading initialism falls back
                         // to letter names, and only if the spelling rule accepts it.
-                        if (acronym is null && isAutoSpelled && (headingInitialism || raw == protectedReplacement) && IsFallbackAcronym(protectedReplacement, lang, headingInitialism))
-                            replacement = string.Join(' ', protectedReplacement.Select(c => AcronymProfiles.LetterName(c, lang, locale)));
+                        if (acronym is null && isAutoSpelled && (headingInitialism || raw == uppercaseKey) && IsFallbackAcronym(uppercaseKey, lang, headingInitialism))
+                            replacement = string.Join(' ', uppercaseKey.Select(c => AcronymProfiles.LetterName(c, lang, locale)));
                         if (replacement == raw && !headingInitialism) continue;
                         if (match.Groups["dotted"].Success && match.Value.EndsWith('.'))
                         {
