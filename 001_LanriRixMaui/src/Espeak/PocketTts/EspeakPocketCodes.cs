@@ -591,7 +591,7 @@ namespace Espeak.PocketTts
                 if (status != 0)
                     throw new InvalidOperationException($"eSpeak Pocket classification failed: status={status}, length={value.Length}.");
                 var run = new StringBuilder();
-                void flush()
+                void Flush()
                 {
                     if (run.Length == 0) return;
                     var part = run.ToString();
@@ -615,7 +615,7 @@ namespace Espeak.PocketTts
                 for (var index = 0; index < value.Length; index++)
                 {
                     var character = value[index];
-                    if (character is '-' or '/') { flush(); if (character == '/') parts.Add(PocketWebAddresses.SlashWord(lang)); continue; }
+                    if (character is '-' or '/') { Flush(); if (character == '/') parts.Add(PocketWebAddresses.SlashWord(lang)); continue; }
                     // At the start of each compound segment, a whole uppercase segment the engine
                     // approves is spoken as one word instead of being split.
                     if (compound && (index == 0 || value[index - 1] is '-' or '/'))
@@ -623,25 +623,25 @@ namespace Espeak.PocketTts
                         var end = index; while (end < value.Length && char.IsAsciiLetterUpper(value[end])) end++;
                         if (end > index && (end == value.Length || value[end] is '-' or '/') && ApprovedAcronym(native, value[index..end], nativeLanguage) is { } lexicalWord)
                         {
-                            flush(); parts.Add(lexicalWord); index = end - 1; continue;
+                            Flush(); parts.Add(lexicalWord); index = end - 1; continue;
                         }
                     }
                     // Bit 1 marks a letter to be spoken on its own, and bit 128 starts a new run
                     // at this character.
                     if ((mask[index] & 1) != 0 && char.IsAsciiLetter(character))
                     {
-                        flush();
+                        Flush();
                         parts.Add(NativeText(native, char.ToLowerInvariant(character).ToString(), nativeLanguage));
                     }
                     else if ((mask[index] & 128) != 0)
                     {
-                        flush();
+                        Flush();
                         run.Append(character);
                     }
                     else
                         run.Append(character);
                 }
-                flush();
+                Flush();
                 return true;
             }
             if (!Render(token))
