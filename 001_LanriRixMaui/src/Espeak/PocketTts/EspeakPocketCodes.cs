@@ -362,7 +362,7 @@ namespace Espeak.PocketTts
                     // Only single ASCII letters followed by a period count as initials. An
                     // accented or combining-mark initial skips the whole run.
                     if (initials.Any(initial => initial.Value.Length != 2 || !char.IsAsciiLetter(initial.Value[0]))) continue;
-                    var abbreviation = string.Concat(initials.Select(c => { var value = c.Value; return value[..^1]; }));
+                    var abbreviation = string.Concat(initials.Select(c => c.Value[..^1]));
                     if (!HasNameContext(text, match.Index, abbreviation.All("IVXLCDM".Contains))) continue;
                     var lang = LanguageCode(language);
                     // Multi-letter runs that the engine or the profiles already know as an acronym
