@@ -67,13 +67,13 @@ internal static class SpeechQuantity
                 continue;
             }
             // Tab, no-break space and narrow no-break space all count as one space separator.
-            var sensitiveSeparator = c is '\t' or '\u00A0' or '\u202F' or ' '
+            var normalizedSeparator = c is '\t' or '\u00A0' or '\u202F' or ' '
                     ? ' '
                     : c;
             // The first group can have one to three digits. Every later group must have exactly
             // three, all with the same separator, as in "12 345 678".
-            if (sensitiveSeparator is not (' ' or '.' or ',') || grouping == 0 && (length < 1 || length > 3) || grouping > 0 && (length != 3 || separator != sensitiveSeparator)) return false;
-            separator = sensitiveSeparator;
+            if (normalizedSeparator is not (' ' or '.' or ',') || grouping == 0 && (length < 1 || length > 3) || grouping > 0 && (length != 3 || separator != normalizedSeparator)) return false;
+            separator = normalizedSeparator;
             length = 0;
             grouping++;
         }
