@@ -97,11 +97,11 @@ internal static class PocketAttentionGraph
                 // Each node or output record is buffered whole, so its size is capped at 1 MiB
                 // before allocation.
                 if (length > 1048576) throw new InvalidDataException("Pocket metadata node exceeds bound.");
-                var node_bytes = new byte[checked((int) length)];
-                model.ReadExactly(node_bytes);
-                foreach (var element in Fields(node_bytes))
+                var nodeBytes = new byte[checked((int) length)];
+                model.ReadExactly(nodeBytes);
+                foreach (var element in Fields(nodeBytes))
                     if (element.Wire == 2 && ((item.Number == 1 && element.Number == 2) || (item.Number == 12 && element.Number == 1)))
-                        (item.Number == 1 ? possible : existing).Add(Encoding.UTF8.GetString(node_bytes, element.Payload, element.Size));
+                        (item.Number == 1 ? possible : existing).Add(Encoding.UTF8.GetString(nodeBytes, element.Payload, element.Size));
             }
             using var nodes = new MemoryStream();
             foreach (int layer in layers.Distinct())
