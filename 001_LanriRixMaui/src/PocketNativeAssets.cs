@@ -76,9 +76,9 @@ internal static class PocketNativeAssets
     internal static async Task<JsonElement> FromPackageAsync(SharedVoiceModel model,
         string directory, CancellationToken cancellation)
     {
-        string basicSource = await File.ReadAllTextAsync(Path.Combine(directory, "source-manifest.json"),
+        string sourceManifest = await File.ReadAllTextAsync(Path.Combine(directory, "source-manifest.json"),
                                                          cancellation);
-        using JsonDocument sourceDocument = JsonDocument.Parse(basicSource);
+        using JsonDocument sourceDocument = JsonDocument.Parse(sourceManifest);
         using JsonDocument bundleDocument = JsonDocument.Parse(await File.ReadAllTextAsync(
             Path.Combine(directory, "bundle.json"), cancellation));
         string tokenizerSha = await HashAsync(Path.Combine(directory, "tokenizer.json"), cancellation);
