@@ -180,12 +180,12 @@ public sealed class PreparedSpeechPlayback : IReaderPlayback, IPlaybackAudioSess
         {
             // Pocket derives silence from voiced PCM; every separator form needs a timed empty paragraph.
             inner.Stop();
-            var request2 = new SilentParagraph(request.Token, SpeechText.IsSceneSeparator(prepared.Spoken))
+            var silentParagraph = new SilentParagraph(request.Token, SpeechText.IsSceneSeparator(prepared.Spoken))
                 { StartedAt = Stopwatch.GetTimestamp() };
-            silence = request2;
+            silence = silentParagraph;
             StateChanged?.Invoke(ReaderPlaybackState.Playing);
             Started?.Invoke(request.Token);
-            ContinueSilence(request2);
+            ContinueSilence(silentParagraph);
             return;
         }
         inner.Speak(prepared.Spoken, request.Token, request.Language, request.Rate, request.Voice);
@@ -261,10 +261,10 @@ public sealed class PreparedSpeechPlayback : IReaderPlayback, IPlaybackAudioSess
                     var engine = ReaderPolicy.EngineId(request.Voice);
                     // An injected preparer replaces only the base step; the engine-specific step
                     // always runs.
-                    var base_ = prepareText?.Invoke(request.Text, request.Language) ??
+                    var basePrepared = prepareText?.Invoke(request.Text, request.Language) ??
                         SpeechText.PrepareBase(request.Text, request.Language, engine);
                     using (ErrorContext.Enter(request.Diagnostic))
-                        prepared = SpeechText.PrepareEngine(base_, request.Language, engine);
+                        prepared = SpeechText.PrepareEngine(basePrepared, request.Language, engine);
                 }
             }
             catch (Exception ex)
