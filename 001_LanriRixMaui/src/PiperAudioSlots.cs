@@ -105,24 +105,24 @@ public sealed class PiperAudioSlots : IDisposable
     public async Task<string?> PromoteOrCreateCurrentToPathAsync(PiperAudioKey key,
         Func<string, CancellationToken, Task<bool>> create)
     {
-        Slot placeholder;
-        bool restore = false;
+        Slot slot;
+        bool promoted = false;
         lock (gate)
         {
             // A current slot whose render failed is made again below rather than reused.
             if (current?.Key == key && current.Task is not { IsCompletedSuccessfully: true, Result: false })
             {
-                placeholder = current;
-                restore = false;
+                slot = current;
+                promoted = false;
             }
             else if (next?.Key == key)
             {
                 Discard(current, "invalidate");
                 current = next;
                 next = null;
-                placeholder = current;
-                restore = true;
-                Notify("promote", placeholder, "current");
+                slot = current;
+                promoted = true;
+                Notify("promote", slot, "current");
             }
             else
             {
@@ -131,30 +131,30 @@ public sealed class PiperAudioSlots : IDisposable
                 Discard(next, "invalidate");
                 next = null;
                 current = Create(id, key, create);
-                placeholder = current;
-                Notify("generate", placeholder, "current");
+                slot = current;
+                Notify("generate", slot, "current");
             }
         }
 
         // Awaited outside the lock, since a lock cannot span an await. The slot may be discarded
         // meanwhile, which PathIfUsableAsync checks.
-        var promotedOk = await PathIfUsableAsync(placeholder).ConfigureAwait(false);
-        if (promotedOk is not null) return promotedOk;
+        var path = await PathIfUsableAsync(slot).ConfigureAwait(false);
+        if (path is not null) return path;
         // Only a failed promotion gets one regeneration. A reused current or a fresh render that
         // fails returns null.
-        if (!restore) return null;
+        if (!promoted) return null;
 
         lock (gate)
         {
             // Another call replaced current during the await, so its result wins.
-            if (!ReferenceEquals(current, placeholder)) return null;
-            var id = placeholder.Id;
+            if (!ReferenceEquals(current, slot)) return null;
+            var id = slot.Id;
             Discard(current, "invalidate");
             current = Create(id, key, create);
-            placeholder = current;
-            Notify("generate", placeholder, "current");
+            slot = current;
+            Notify("generate", slot, "current");
         }
-        return await PathIfUsableAsync(placeholder).ConfigureAwait(false);
+        return await PathIfUsableAsync(slot).ConfigureAwait(false);
     }
 
     public Task<string?> PromoteOrCreateCurrentAsync(PiperAudioKey key,
