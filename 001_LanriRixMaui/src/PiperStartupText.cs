@@ -83,9 +83,9 @@ internal static class PiperStartupText
             for (var index = 0; index < token.Length; index++)
             {
                 // True here marks a character that breaks the pattern.
-                var expected = index % 2 == 0 ? token[index] is < 'A' or > 'Z'
+                var breaksPattern = index % 2 == 0 ? token[index] is < 'A' or > 'Z'
                     : token[index] != '.';
-                if (expected) { initials = false; break; }
+                if (breaksPattern) { initials = false; break; }
             }
             var next = period + 1;
             while (next < text.Length && char.IsWhiteSpace(text[next])) next++;
