@@ -109,7 +109,7 @@ public static class SpeechText
         // Scene separators are kept so the separator check can still find them and insert the
         // scene pause.
         if (IsSceneSeparator(text)) return text;
-        char[]? sequences = null;
+        char[]? blanked = null;
         int start = 0;
         foreach (int finish in PiperStartupText.SentenceEnds(text))
         {
@@ -117,12 +117,12 @@ public static class SpeechText
             {
                 // The array is made on the first blank span only, so text with nothing to silence
                 // is returned without copying.
-                sequences ??= text.ToCharArray();
-                Array.Fill(sequences, ' ', start, finish - start);
+                blanked ??= text.ToCharArray();
+                Array.Fill(blanked, ' ', start, finish - start);
             }
             start = finish;
         }
-        return sequences is null ? text : new string(sequences);
+        return blanked is null ? text : new string(blanked);
     }
 
     private static bool IsUnspokenPunctuation(ReadOnlySpan<char> text)
@@ -255,7 +255,7 @@ public static class SpeechText
         string text = source.Normalize(NormalizationForm.FormC);
         // The damaged group always holds at least one letter, so the last character exists.
         char last = text[^1];
-        string member = last switch
+        return last switch
         {
             'o' => text[..^1] + "ò",
             'O' => text[..^1] + "Ò",
@@ -265,7 +265,6 @@ public static class SpeechText
             'ó' => text,
             _ => text + (char.IsUpper(last) ? "Ò" : "ò")
         };
-        return member;
     }
 
     private static string CollapseEnding(string word)
