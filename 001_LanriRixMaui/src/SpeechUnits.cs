@@ -74,15 +74,15 @@ internal static class SpeechUnits
 			if ((uint)start >= (uint)text.Length || text[start] is not ('/' or '-' or '+' or '_'))
 				return false;
 			int original = start + direction;
-			bool ascii = false, number = false;
+			bool hasLetter = false, hasDigit = false;
 			for (start = original;
 				(uint)start < (uint)text.Length && char.IsLetterOrDigit(text[start]);
 				start += direction)
 			{
-				ascii |= char.IsLetter(text[start]);
-				number |= char.IsDigit(text[start]);
+				hasLetter |= char.IsLetter(text[start]);
+				hasDigit |= char.IsDigit(text[start]);
 			}
-			if (!ascii || !number)
+			if (!hasLetter || !hasDigit)
 				return false;
 			int lo = direction < 0 ? start + 1 : original, hi = direction < 0 ? original + 1 : start;
 			int digit = lo;
