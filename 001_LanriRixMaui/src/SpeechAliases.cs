@@ -39,7 +39,7 @@ static class SpeechAliases
         var profile = AcronymProfiles.Profiles.Value[baseName];
         // Regional letter names, if any, take priority over the base letters. The value is null
         // when there are none.
-        profile.Variants.TryGetValue(normalized, out var repeatedLetters);
+        profile.Variants.TryGetValue(normalized, out var regionalLetters);
         CultureInfo numberCulture;
         // An unknown regional tag falls back to the base language for spelling digits.
         try { numberCulture = CultureInfo.GetCultureInfo(normalized); }
@@ -101,7 +101,7 @@ static class SpeechAliases
                     // Each digit is spoken separately in the number culture, so "MP3" ends with
                     // the word for three.
                     if (char.IsAsciiDigit(character)) words.Add((character - '0').ToWords(numberCulture));
-                    else if (repeatedLetters != null && repeatedLetters.TryGetValue(character, out string? repeated)) words.Add(repeated);
+                    else if (regionalLetters != null && regionalLetters.TryGetValue(character, out string? regional)) words.Add(regional);
                     else if (profile.Letters.TryGetValue(character, out string? letter)) words.Add(letter);
                     else { words.Clear(); break; }
                 }
@@ -130,8 +130,7 @@ static class SpeechAliases
         builder.Append(text, copied, text.Length - copied);
         // This layer maps the current spoken text to the new one, and Then chains it after earlier
         // edits.
-        var fallback = new PreparedSpeechText(text, builder.ToString(), edits!.ToArray());
-        return prepared.Then(fallback);
+        return prepared.Then(new PreparedSpeechText(text, builder.ToString(), edits!.ToArray()));
     }
 
     /// <summary>
