@@ -121,13 +121,13 @@ internal static class ItalianSpeechAliases
                // Without a table entry, a token is spelled out only when it is dotted, mixes two
                // or more capitals with digits, or has two or more capitals and no vowel; tokens
                // with vowels may be ordinary words.
-               bool generic = dotted
+               bool spellable = dotted
                   || ((letters >= 2 && text.Any(char.IsDigit))
                      || (letters >= 2 && text.All(c => c is >= 'A' and <= 'Z')
                         && !text.Any(c => "AEIOU".Contains(c))));
                // Tokens made only of Roman numeral letters, such as "XIV", are left for other
                // handling.
-               if (roman || !generic)
+               if (roman || !spellable)
                   continue;
                // "A4B" would give the letter names for A and B with "quattro" between them,
                // separated by spaces.
