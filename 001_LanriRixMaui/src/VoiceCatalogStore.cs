@@ -11,7 +11,7 @@ namespace LanriRix.Maui;
 public sealed class VoiceCatalogStore
 {
  public static readonly Uri Server = new(Environment.GetEnvironmentVariable("LEGGIO_VOICE_SERVER") is { Length: > 0 } server ? server.TrimEnd('/') + "/" : "https://voice-catalog.example/");
- public static VoiceCatalogStore Current { get; } = new(Path.Combine(Microsoft.Maui.Storage.FileSystem.AppDataDirectory, "Voices"), new() { Timeout = TimeSpan.FromMinutes(10) }, () => Microsoft.Maui.Storage.FileSystem.OpenAppPackageFileAsync("voices-index.json"), null, 4);
+ public static VoiceCatalogStore Current { get; } = new(Path.Combine(Microsoft.Maui.Storage.FileSystem.AppDataDirectory, "Voices"), new() { Timeout = TimeSpan.FromMinutes(10) }, () => Microsoft.Maui.Storage.FileSystem.OpenAppPackageFileAsync("voices-index.json"), null, CurrentChannelVersion);
  internal const int CurrentChannelVersion = 4;
 
  readonly HttpClient http;
