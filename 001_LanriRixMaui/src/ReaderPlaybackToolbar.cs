@@ -45,8 +45,8 @@ internal sealed class ReaderPlaybackToolbar : Grid
         if (stretch && Width > 0)
         {
             var available = Math.Max(0, Width - Padding.HorizontalThickness);
-            // 260 is the sum of the base sizes (52 + 46 + 52 + 46 + 52 + 12 for spacing is not
-            // included); e.g. 200 available gives scale 200/260 ≈ 0.77.
+            // 260 is the sum of the base sizes (52 + 46 + 52 + 46 + 52) and 12 for spacing; e.g.
+            // 200 available gives scale 200/260 ≈ 0.77.
             scale = Math.Min(scale, available / 260);
             // Leftover width is shared across the four gaps and capped at 8; a negative remainder
             // clamps to 0.
