@@ -131,7 +131,7 @@ sealed class HostFileSystem(string data) : IFileSystem
         yield return Path.Combine(output, "Resources", "Raw");
         for (var folder = new DirectoryInfo(output); folder is not null; folder = folder.Parent)
         {
-            var source = Path.Combine(folder.FullName, "001_LanriRixMaui", "Resources", "Raw");
+            var source = Path.Combine(folder.FullName, "LanriRix.Maui", "Resources", "Raw");
             if (Directory.Exists(source)) { yield return source; break; }
         }
     }

@@ -10,7 +10,7 @@ public class ResourceTests
     private static readonly CultureInfo Italian = CultureInfo.GetCultureInfo("it");
 
     private static string Source => Path.Combine(
-        Directory.GetParent(AppContext.BaseDirectory)!.FullName.Split("/tests/")[0], "001_LanriRixMaui", "src");
+        Directory.GetParent(AppContext.BaseDirectory)!.FullName.Split("/tests/")[0], "LanriRix.Maui", "src");
 
     /// <summary>
     /// Every UiText property and every key the code passes to UiText.Get has an Italian text, and
