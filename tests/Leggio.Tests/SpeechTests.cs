@@ -42,8 +42,8 @@ public sealed class SpeechTests
         host.Line(l => l.StartsWith(Media("Playing")));
         // The spoken sentence and one of its words are highlighted on the page, then the next paragraph's.
         host.Line(l => l.Contains($"(spoken: {Paragraph(1)} ["));
-        var screen = host.Screen(s => Shown(s) >= 4);
-        Assert.Contains("button: Pausa", screen);
+        // Between paragraphs the button shows Leggi for a moment while the next one is prepared.
+        host.Screen(s => Shown(s) >= 4 && s.Contains("button: Pausa"));
         // The page settles superseded operations too; that is no script failure.
         Assert.DoesNotContain("reader.web.script.failed", File.ReadAllText(Path.Combine(data, "AppData", "playback.log")));
     }
